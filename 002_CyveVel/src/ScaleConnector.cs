@@ -1306,6 +1306,7 @@ namespace CyveVel
                     }
                     else
                         str7 = strsend.Tare.ToString();
+                    nontax = "0";
                     if (strsend.TaxRate != 0)
                     {
                         nontax = "1";
@@ -1350,10 +1351,9 @@ namespace CyveVel
             {
                 TcpClient.ReceiveTimeout = NormalTimeOut;
                 TcpClient.SendTimeout = NormalTimeOut;
-                // The notice stays on screen about 52 ms per item, computed in whole seconds. For
-                // example 500 added items give 26 s, while fewer than 20 added and 20 cleared give
-                // 0.
-                int temprate = (int_added * 52) / 1000 + (int_clear * 52) / 1000;
+                // The notice stays on screen until the sends below are done (50 ms per item plus
+                // 200 ms), rounded up to whole seconds, so its clear never takes the socket first.
+                int temprate = (int_added * 50 + 200 + int_clear * 50) / 1000 + 1;
                 
                 SendNotify("بروزرسانی کالا", temprate);
 
@@ -1459,6 +1459,7 @@ namespace CyveVel
                     }
                     else
                         str7 = strsend.Tare.ToString();
+                    nontax = "0";
                     if (strsend.TaxRate != 0)
                     {
                         nontax = "1";
@@ -1552,7 +1553,7 @@ namespace CyveVel
             {
                 TcpClient.ReceiveTimeout = NormalTimeOut;
                 TcpClient.SendTimeout = NormalTimeOut;
-                int temprate = (int_added * 52) / 1000 + (int_clear * 52) / 1000;
+                int temprate = (int_added * 50 + 200 + int_clear * 50) / 1000 + 1;
 
                 SendNotify("بروزرسانی کالا", temprate);
 
@@ -1561,8 +1562,8 @@ namespace CyveVel
                 Thread.Sleep(200);
                 if (int_clear != 0)
                     TCPConnectionSendData(str4, int_clear * 50);
-                // This call runs while this method still holds TransactionDone, so SendHotKey
-                // returns 4 at once.
+                // SendHotKey refuses while TransactionDone is false, so the flag is released first.
+                TransactionDone = true;
                 SendHotKey(listkeys);
 
                 return 0;
@@ -2292,10 +2293,10 @@ namespace CyveVel
                         ScaleInfo = ScaleInfo.Substring(ScaleInfo.IndexOf("\t") + 1, ScaleInfo.Length - ScaleInfo.IndexOf("\t") - 1);
                         ScaleInfo = ScaleInfo.Substring(ScaleInfo.IndexOf("\t") + 1, ScaleInfo.Length - ScaleInfo.IndexOf("\t") - 1);
                         ScaleInfo = ScaleInfo.Substring(ScaleInfo.IndexOf("\t") + 1, ScaleInfo.Length - ScaleInfo.IndexOf("\t") - 1);
-                        // TaxRate is read back as the raw number sent, for example 9, not the
-                        // fraction 0.09 that SendPLU multiplied by 100.
-                        PlItem.TaxRate = Convert.ToInt32(ScaleInfo.Substring(0, ScaleInfo.IndexOf("\t")));
                         ScaleInfo = ScaleInfo.Substring(ScaleInfo.IndexOf("\t") + 1, ScaleInfo.Length - ScaleInfo.IndexOf("\t") - 1);
+                        // TaxRate is read back from field 58 as the raw number sent, for example 9,
+                        // not the fraction 0.09 that SendPLU multiplied by 100.
+                        PlItem.TaxRate = Convert.ToInt32(ScaleInfo.Substring(0, ScaleInfo.IndexOf("\t")));
                         ScaleInfo = ScaleInfo.Substring(ScaleInfo.IndexOf("\t") + 1, ScaleInfo.Length - ScaleInfo.IndexOf("\t") - 1);
                         ScaleInfo = ScaleInfo.Substring(ScaleInfo.IndexOf("\t") + 1, ScaleInfo.Length - ScaleInfo.IndexOf("\t") - 1);
                         ScaleInfo = ScaleInfo.Substring(ScaleInfo.IndexOf("\t") + 1, ScaleInfo.Length - ScaleInfo.IndexOf("\t") - 1);

@@ -4,10 +4,8 @@ using System.Windows.Forms;
 using System.Reflection;
 using CyveVel;
 using PelroZa;
-using SibeDorbevikServer.DorbevikGroup.ir;
 using System;
 using Excel = Microsoft.Office.Interop.Excel;
-using BehComponents;
 using TeldaVo;
 
 namespace ValneNo
@@ -49,15 +47,15 @@ namespace ValneNo
         private DataGridViewTextBoxColumn Text6;
         private DataGridViewTextBoxColumn Text7;
         /// <summary>
-        /// Set to false while the product save runs and back to true in the workers' finally block.
-        /// btnSavelPlu_Click starts a new save only when this is true.
+        /// Starts true. Set to false while the product save runs and back to true in the workers'
+        /// finally block. btnSavelPlu_Click starts a new save only when this is true.
         /// </summary>
-        private bool SavePluDone=false;
+        private bool SavePluDone=true;
         /// <summary>
         /// Same rule as SavePluDone, but for the quick-key save. SaveHotKey clears it on entry and
         /// sets it again in finally.
         /// </summary>
-        private bool SaveHotkeyDone=false;
+        private bool SaveHotkeyDone=true;
 
         //#############################################
         #region btnExportExcelKey_Click :  export excel for hotkey assign
@@ -238,11 +236,11 @@ namespace ValneNo
             }
             else
             {
-                // HyperStarMode picks the routine. SavePlusHyper always requires a group, looks up
+                // LannoBexMode picks the routine. SavePlusHyper always requires a group, looks up
                 // old prices by IndexBarcode and stores through InsertSavePLUsHyper. SavePlus
                 // looks up old prices by PluNo and stores through InsertSavePLUs.
                 ValneNoetting st = new ValneNoetting();
-                if (st.HyperStarMode == false)
+                if (st.LannoBexMode == false)
                 {
                     Thread dd = new Thread(SavePlus);
                     dd.Start();
@@ -267,8 +265,8 @@ namespace ValneNo
             // finally block below restores it on every exit path, including the early return.
             SavePluDone = false;
             ValneNoetting st = new ValneNoetting();
-            PelroZa sadrconnection = new PelroZa(ValneNoetting.Default.ConnectionString);
-            List<PluItems> Dorbevik = new List<PluItems>();
+            PelroZa.PelroZa sadrconnection = new PelroZa.PelroZa(ValneNoetting.Default.ConnectionString);
+            List<CyveVel.PluItems> Dorbevik = new List<CyveVel.PluItems>();
             string DorbevikLastResult = "";
             int DorbevikCounter = 0;
             foreach (DataGridViewRow OneRow in ItemGridView.Rows)
@@ -280,7 +278,7 @@ namespace ValneNo
                     DorbevikCounter += 1;
                     //###########
                     #region Scale.ItemUpdate
-                    PluItems PluItemUpdate = new PluItems();
+                    CyveVel.PluItems PluItemUpdate = new CyveVel.PluItems();
                     // When DisablePLUGroup is set, an empty group is saved as "0" and not reported
                     // as missing. SavePlusHyper has no such option.
                     if (string.IsNullOrEmpty(OneRow.Cells["ItemClassCode"].Value.ToString()))
@@ -325,7 +323,7 @@ namespace ValneNo
                         // The cell holds the numeric value of PluUnitType. For example, "1"
                         // becomes (PluUnitType)1. The cast does not check that the value is a
                         // defined member.
-                        PluItemUpdate.PluUnit = (PluUnitType)Int32.Parse(OneRow.Cells["PluUnit"].Value.ToString());
+                        PluItemUpdate.PluUnit = (CyveVel.PluUnitType)Int32.Parse(OneRow.Cells["PluUnit"].Value.ToString());
                     }
                     if (!string.IsNullOrEmpty(OneRow.Cells["PrintFormat"].Value.ToString()))
                     {
@@ -470,8 +468,8 @@ namespace ValneNo
             {
             SavePluDone = false;
             ValneNoetting st = new ValneNoetting();
-            PelroZa sadrconnection = new PelroZa(ValneNoetting.Default.ConnectionString);
-            List<PluItems> Dorbevik = new List<PluItems>();
+            PelroZa.PelroZa sadrconnection = new PelroZa.PelroZa(ValneNoetting.Default.ConnectionString);
+            List<CyveVel.PluItems> Dorbevik = new List<CyveVel.PluItems>();
             string DorbevikLastResult = "";
             int cc = 0;
             foreach (DataGridViewRow OneRow in ItemGridView.Rows)
@@ -481,7 +479,7 @@ namespace ValneNo
                     cc += 1;
                     //###########
                     #region Scale.ItemUpdate
-                    PluItems PluItemUpdate = new PluItems();
+                    CyveVel.PluItems PluItemUpdate = new CyveVel.PluItems();
                     // Unlike SavePlus, an empty group is always reported as missing, whatever
                     // DisablePLUGroup is set to.
                     if (String.IsNullOrEmpty(OneRow.Cells["ItemClassCode"].Value.ToString()))
@@ -517,7 +515,7 @@ namespace ValneNo
                     else PluItemUpdate.PluName = OneRow.Cells["PluName"].Value.ToString();
                     if (!string.IsNullOrEmpty(OneRow.Cells["PluUnit"].Value.ToString()))
                     {
-                        PluItemUpdate.PluUnit = (PluUnitType)Int32.Parse(OneRow.Cells["PluUnit"].Value.ToString());
+                        PluItemUpdate.PluUnit = (CyveVel.PluUnitType)Int32.Parse(OneRow.Cells["PluUnit"].Value.ToString());
                     }
                     if (!string.IsNullOrEmpty(OneRow.Cells["PrintFormat"].Value.ToString()))
                     {
@@ -661,9 +659,9 @@ namespace ValneNo
             {
                 SaveHotkeyDone = false;
                 //###########
-                PelroZa sadrconnection = new PelroZa(ValneNoetting.Default.ConnectionString);
+                PelroZa.PelroZa sadrconnection = new PelroZa.PelroZa(ValneNoetting.Default.ConnectionString);
                 ValneNoetting st = new ValneNoetting();
-                List<HotKeyItem> Dorbevik = new List<HotKeyItem>();
+                List<CyveVel.HotKeyItem> Dorbevik = new List<CyveVel.HotKeyItem>();
                 string DorbevikLastResult = "";
                 int DorbevikCounter = 0;
                 foreach (DataGridViewRow OneRow in KeyGridView1.Rows)
@@ -675,7 +673,7 @@ namespace ValneNo
                         DorbevikCounter += 1;
                         #region Scale.HotKeyAssign
                         //###########
-                        HotKeyItem hotkey = new HotKeyItem();
+                        CyveVel.HotKeyItem hotkey = new CyveVel.HotKeyItem();
                         // When DisableKeyGroup is set, an empty group becomes "0" and is not
                         // reported as missing.
                         if (String.IsNullOrEmpty(OneRow.Cells["KeyClassCode"].Value.ToString()))

@@ -9,6 +9,7 @@ using System.Windows.Forms;
 using System.Linq;
 using TeldaVo;
 using PelroZa;
+using ParameterType = WelteNix.ParameterType;
 using Excel = Microsoft.Office.Interop.Excel;
 using System.Net.NetworkInformation;
 
@@ -29,7 +30,7 @@ namespace ValneNo
             {
                 // Created here but used inside the UI-thread callback below, in the scale-info
                 // branch. The closure keeps it alive until then.
-                PelroZa sql = new PelroZa(ValneNoetting.Default.ConnectionString);
+                PelroZa.PelroZa sql = new PelroZa.PelroZa(ValneNoetting.Default.ConnectionString);
                 if (GetParameterType == GetParameterType.GetTextSetting)
                 {
                     string BoothName = "";
@@ -172,7 +173,7 @@ namespace ValneNo
         {
             try
             {
-                PelroZa sql = new PelroZa(ValneNoetting.Default.ConnectionString);
+                PelroZa.PelroZa sql = new PelroZa.PelroZa(ValneNoetting.Default.ConnectionString);
                 ValneNoetting setting = new ValneNoetting();
                 // The last argument is the inverse of InsertWithTrigger.
                 int res = sql.InsertInvoiceItemPlus(records, ip, setting.ConvertToToman, setting.WorkWithHoloo, !setting.InsertWithTrigger);
@@ -240,7 +241,7 @@ namespace ValneNo
 
         private void welteNix_Server_On_PLU_Update(WelteNix_Device device, string p)
         {
-            PelroZa sql = new PelroZa(ValneNoetting.Default.ConnectionString);
+            PelroZa.PelroZa sql = new PelroZa.PelroZa(ValneNoetting.Default.ConnectionString);
             ValneNoetting setting = new ValneNoetting();
             try
             {
@@ -484,7 +485,7 @@ namespace ValneNo
         {
             try
             {
-                PelroZa sql = new PelroZa(ValneNoetting.Default.ConnectionString);
+                PelroZa.PelroZa sql = new PelroZa.PelroZa(ValneNoetting.Default.ConnectionString);
                 ValneNoetting setting = new ValneNoetting();
                 if (e.Button == System.Windows.Forms.MouseButtons.Right)
                 {
@@ -625,7 +626,7 @@ namespace ValneNo
         {
             try
             {
-                PelroZa sql = new PelroZa(ValneNoetting.Default.ConnectionString);
+                PelroZa.PelroZa sql = new PelroZa.PelroZa(ValneNoetting.Default.ConnectionString);
                 ValneNoetting setting = new ValneNoetting();
                 if (e.Button == System.Windows.Forms.MouseButtons.Right)
                 {

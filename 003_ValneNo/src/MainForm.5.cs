@@ -11,7 +11,6 @@ namespace ValneNo
   using System.Windows.Forms;
   using CyveVel;
   using PelroZa;
-  using TalrorexDorbevikServer.DorbevikGroup.ir;
 
   public partial class MainForm : Form
   {

@@ -30,7 +30,7 @@ namespace ValneNo
             try
             {
                 TeldaVo.ScaleConnector Connector = null;
-                PelroZa dorbevik = new PelroZa(ValneNoetting.Default.ConnectionString);
+                PelroZa.PelroZa dorbevik = new PelroZa.PelroZa(ValneNoetting.Default.ConnectionString);
                 ValneNoetting sadrsetting = new ValneNoetting();
                 // The connector lists are shared with other threads, so the lookup runs under the
                 // list's own lock. The lock is held only for the search, not for the scale call.
@@ -221,7 +221,7 @@ namespace ValneNo
             try
             {
                 CyveVel.ScaleConnector Connector = null;
-                PelroZa dorbevik = new PelroZa(ValneNoetting.Default.ConnectionString);
+                PelroZa.PelroZa dorbevik = new PelroZa.PelroZa(ValneNoetting.Default.ConnectionString);
                 lock (Scales)
                 {
                     Connector = Scales.Where(x => x.IP.Equals(IPAddress.Parse(ip)) && x.Port == port).FirstOrDefault();
@@ -307,7 +307,7 @@ namespace ValneNo
             try
             {
                 TeldaVo.ScaleConnector Connector = null;
-                PelroZa dorbevik = new PelroZa(ValneNoetting.Default.ConnectionString);
+                PelroZa.PelroZa dorbevik = new PelroZa.PelroZa(ValneNoetting.Default.ConnectionString);
                 lock (AclasScales)
                 {
                     Connector = AclasScales.Where(x => x.IP.Equals(IPAddress.Parse(ip))).FirstOrDefault();
@@ -441,7 +441,7 @@ namespace ValneNo
             try
             {
                 CyveVel.ScaleConnector Connector = null;
-                PelroZa dorbevik = new PelroZa(ValneNoetting.Default.ConnectionString);
+                PelroZa.PelroZa dorbevik = new PelroZa.PelroZa(ValneNoetting.Default.ConnectionString);
                 lock (Scales)
                 {
                     Connector = Scales.Where(x => x.IP.Equals(IPAddress.Parse(ip)) && x.Port == port).FirstOrDefault();
@@ -486,7 +486,7 @@ namespace ValneNo
             try
             {
                 TeldaVo.ScaleConnector Connector = null;
-                PelroZa dorbevik = new PelroZa(ValneNoetting.Default.ConnectionString);
+                PelroZa.PelroZa dorbevik = new PelroZa.PelroZa(ValneNoetting.Default.ConnectionString);
                 lock (AclasScales)
                 {
                     Connector = AclasScales.Where(x => x.IP.Equals(IPAddress.Parse(ip))).FirstOrDefault();
@@ -705,7 +705,7 @@ namespace ValneNo
             try
             {
                 TeldaVo.ScaleConnector Connector = null;
-                PelroZa dorbevik = new PelroZa(ValneNoetting.Default.ConnectionString);
+                PelroZa.PelroZa dorbevik = new PelroZa.PelroZa(ValneNoetting.Default.ConnectionString);
                 lock (AclasScales)
                 {
                     Connector = AclasScales.Where(x => x.IP.Equals(IPAddress.Parse(ip))).FirstOrDefault();
@@ -913,7 +913,7 @@ namespace ValneNo
             try
             {
                 TeldaVo.ScaleConnector Connector = null;
-                PelroZa dorbevik = new PelroZa(ValneNoetting.Default.ConnectionString);
+                PelroZa.PelroZa dorbevik = new PelroZa.PelroZa(ValneNoetting.Default.ConnectionString);
                 lock (AclasScales)
                 {
                     Connector = AclasScales.Where(x => x.IP.Equals(IPAddress.Parse(ip))).FirstOrDefault();

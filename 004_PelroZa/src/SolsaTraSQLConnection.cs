@@ -3,7 +3,7 @@ using System.Data.SqlClient;
 
 namespace PelroZa
 {
-    public class PelroZa
+    public partial class PelroZa
     {
         public string ConnectonString { get; set; }
 

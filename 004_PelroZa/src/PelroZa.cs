@@ -1,0 +1,10 @@
+namespace PelroZa
+{
+    public partial class PelroZa
+    {
+        public PelroZa(string connectionString)
+        {
+            ConnectonString = connectionString;
+        }
+    }
+}
