@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Starts the program with its stand-ins: `bash start.sh` (installs and builds what is missing),
 # `bash start.sh install` (only installs the packages), `bash start.sh standins` (only the stand-ins,
-# until Ctrl+C). The devices folder is $SCALE_DEVICES, or stubs/devices.
+# until Ctrl+C). The devices folder is $SCALE_DEVICES, by default a copy of stubs/devices.
 set -u
 cd "$(dirname "$0")"
 install() {
@@ -15,10 +15,13 @@ printer() {
   lpadmin -p PDF -E -v cups-pdf:/ -P /usr/share/ppd/cups-pdf/CUPS-PDF_opt.ppd && lpoptions -d PDF >/dev/null
 }
 standins() {  # SQL Server stand-in on 127.0.0.1:1433 and the LSG/TSG scale stand-in
+  # The scales' files change as the program works with them: use a copy of stubs/devices.
+  export SCALE_DEVICES="${SCALE_DEVICES:-$HOME/.local/share/scale-devices}"
+  [ -d "$SCALE_DEVICES" ] || cp -r stubs/devices "$SCALE_DEVICES"
   dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll 1433 "${SQL_DATA:-$HOME/.local/share/sqlserver-standin}" &
   PIDS="$!"
   for i in $(seq 100); do (exec 3<>/dev/tcp/127.0.0.1/1433) 2>/dev/null && break; sleep 0.1; done
-  mono stubs/ScaleSimulator/bin/Debug/net48/ScaleSimulator.exe ${SCALE_DEVICES:+"$SCALE_DEVICES"} & PIDS="$PIDS $!"
+  mono stubs/ScaleSimulator/bin/Debug/net48/ScaleSimulator.exe "$SCALE_DEVICES" & PIDS="$PIDS $!"
   trap 'kill $PIDS 2>/dev/null' EXIT
 }
 case "${1:-}" in

@@ -52,15 +52,7 @@ namespace PelroZa
         /// <summary>Saves the product grid: each product is updated by group and PLU number, or added.</summary>
         public int InsertSavePLUs(List<CyveVel.PluItems> items)
         {
-            return Run("InsertSavePLUs", "", (con, tr) =>
-            {
-                foreach (string group in items.Select(p => p.Group).Distinct())
-                    if (!GroupExists(con, tr, group))
-                        return Fail("InsertSavePLUs", "", "group " + group + " is not in DORBEVIK_ItemClass", Messages.DataInTabelisNotCorrect);
-                foreach (CyveVel.PluItems item in items)
-                    Save(con, tr, "DORBEVIK_Item", ItemRow(item, item.Group), "ItemClassCode", "PluNo");
-                return 0;
-            });
+            return SaveItems("InsertSavePLUs", items, "ItemClassCode", "PluNo");
         }
 
         /// <summary>
@@ -69,20 +61,12 @@ namespace PelroZa
         /// </summary>
         public int InsertSavePLUsHyper(List<CyveVel.PluItems> items)
         {
-            return Run("InsertSavePLUsHyper", "", (con, tr) =>
-            {
-                if (items.Any(p => string.IsNullOrEmpty(p.IndexBarcode)))
-                    return Fail("InsertSavePLUsHyper", "", "a product has no IndexBarcode", Messages.DataInTabelisNotCorrect);
-                foreach (string group in items.Select(p => p.Group).Distinct())
-                    if (!GroupExists(con, tr, group))
-                        return Fail("InsertSavePLUsHyper", "", "group " + group + " is not in DORBEVIK_ItemClass", Messages.DataInTabelisNotCorrect);
-                foreach (CyveVel.PluItems item in items)
-                    Save(con, tr, "DORBEVIK_Item", ItemRow(item, item.Group), "IndexBarcode");
-                return 0;
-            });
+            if (items.Any(p => string.IsNullOrEmpty(p.IndexBarcode)))
+                return Fail("InsertSavePLUsHyper", "", "a product has no IndexBarcode", Messages.DataInTabelisNotCorrect);
+            return SaveItems("InsertSavePLUsHyper", items, "IndexBarcode");
         }
 
-        /// <summary>Stored unit price of the PLU number (0 when there is none).</summary>
+        /// <summary>Stored unit price of the PLU number (the highest when several groups hold it, 0 when none).</summary>
         public int CheckPriceChangePLU(int pluNo)
         {
             object price = Read("CheckPriceChangePLU", "", "SELECT MAX(UnitPrice) FROM DORBEVIK_Item WHERE PluNo = @PluNo", "PluNo", pluNo);
@@ -98,17 +82,17 @@ namespace PelroZa
 
         public int InsertPriceLog(List<PriceLogDetail> details)
         {
+            var rows = new List<Dictionary<string, object>>();
+            foreach (PriceLogDetail d in details)
+            {
+                DateTime time;
+                if (!DateTime.TryParseExact(d.DateTime, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out time))
+                    return Fail("InsertPriceLog", "", "bad date " + d.DateTime, Messages.DataInTabelisNotCorrect);
+                rows.Add(Values("PluNo", d.PluNo, "IndexBarcode", d.IndexBarcode, "PluName", d.PluName, "LastPrice", d.LastPrice,
+                    "NewPrice", d.NewPrice, "DateTime", time, "User", d.User));
+            }
             return Run("InsertPriceLog", "", (con, tr) =>
             {
-                var rows = new List<Dictionary<string, object>>();
-                foreach (PriceLogDetail d in details)
-                {
-                    DateTime time;
-                    if (!DateTime.TryParseExact(d.DateTime, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out time))
-                        return Fail("InsertPriceLog", "", "bad date " + d.DateTime, Messages.DataInTabelisNotCorrect);
-                    rows.Add(Values("PluNo", d.PluNo, "IndexBarcode", d.IndexBarcode, "PluName", d.PluName, "LastPrice", d.LastPrice,
-                        "NewPrice", d.NewPrice, "DateTime", time, "User", d.User));
-                }
                 foreach (var row in rows)
                     InsertNew(con, tr, "DORBEVIK_PriceLog", row);
                 return 0;
@@ -156,6 +140,20 @@ namespace PelroZa
                 "OnlyTare", (int)p.PluMode, "TaxRate", p.TaxRate, "PluName", p.PluName,
                 "Text1", p.Text1, "Text2", p.Text2, "Text3", p.Text3, "Text4", p.Text4, "Text5", p.Text5, "Text6", p.Text6, "Text7", p.Text7,
                 "DeleteFlag", (int)p.DeleteFlag);
+        }
+
+        /// <summary>Updates each product by the key columns, or adds it; every group must exist (else 2).</summary>
+        int SaveItems(string method, List<CyveVel.PluItems> items, params string[] keys)
+        {
+            return Run(method, "", (con, tr) =>
+            {
+                foreach (string group in items.Select(p => p.Group).Distinct())
+                    if (!GroupExists(con, tr, group))
+                        return Fail(method, "", "group " + group + " is not in DORBEVIK_ItemClass", Messages.DataInTabelisNotCorrect);
+                foreach (CyveVel.PluItems item in items)
+                    Save(con, tr, "DORBEVIK_Item", ItemRow(item, item.Group), keys);
+                return 0;
+            });
         }
 
         int ReplaceGroupItems(string method, string group, IEnumerable<Dictionary<string, object>> rows)
