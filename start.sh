@@ -17,7 +17,7 @@ printer() {
 standins() {  # SQL Server stand-in on 127.0.0.1:1433 and the LSG/TSG scale stand-in
   # The scales' files change as the program works with them: use a copy of stubs/devices.
   export SCALE_DEVICES="${SCALE_DEVICES:-$HOME/.local/share/scale-devices}"
-  [ -d "$SCALE_DEVICES" ] || cp -r stubs/devices "$SCALE_DEVICES"
+  [ -d "$SCALE_DEVICES" ] || { mkdir -p "$(dirname "$SCALE_DEVICES")" && cp -r stubs/devices "$SCALE_DEVICES"; }
   dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll 1433 "${SQL_DATA:-$HOME/.local/share/sqlserver-standin}" &
   PIDS="$!"
   for i in $(seq 100); do (exec 3<>/dev/tcp/127.0.0.1/1433) 2>/dev/null && break; sleep 0.1; done

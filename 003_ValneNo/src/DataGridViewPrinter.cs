@@ -28,6 +28,7 @@ namespace ValneNo
         private static int ColumnsWidthSum; // Holds the total width of all columns
         private float CurrentY; // A variable to track the Y value on the page (height) while printing
         private ArrayList PagesArray = new ArrayList(); // Holds the Starting/Ending column of each page
+        private int FirstRow; // The first row of the next page
         #endregion Calculated Fields
 
 
@@ -54,14 +55,14 @@ namespace ValneNo
 
             CurrentPage = 0; //Clear
 
-            // The array is sized by the visible column count but indexed below by each column's
-            // grid Index, so a hidden column before a visible one can push an index past the end.
-            ColumnWidth = new int[TheDataGridView.Columns.GetColumnCount(DataGridViewElementStates.Visible)];
+            // The arrays are sized by the whole column count, as they are indexed by each column's
+            // grid Index (Mono's GetColumnCount(Visible) also gives 0).
+            ColumnWidth = new int[TheDataGridView.Columns.Count];
             ColumnsWidthSum = 0;
             int ColumnWidthSum2 = 0;
             CurrentY = 0;
 
-            DataGridViewColumn[] _Columns = new DataGridViewColumn[TheDataGridView.Columns.GetColumnCount(DataGridViewElementStates.Visible)];
+            DataGridViewColumn[] _Columns = new DataGridViewColumn[TheDataGridView.Columns.Count];
 
 
             // To Get The Full Size Of The Page That Will Be Printed
@@ -82,6 +83,8 @@ namespace ValneNo
 
             // To Get The SUM Width Of Each Column
             int VisibleColumnsCount = TheDataGridView.Columns.GetColumnCount(DataGridViewElementStates.Visible);
+            // The first page starts at column 0
+            PagesArray.Add(0);
             foreach (DataGridViewColumn GridCol in TheDataGridView.Columns)
             {
                 if (GridCol.Visible)
@@ -386,14 +389,12 @@ namespace ValneNo
             int _SumHeight = 0;
             int _RowIndex;
 
-            // StartRow: First visible Row On DataGridView
-            _RowIndex = this.TheDataGridView.FirstDisplayedCell.RowIndex;
+            _RowIndex = FirstRow;
 
             _SumHeight = (int)HeaderHeight(g);
 
-            // The loop stops only when the height overflows; if every remaining row fits, the
-            // index runs past the last row and the indexer throws.
-            while (true)
+            // The loop stops when the height overflows or the rows run out.
+            while (_RowIndex < TheDataGridView.RowCount)
             {
                 _SumHeight += TheDataGridView.Rows[_RowIndex].Height;
 
@@ -450,10 +451,10 @@ namespace ValneNo
 
             string oString;
             Font _HeaderFont = TheDataGridView.ColumnHeadersDefaultCellStyle.Font;
-            Font _RowFont = TheDataGridView.RowsDefaultCellStyle.Font;
+            Font _RowFont = TheDataGridView.RowsDefaultCellStyle.Font ?? TheDataGridView.DefaultCellStyle.Font;
 
-            // StartRow: First visible Row On DataGridView
-            _RowIndex = TheDataGridView.FirstDisplayedCell.RowIndex;
+            // StartRow: the row after the last page's
+            _RowIndex = FirstRow;
 
             _RowsPerPage = RowsPerPage(g); // Take the number of Page
 
@@ -506,6 +507,7 @@ namespace ValneNo
 
                         // Start Drawing
                         g.DrawRectangle(new Pen(new SolidBrush(Color.Black)), _CurrentX, yBorder, ColumnWidth[GridCol.Index], genderRowHeight(g, GridCol.Index, GridRow.Index));
+                        g.DrawString(strValue, _RowFont, Brushes.Black, _CurrentX, CurrentY, new StringFormat());
 
                         // Move to the next column
                         _CurrentX += ColumnWidth[GridCol.Index];
@@ -537,6 +539,7 @@ namespace ValneNo
             // Go To The Next column(s)
             if (CurrentPage < TotalPages - 1)
                 ThePrintDocument.NewPage();
+            FirstRow = _RowIndex;
 
             return true;
         }
@@ -548,7 +551,7 @@ namespace ValneNo
         public int genderRowHeight(Graphics g, int columnIndex, int rowIndex)
         {
             string strValue = TheDataGridView.Rows[rowIndex].Cells[columnIndex].FormattedValue.ToString();
-            int rawHeight =  (int)g.MeasureString(strValue, TheDataGridView.RowsDefaultCellStyle.Font,
+            int rawHeight =  (int)g.MeasureString(strValue, TheDataGridView.RowsDefaultCellStyle.Font ?? TheDataGridView.DefaultCellStyle.Font,
                 ColumnWidth[columnIndex] - (2*ColumnWidth[columnIndex] / 10) ).Height + 10;
 
             return Math.Max(rawHeight, TheDataGridView.Rows[rowIndex].Height);

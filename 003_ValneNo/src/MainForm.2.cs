@@ -86,7 +86,9 @@ namespace ValneNo
                     {
                         ws.Cells[1, i] = KeyGridView1.Columns[i - 1].HeaderText;
                     }
-                    for (int j = 0; j < KeyGridView1.Rows.Count; j++)
+                    // The last row is the placeholder for a new key (as in SaveHotKey), so it is
+                    // left out.
+                    for (int j = 0; j < KeyGridView1.Rows.Count - 1; j++)
                     {
                         for (int k = 0; k < KeyGridView1.Columns.Count; k++)
                         {
@@ -177,7 +179,7 @@ namespace ValneNo
                 excel.Visible = false;
                 ws = (Excel.Worksheet)wb.Sheets["Sheet1"];
                 ws = (Excel.Worksheet)wb.ActiveSheet;
-                ws.Name = "گزارش قروش";
+                ws.Name = "گزارش فروش";
 
                 for (int i = 1; i < LogsGridView.Columns.Count + 1; i++)
                 {

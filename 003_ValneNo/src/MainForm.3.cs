@@ -21,7 +21,8 @@ namespace ValneNo
         private void SaveGroup()
         {
             // Validates every grid row except the last (the new-row placeholder) and saves the
-            // groups in one call only if all rows pass.
+            // groups in one call only if all rows pass. A cell left untyped holds null and counts as
+            // empty, here and in SaveStore.
             try
             {
                 PelroZa.PelroZa MyConnection = new PelroZa.PelroZa(ValneNoetting.Default.ConnectionString);
@@ -38,17 +39,17 @@ namespace ValneNo
 
                         // An empty group code stops the loop; the error shows once and nothing is
                         // saved.
-                        if (String.IsNullOrEmpty(Lv.Cells["ClassCode"].Value.ToString()))
+                        if (String.IsNullOrEmpty(Lv.Cells["ClassCode"].Value?.ToString()))
                             Error += "شماره گروه ";
                         else
                             _GroupDetail.ItemClassCode = Lv.Cells["ClassCode"].Value.ToString();
 
-                        if (String.IsNullOrEmpty(Lv.Cells["ClassName"].Value.ToString()))
+                        if (String.IsNullOrEmpty(Lv.Cells["ClassName"].Value?.ToString()))
                             _GroupDetail.ItemClassName = "";
                         else
                             _GroupDetail.ItemClassName = Lv.Cells["ClassName"].Value.ToString();
 
-                        if (String.IsNullOrEmpty(Lv.Cells["Descriptions"].Value.ToString()))
+                        if (String.IsNullOrEmpty(Lv.Cells["Descriptions"].Value?.ToString()))
                             _GroupDetail.Descriptions = "";
                         else
                             _GroupDetail.Descriptions = Lv.Cells["Descriptions"].Value.ToString();
@@ -104,15 +105,15 @@ namespace ValneNo
                         index++;
                         PelroZa.StoreDetail _StoreDetail = new PelroZa.StoreDetail();
 
-                        if (String.IsNullOrEmpty(Lv.Cells["StoreCode"].Value.ToString()))
+                        if (String.IsNullOrEmpty(Lv.Cells["StoreCode"].Value?.ToString()))
                             Error += "شماره شعبه, ";
                         else
                             _StoreDetail.StoreCode = Lv.Cells["StoreCode"].Value.ToString();
-                        if (String.IsNullOrEmpty(Lv.Cells["StoreName"].Value.ToString()))
+                        if (String.IsNullOrEmpty(Lv.Cells["StoreName"].Value?.ToString()))
                             _StoreDetail.StoreName = "";
                         else
                             _StoreDetail.StoreName = Lv.Cells["StoreName"].Value.ToString();
-                        if (String.IsNullOrEmpty(Lv.Cells["StoreDes"].Value.ToString()))
+                        if (String.IsNullOrEmpty(Lv.Cells["StoreDes"].Value?.ToString()))
                             _StoreDetail.Descriptions = "";
                         else
                             _StoreDetail.Descriptions = Lv.Cells["StoreDes"].Value.ToString();
@@ -249,7 +250,7 @@ namespace ValneNo
                                             }
                                             else if (!Change.AutoGetInvoice.Checked & AutoGetInvoice)
                                             {
-                                                _Scale.StopGetInvoice();
+                                                MyResult = _Scale.StopGetInvoice();
                                                 // Waits a second after stopping so a sale already in
                                                 // flight can still reach the handler before it is
                                                 // removed.
@@ -336,13 +337,13 @@ namespace ValneNo
         {
             try
             {
-                int TotalPrice = 0;
+                decimal TotalPrice = 0;
                 int TotalQuantity = 0;
                 decimal TotalWeight = 0;
 
                 foreach (DataGridViewRow row in LogsGridView.Rows)
                 {
-                    TotalPrice += int.Parse(row.Cells["LogTotalPrice"].Value.ToString());
+                    TotalPrice += Convert.ToDecimal(row.Cells["LogTotalPrice"].Value);
                     // Units 1 and 3 add to weight and unit 2 to piece count; all rows add to the
                     // price total. A blank or non-numeric cell throws and leaves earlier totals
                     // shown.
@@ -372,13 +373,13 @@ namespace ValneNo
         {
             try
             {
-                int TotalPrice = 0;
+                decimal TotalPrice = 0;
                 int TotalQuantity = 0;
                 decimal TotalWeight = 0;
 
                 foreach (DataGridViewRow row in LogsGridView.Rows)
                 {
-                    TotalPrice += int.Parse(row.Cells["LogTotalPrice"].Value.ToString());
+                    TotalPrice += Convert.ToDecimal(row.Cells["LogTotalPrice"].Value);
                     if (int.Parse(row.Cells["LogUnit"].Value.ToString()) == 3 | int.Parse(row.Cells["LogUnit"].Value.ToString()) == 1)
                         TotalWeight += Convert.ToDecimal(row.Cells["LogAmount"].Value.ToString());
                     if (int.Parse(row.Cells["LogUnit"].Value.ToString()) == 2)
@@ -464,9 +465,8 @@ namespace ValneNo
 
         private void btnPrintLogs_Click(object sender, EventArgs e)
         {
-            // Fewer than two rows means only the new-row placeholder, so there is nothing to
-            // print.
-            if (LogsGridView.RowCount < 2)
+            // The grid has no new-row placeholder, so no rows means nothing to print.
+            if (LogsGridView.RowCount < 1)
             {
                 MessageBox.Show("اطلاعاتی برای چاپ وجو ندارد", "خطا", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1, MessageBoxOptions.RtlReading);
             }
@@ -494,12 +494,15 @@ namespace ValneNo
                 MyLogGridView.Columns.Add("Column8", "قیمت کل");
                 MyLogGridView.Columns.Add("Column9", "شماره فاکتور");
                 MyLogGridView.Columns.Add("Column10", "مالیات");
+                // The printer gives each column its share of the grid's width; as wide as its
+                // columns, the grid fits the page.
+                MyLogGridView.Width = MyLogGridView.Columns.Cast<DataGridViewColumn>().Sum(c => c.Width);
 
                 foreach (DataGridViewRow Lv in LogsGridView.Rows)
                 {
                     index++;
-                    // The last row is the grid's new-row placeholder and is not copied.
-                    if (index < LogsGridView.RowCount) //زیرا یک سطر جدید دارد که باید در نظر نگرفته شود
+                    // A new-row placeholder, if the grid had one, is not copied.
+                    if (!Lv.IsNewRow) //زیرا یک سطر جدید دارد که باید در نظر نگرفته شود
                         MyLogGridView.Rows.Add(
                             Lv.Cells["LogID"].Value,
                             Lv.Cells["LogDateTime"].Value,
@@ -653,9 +656,12 @@ namespace ValneNo
                 if (_SibeDorbevikDevice != null)
                 {
                     // These removals run outside the locks that guard other access to the lists.
-                    PlusScales.Remove(device);
-                    PlusOnlineScales.Remove(device);
+                    PlusScales.Remove(_SibeDorbevikDevice);
+                    PlusOnlineScales.Remove(_SibeDorbevikDevice);
 
+                    // The event comes on a device thread; the rows are written on the UI thread.
+                    Invoke(new Action(() =>
+                    {
                     foreach (DataGridViewRow Lv in ScaleGridView.Rows)
                     {
                         string _ID = Lv.Cells["PlusID"].Value.ToString();
@@ -671,6 +677,7 @@ namespace ValneNo
                             CreateLog(IP, "آفلاین", "");
                         }
                     }
+                    }));
                     if (AutoCheckStatusPlusDone)
                     {
                         // Reconnects with the IP and port of the last matching row, or the 5000

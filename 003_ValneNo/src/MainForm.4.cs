@@ -133,7 +133,8 @@ namespace ValneNo
                             if (ip == GetIP(device.ClientIP))
                             {
                                 row.Cells["DeviceName"].Value = End1;
-                                row.Cells["DeviceNo"].Value = ScaleID;
+                                // The cell holds an int (btnChangeScale unboxes it); a number that is not one is left out.
+                                row.Cells["DeviceNo"].Value = int.TryParse(ScaleID, out int No) ? No : row.Cells["DeviceNo"].Value;
                                 row.Cells["StorName"].Value = StoreName;
                             }
                         }
@@ -282,8 +283,9 @@ namespace ValneNo
         {
             try
             {
-                // The user fields are written straight into the edit form's controls, without
-                // BeginInvoke.
+                // The reply comes on a device thread; the form's controls are written on the UI thread.
+                this.BeginInvoke(new Action(() =>
+                {
                 EditUserPlusForm.AccessSetting.Checked = user.AccessToDeviceSettings;
                 EditUserPlusForm.AccessMemory.Checked = user.AccessToFalshMemoryFunctions;
                 EditUserPlusForm.AccessNetwork.Checked = user.AccessToNetworkSettings;
@@ -294,6 +296,7 @@ namespace ValneNo
                 EditUserPlusForm.EnabelUser.Checked = user.Enabled;
                 EditUserPlusForm.txtPass.Text = user.Password;
                 EditUserPlusForm.txtUserName.Text = user.Username;
+                }));
             }
             catch (Exception ex)
             {
@@ -735,8 +738,6 @@ namespace ValneNo
                             });
                             t.Start();
                         }
-                        else
-                            CreateLog("نرم افزار", "ابتدا یک ترازو انتخاب کنید", "ناموفق");
 
                     }
                     else if (Model == "LS6")
@@ -760,8 +761,6 @@ namespace ValneNo
                                 t.Start();
                             }
                         }
-                        else
-                            CreateLog("نرم افزار", "ابتدا یک ترازو انتخاب کنید", "ناموفق");
                     }
                     else if (Model == "PLUS")
                     {
@@ -822,6 +821,8 @@ namespace ValneNo
                         }
                     }
                 }
+                else
+                    CreateLog("نرم افزار", "ابتدا یک ترازو انتخاب کنید", "ناموفق");
             }
             catch (Exception ex)
             {

@@ -256,7 +256,7 @@ namespace ValneNo
         // further restarts.
         if (Connection != 0)
          {
-          CheckSQLConnection.Enabled = false;
+          BeginInvoke(new Action(() => CheckSQLConnection.Enabled = false));
           AppRestart();
         }
       }
@@ -300,9 +300,10 @@ namespace ValneNo
       {
         try
         {
-          if (this.ScaleGridView.SelectedRows.Count > 0)
+          // The right-clicked row, which a right-click does not select; -1 is the header.
+          if (e.RowIndex >= 0)
           {
-            DataGridViewRow row = this.ScaleGridView.SelectedRows[0];
+            DataGridViewRow row = this.ScaleGridView.Rows[e.RowIndex];
             string getip = row.Cells["IP"].Value.ToString();
             string getmodel = row.Cells["Model"].Value.ToString();
             string getstatus = row.Cells["Status"].Value.ToString();
@@ -384,8 +385,8 @@ namespace ValneNo
         if (getscale != null)
         {
           if (autoget) getscale.StopGetInvoice();
-          // The one-second pause runs even when polling was never stopped, so every call holds
-          // this thread for at least eleven seconds in total.
+          // The one-second pause runs even when polling was never stopped, so with the 10 s inside
+          // DeleteAllPlu every call holds this thread for about 21 seconds in total.
           Thread.Sleep(1000);
           int result = getscale.DeleteAllPlu();
           Thread.Sleep(10000);

@@ -233,13 +233,40 @@ namespace ValneNo
             AutoCheckStatusPlusDone = true;
         }
 
-        /// <summary>A PLUS scale connected: list it online and mark its row.</summary>
+        /// <summary>A PLUS scale connected: list it online, mark its row and send it products.</summary>
         private void PlusConnected(SibeDorbevik_Device device)
         {
             lock (PlusOnlineScales)
                 PlusOnlineScales.Add(device);
             CreateLog(GetIP(device.ClientIP), "اتصال به ترازو", "موفق");
             displayOnlineConnections();
+            BeginInvoke(new Action(() => SendItemsPlus(device)));
+        }
+
+        /// <summary>
+        /// Sends the products of the row's group (all with DisablePLUGroup) when the row has
+        /// AutoSendItems. The scale stays in PlusBusyScales until On_SET_PLU_Confirmed, which
+        /// stores the newest LastUpdate sent.
+        /// </summary>
+        private void SendItemsPlus(SibeDorbevik_Device device)
+        {
+            DataGridViewRow row = ScaleGridView.Rows.Cast<DataGridViewRow>().FirstOrDefault(x => x.Cells["PlusID"].Value.ToString() == device.ID);
+            if (row == null || !Convert.ToBoolean(row.Cells["AutoSendItems"].Value) || PlusBusyScales.Contains(device))
+                return;
+            bool all = new ValneNoetting().DisablePLUGroup;
+            string group = row.Cells["Group"].Value.ToString();
+            List<WelteNix.PLU_Item> items = dorbevikScaleDataSet.DORBEVIK_ViewPlu.Select()
+                .Where(r => all || r["ItemClassCode"].ToString() == group)
+                .Select(r => new WelteNix.PLU_Item
+                {
+                    PluNo = r["PluNo"] as int? ?? 0, PluName = r["PluName"].ToString(), ItemCode = r["ItemCode"].ToString(),
+                    IndexBarcode = r["IndexBarcode"].ToString(), PluUnit = r["PluUnit"] as int? ?? 0, UnitPrice = r["UnitPrice"] as int? ?? 0,
+                    Tare = r["Tare"] as double? ?? 0, ShelfDate = r["ShelfDate"] as int? ?? 0, TaxRate = r["TaxRate"] as double? ?? 0,
+                    PrintFormat = r["PrintFormat"] as int? ?? 0, BarFormat = r["BarFormat"] as int? ?? 0, BarFlags = r["BarFlags"] as int? ?? 0
+                }).ToList();
+            PlusBusyScales.Add(device);
+            device.Set_PLU_SET(items);
+            CreateLog(GetIP(device.ClientIP), "ارسال کالاها", "در انتظار");
         }
 
         /// <summary>Asks the server to connect a dropped PLUS scale again; PlusConnected marks it.</summary>
@@ -343,8 +370,12 @@ namespace ValneNo
         /// <summary>Starts the program again (the database watch calls it from a worker).</summary>
         private void AppRestart()
         {
-            BeginInvoke(new Action(Application.Restart));
+            CreateLog("نرم افزار", "قطع ارتباط با پایگاه داده، اجرای دوباره برنامه", "ناموفق");
+            BeginInvoke(Restart);
         }
+
+        /// <summary>What AppRestart runs; a test puts its own here, as a restart would end the test run.</summary>
+        private Action Restart = Application.Restart;
 
         private void MyPrintDocument_PrintPage(object sender, PrintPageEventArgs e)
         {

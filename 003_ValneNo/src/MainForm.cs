@@ -170,7 +170,7 @@ namespace ValneNo
                                 Thread th = new Thread(() =>
                                 {
 
-                                    GetPlu(IP, Group, Port, AutoGet);
+                                    GetPlu(ip, group, port, AutoGet);
                                 });
                                 th.Start();
 
@@ -194,7 +194,7 @@ namespace ValneNo
                                 IP = ip;
                                 Thread th = new Thread(() =>
                                 {
-                                    GetPluAclas(IP, Group, Port, AutoGet);
+                                    GetPluAclas(ip, group, port, AutoGet);
                                 });
                                 th.Start();
                             }
@@ -398,7 +398,7 @@ namespace ValneNo
                                 IP = ip;
                                 Thread th = new Thread(() =>
                                 {
-                                    GetHotkey(IP, Group, Port, AutoGet);
+                                    GetHotkey(ip, group, port, AutoGet);
                                 });
                                 th.Start();
 
@@ -415,7 +415,7 @@ namespace ValneNo
                                 IP = ip;
                                 Thread th = new Thread(() =>
                                 {
-                                    GetHotKeyAclas(IP, Group, Port, AutoGet);
+                                    GetHotKeyAclas(ip, group, port, AutoGet);
                                 });
                                 th.Start();
                             }
@@ -926,7 +926,7 @@ namespace ValneNo
                     var text = Connector.GetTextSetting();
                     int result = 0;
                     result = text.Result;
-                    CreateLog(Connector.IP.ToString(), "دریافت متن ها", CyveVel.ErrorStrings.GetError(result));
+                    CreateLog(Connector.IP.ToString(), "دریافت متن ها", TeldaVo.ErrorStrings.GetError(result));
 
                     if (result == 0)
                     {

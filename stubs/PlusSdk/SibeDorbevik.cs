@@ -35,7 +35,7 @@ namespace SibeDorbevik
 
         public event Action<SibeDorbevik_Device> On_DeviceConnect;
         public event Action<SibeDorbevik_Device> On_DeviceDisconnect;
-        // Nothing raises the two SET events yet: no call sends parameters or products to a scale.
+        // Nothing raises On_SET_Parameters_Confirmed yet: no call sends parameters to a scale.
         public event Action<SibeDorbevik_Device> On_SET_Parameters_Confirmed;
         public event Action<SibeDorbevik_Device> On_SET_PLU_Confirmed;
         public event Action<SibeDorbevik_Device, Exception> LogRecived;
@@ -193,6 +193,11 @@ namespace SibeDorbevik
         internal void RaisePlu(WelteNix_Device d, string reply)
         {
             On_PLU_Update?.Invoke((SibeDorbevik_Device)d, reply);
+        }
+
+        internal void RaisePluConfirmed(WelteNix_Device d)
+        {
+            On_SET_PLU_Confirmed?.Invoke((SibeDorbevik_Device)d);
         }
 
         internal void RaiseUser(WelteNix_Device d, DeviceUser user)

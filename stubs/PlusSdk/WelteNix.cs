@@ -126,6 +126,21 @@ namespace WelteNix
             });
         }
 
+        /// <summary>Writes the products into the device, replacing those of the same PluNo; answers with On_SET_PLU_Confirmed.</summary>
+        public void Set_PLU_SET(List<PLU_Item> items)
+        {
+            Server.Run(this, () =>
+            {
+                HashSet<string> numbers = new HashSet<string>(items.Select(p => p.PluNo.ToString(CultureInfo.InvariantCulture)));
+                List<string> lines = File.ReadAllLines(FilePath, Encoding.UTF8)
+                    .Where(x => !x.TrimStart().StartsWith("PLU ") || !numbers.Contains(x.TrimStart().Substring(4).Split('|')[0].Trim())).ToList();
+                lines.AddRange(items.Select(p => "PLU " + string.Join("|", p.PluNo, p.PluName, p.ItemCode, p.IndexBarcode, p.PluUnit, p.UnitPrice,
+                    p.Tare.ToString(CultureInfo.InvariantCulture), p.ShelfDate, p.TaxRate.ToString(CultureInfo.InvariantCulture), p.PrintFormat, p.BarFormat, p.BarFlags)));
+                File.WriteAllLines(FilePath, lines, Encoding.UTF8);
+                Server.RaisePluConfirmed(this);
+            });
+        }
+
         /// <summary>Reads the user; answers with On_UserRecieved.</summary>
         public void Get_User()
         {

@@ -41,6 +41,8 @@ namespace ValneNo.Tests
             Devices = Path.Combine(Dir, "devices");
             Directory.CreateDirectory(Devices);
             Environment.SetEnvironmentVariable("SCALE_DEVICES", Devices);
+            // Mono's file dialogs fall back to the desktop folder and complain when it is missing.
+            Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Dir);
             Random random = new Random();
             int x = random.Next(10, 250);
             LsgIp = "127.0.0." + x;
@@ -164,7 +166,13 @@ namespace ValneNo.Tests
                     }
                     FileDialog file = target as FileDialog;
                     if (file != null)
+                    {
+                        // Mono checks the folder the dialog shows, which may be gone: show the file's own.
+                        object view = typeof(FileDialog).GetField("mwfFileView", Any).GetValue(file);
+                        view.GetType().GetMethod("ChangeDirectory", Any, null, new[] { typeof(object), typeof(string) }, null)
+                            .Invoke(view, new object[] { null, Path.GetDirectoryName(Path.GetFullPath(file.FileName)) });
                         ((ComboBox)typeof(FileDialog).GetField("fileNameComboBox", Any).GetValue(file)).Text = file.FileName;
+                    }
                     IButtonControl button = result == DialogResult.OK ? d.AcceptButton : result == DialogResult.Cancel ? d.CancelButton : null;
                     if (button != null)
                         button.PerformClick();

@@ -1,0 +1,285 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using MiniExcelLibs;
+using SibeDorbevik;
+using WelteNix;
+using Xunit;
+
+namespace ValneNo.Tests
+{
+    /// <summary>P7, P13, P18-P21, P24, P27, P28: key export, scale settings, PLUS events, files to scales, DB watch, delete-all.</summary>
+    public class ScaleJobsTests : IClassFixture<AppFixture>
+    {
+        const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+        static readonly string Ok = CyveVel.ErrorStrings.GetError(0);
+        readonly AppFixture app;
+
+        public ScaleJobsTests(AppFixture app)
+        {
+            this.app = app;
+        }
+
+        int Row(string ip)
+        {
+            return Array.IndexOf(app.Column("ScaleGridView", "IP"), ip);
+        }
+
+        object Cell(string ip, string column)
+        {
+            int row = Row(ip);
+            return app.Ui(() => app.Field<DataGridView>("ScaleGridView").Rows[row].Cells[column].Value);
+        }
+
+        void Select(string ip)
+        {
+            int row = Row(ip);
+            app.Ui(() =>
+            {
+                DataGridView grid = app.Field<DataGridView>("ScaleGridView");
+                grid.ClearSelection();
+                if (row >= 0)
+                    grid.Rows[row].Selected = true;
+            });
+        }
+
+        string WaitLog(string part, int from)
+        {
+            Assert.True(app.WaitFor(() => app.Logs().Skip(from).Any(l => l.Contains(part)), 40000), string.Join("\n", app.Logs()));
+            return app.Logs().Skip(from).Last(l => l.Contains(part));
+        }
+
+        void ChangeScale(string ip, Action<ChangeScale> fill, bool refused = false)
+        {
+            Select(ip);
+            app.Answer(fill);
+            if (refused)
+                app.AnswerMessageBox();
+            app.Call("btnChangeScale_Click", null, EventArgs.Empty);
+        }
+
+        SibeDorbevik_Device Plus()
+        {
+            return app.Ui(() => app.Field<List<SibeDorbevik_Device>>("PlusOnlineScales").Single());
+        }
+
+        [Fact]
+        public void P7_ExportKeyPage_EmptyPageAndOneKey()
+        {
+            Func<string, string[]> export = name =>
+            {
+                string file = Path.Combine(app.Dir, name + ".xlsx");
+                app.Answer<SaveFileDialog>(d => d.FileName = file);
+                app.Call("btnExportExcelKey_Click", null, EventArgs.Empty);
+                return MiniExcel.Query(file).Cast<IDictionary<string, object>>().Select(r => string.Join("|", r.Values)).ToArray();
+            };
+            app.Ui(() => app.Field<TabControl>("MainTabControl").SelectedTab = app.Field<TabPage>("KeysPage"));
+            Assert.Equal(new[] { "گروه|شماره کالا|شماره کلید|شماره صفحه" }, export("empty"));
+            // A key typed into page 1 as a person would (Mono's bound grid first commits an empty row); the placeholder stays out.
+            app.Ui(() =>
+            {
+                DataGridView grid = app.Field<DataGridView>("KeyGridView1");
+                foreach (string[] cell in new[] { new[] { "KeyClassCode", "0" }, new[] { "KeyPluNo", "7" }, new[] { "KeyNo", "3" }, new[] { "PageNo", "0" } })
+                {
+                    grid.CurrentCell = grid.Rows[cell[0] == "KeyClassCode" ? grid.NewRowIndex : grid.NewRowIndex - 1].Cells[cell[0]];
+                    grid.BeginEdit(true);
+                    grid.EditingControl.Text = cell[1];
+                    grid.EndEdit();
+                }
+                grid.CurrentCell = null;
+            });
+            Assert.Equal("0|7|3|0", export("one").Last());
+            Assert.EndsWith("ذخیره کلیدهای سریع در فایل اکسل | موفق", app.LastLog());
+        }
+
+        [Fact]
+        public void P13_ChangeScale_SavesRow_SwitchesSalesDownload_RefusesBadPortAndNumber()
+        {
+            foreach (string ip in new[] { app.LsgIp, app.Ls6Ip })
+            {
+                object scale = app.Ui(() => ip == app.LsgIp ? (object)app.Field<List<CyveVel.ScaleConnector>>("Scales").Single()
+                    : app.Field<List<TeldaVo.ScaleConnector>>("AclasScales").Single());
+                Func<bool> polling = () => ((System.Timers.Timer)scale.GetType().GetField("CheckLogs", Any).GetValue(scale)).Enabled;
+                string ok = ip == app.LsgIp ? Ok : TeldaVo.ErrorStrings.GetError(0);
+                int before = app.Logs().Length;
+                ChangeScale(ip, d => { d.AutoGetInvoice.Checked = true; d.txtDeviceName.Text = "ترازو نو"; });
+                Assert.EndsWith(ip + " | شروع دریافت خودکار فاکتور | " + ok, WaitLog("شروع دریافت", before));
+                Assert.True(polling());
+                Assert.Equal(true, app.Scalar("select AutoGetInvoice from DORBEVIK_Scale where ScaleIP = @p0", ip));
+                ChangeScale(ip, d => d.AutoGetInvoice.Checked = false);
+                Assert.EndsWith(ip + " | توقف دریافت خودکار فاکتور | " + ok, WaitLog("توقف دریافت", before));
+                Assert.False(polling());
+                Assert.Equal(new object[] { "ترازو نو", false }, app.Query("select DeviceName, AutoGetInvoice from DORBEVIK_Scale where ScaleIP = @p0", ip).Rows[0].ItemArray);
+                Assert.Equal(new object[] { "ترازو نو", false }, new[] { Cell(ip, "DeviceName"), Cell(ip, "AutoGetInvoice") });
+            }
+            Assert.Equal("LS6-3", app.Scalar("select Mac from DORBEVIK_Scale where ScaleIP = @p0", app.Ls6Ip));
+            foreach (var bad in new[] { Tuple.Create<Action<ChangeScale>, string>(d => d.numPort.Value = 0, "پورت نامعتبر"), Tuple.Create<Action<ChangeScale>, string>(d => d.numID.Value = 100, "شماره ترازو نامعتبر") })
+            {
+                ChangeScale(app.LsgIp, bad.Item1, true);
+                Assert.Equal(bad.Item2, app.MessageBoxText);
+            }
+            Assert.Equal(new object[] { app.LsgPort, 1 }, app.Query("select Port, ScaleID from DORBEVIK_Scale where ScaleIP = @p0", app.LsgIp).Rows[0].ItemArray);
+        }
+
+        [Fact]
+        public void P18_PlusScale_DropsAndReconnects_GetsItsProducts_ReportsMessages()
+        {
+            string file = app.ScaleFile("PLUS");
+            ChangeScale(app.PlusIp, d => d.AutoSendItems.Checked = true);
+            int before = app.Logs().Length;
+            File.Move(file, file + ".off");
+            Assert.True(app.WaitFor(() => (string)Cell(app.PlusIp, "Status") == "آفلاین"));
+            Assert.Equal("Offline", app.Scalar("select Status from DORBEVIK_Scale where ScaleIP = @p0", app.PlusIp));
+            WaitLog(app.PlusIp + " | اتصال مجدد به ترازو | در انتظار", before);
+            File.Move(file + ".off", file);
+            Assert.EndsWith(app.PlusIp + " | بروزرسانی کالاها | " + Ok, WaitLog("بروزرسانی کالاها", before));
+            Assert.Equal("آنلاین", Cell(app.PlusIp, "Status"));
+            Assert.Contains("PLU 7|سیب|1007|", File.ReadAllText(file));
+            Assert.Equal(app.Scalar("select max(LastUpdate) from DORBEVIK_ViewPlu where ItemClassCode = '0'").ToString(),
+                app.Scalar("select LastSendItem from DORBEVIK_Scale where ScaleIP = @p0", app.PlusIp));
+            Assert.Empty(app.Ui(() => app.Field<List<SibeDorbevik_Device>>("PlusBusyScales")));
+            ChangeScale(app.PlusIp, d => d.AutoSendItems.Checked = false);
+            string[] lines = File.ReadAllLines(file);
+            File.AppendAllText(file, "BAD\n");
+            Assert.Contains("bad line 'BAD'", WaitLog("سرویس | پیغام | ", before));
+            File.WriteAllLines(file, lines);
+        }
+
+        [Fact]
+        public void P19_PlusScaleInfo_UpdatesRowAndDatabase()
+        {
+            File.AppendAllText(app.ScaleFile("PLUS"), "PARAM Markat=بازار\nPARAM End1=با تشکر\n");
+            FieldInfo type = typeof(MainForm).GetField("GetParameterType", Any);
+            app.Ui(() => type.SetValue(app.Form, GetParameterType.GetScaleInfo));
+            Plus().Get_Parameters();
+            Assert.True(app.WaitFor(() => (string)Cell(app.PlusIp, "DeviceName") == "با تشکر"));
+            Assert.Equal(new object[] { 4, "بازار" }, new[] { Cell(app.PlusIp, "DeviceNo"), Cell(app.PlusIp, "StorName") });
+            Assert.True(app.WaitFor(() => app.Query("select DeviceName, StoreName, ScaleID from DORBEVIK_Scale where ScaleIP = @p0 and StoreName = N'بازار'", app.PlusIp)
+                .Rows.Cast<System.Data.DataRow>().Any(r => r[0].Equals("با تشکر") && r[2].Equals(4))));
+            app.Ui(() => type.SetValue(app.Form, GetParameterType.GetAllSetting));
+        }
+
+        [Fact]
+        public void P20_PlusUser_ReadIntoForm_WriteConfirmed()
+        {
+            string file = app.ScaleFile("PLUS");
+            File.AppendAllText(file, "USER ali|1234|1|1|0|1|0|1|0|1\n");
+            EditUserPlus form = app.Field<EditUserPlus>("EditUserPlusForm");
+            Plus().Get_User();
+            Assert.True(app.WaitFor(() => app.Ui(() => form.txtUserName.Text) == "ali"));
+            Assert.Equal("1234|True|True|False|True|False|True|False|True", app.Ui(() => string.Join("|", form.txtPass.Text, form.EnabelUser.Checked, form.AccessSetting.Checked,
+                form.AccessMemory.Checked, form.AccessNetwork.Checked, form.AccessPluSet.Checked, form.AccessPrinter.Checked, form.AccessReport.Checked, form.AccessUserSetting.Checked)));
+            int before = app.Logs().Length;
+            Plus().Set_User(new DeviceUser { Username = "reza", Password = "99", Enabled = true, AccessToReports = true });
+            Assert.EndsWith(app.PlusIp + " | بروزرسانی تنظیمات کاربر ترازو | " + Ok, WaitLog("تنظیمات کاربر", before));
+            Assert.Contains("USER reza|99|1|0|0|0|0|0|1|0", File.ReadAllLines(file));
+        }
+
+        [Fact]
+        public void P21_PlusFirmware_ProgressAndConfirmation_WrongHeaderRefused()
+        {
+            string bin = Path.Combine(app.Dir, "firmware.bin");
+            byte[] data = new byte[5000];
+            data[3] = 32;
+            data[7] = 8;
+            File.WriteAllBytes(bin, data);
+            ProgressBar bar = app.Field<ProgressBar>("TaskProgressBar");
+            Select(app.PlusIp);
+            int before = app.Logs().Length;
+            app.Answer<OpenFileDialog>(d => d.FileName = bin);
+            Assert.True(app.Ui(() => { app.Call("btnSendFile_Click", null, EventArgs.Empty); return bar.Visible; }));
+            Assert.EndsWith(app.PlusIp + " | آپدیت ترازو | " + Ok, WaitLog("آپدیت ترازو", before));
+            Assert.True(app.WaitFor(() => app.Ui(() => !bar.Visible && bar.Value == 0 && !app.Field<bool>("PlusScaleUpdate"))));
+            data[7] = 9;
+            File.WriteAllBytes(bin, data);
+            before = app.Logs().Length;
+            app.Answer<OpenFileDialog>(d => d.FileName = bin);
+            app.AnswerMessageBox();
+            app.Call("btnSendFile_Click", null, EventArgs.Empty);
+            Assert.Equal("فایل انتخاب شده معتبر نیست", app.MessageBoxText);
+            Thread.Sleep(500);
+            Assert.Equal(before, app.Logs().Length);
+        }
+
+        [Fact]
+        public void P24_SendFile_TmsToLsg_LabelFormatToLs6_NoScaleSelected()
+        {
+            string tms = Path.Combine(app.Dir, "spec.TMS"), tbl = Path.Combine(app.Dir, "label.tbl");
+            File.WriteAllLines(tms, new[] { "DWL\tTMS", "TMS\t51\t7", "END\tTMS" });
+            File.WriteAllBytes(tbl, new byte[] { 1, 2, 3, 4 });
+            int before = app.Logs().Length;
+            Select(app.LsgIp);
+            app.Answer<OpenFileDialog>(d => d.FileName = tms);
+            app.Call("btnSendFile_Click", null, EventArgs.Empty);
+            Assert.EndsWith(app.LsgIp + " | ارسال فایل | " + Ok, WaitLog(app.LsgIp + " | ارسال فایل", before));
+            Assert.Contains("TMS\t51\t7", File.ReadAllLines(app.ScaleFile("LSG")));
+            Select(app.Ls6Ip);
+            app.Answer<OpenFileDialog>(d => d.FileName = tbl);
+            app.Answer<SelectLabelNo>(d => d.LabelNo.Value = 3);
+            app.Call("btnSendFile_Click", null, EventArgs.Empty);
+            Assert.EndsWith(app.Ls6Ip + " | ارسال فایل | " + TeldaVo.ErrorStrings.GetError(0), WaitLog(app.Ls6Ip + " | ارسال فایل", before));
+            Assert.Contains("LABEL|3|AQIDBA==", File.ReadAllLines(app.ScaleFile("LS6")));
+            Select(null);
+            app.Call("btnSendFile_Click", null, EventArgs.Empty);
+            Assert.EndsWith("ابتدا یک ترازو انتخاب کنید | ناموفق", app.LastLog());
+        }
+
+        [Fact]
+        public void P27_DatabaseWatch_RestartsOnlyWhenTheDatabaseIsLost()
+        {
+            bool restarted = false;
+            app.Ui(() => typeof(MainForm).GetField("Restart", Any).SetValue(app.Form, new Action(() => restarted = true)));
+            System.Windows.Forms.Timer timer = app.Field<System.Windows.Forms.Timer>("CheckSQLConnection");
+            app.Call("CheckSQLConnection_Tick", null, EventArgs.Empty);
+            Thread.Sleep(1500);
+            Assert.False(restarted);
+            Assert.True(app.Ui(() => timer.Enabled));
+            string cs = ValneNoetting.Default.ConnectionString;
+            try
+            {
+                ValneNoetting.Default.ConnectionString = new SqlConnectionStringBuilder(cs) { InitialCatalog = "Lost" + Guid.NewGuid().ToString("N") }.ConnectionString;
+                int before = app.Logs().Length;
+                app.Call("CheckSQLConnection_Tick", null, EventArgs.Empty);
+                Assert.True(app.WaitFor(() => restarted));
+                Assert.EndsWith("قطع ارتباط با پایگاه داده، اجرای دوباره برنامه | ناموفق", WaitLog("قطع ارتباط", before));
+                Assert.False(app.Ui(() => timer.Enabled));
+            }
+            finally
+            {
+                ValneNoetting.Default.ConnectionString = cs;
+                app.Ui(() => timer.Enabled = true);
+            }
+        }
+
+        [Fact]
+        public void P28_RightClickLsg_DeletesAllProducts_OnlyWhenOnline()
+        {
+            string file = app.ScaleFile("LSG");
+            File.AppendAllText(file, "PLU\t7\tسیب\n");
+            int row = Row(app.LsgIp);
+            DataGridViewCell status = app.Ui(() => app.Field<DataGridView>("ScaleGridView").Rows[row].Cells["Status"]);
+            Action rightClick = () =>
+            {
+                app.AnswerMessageBox();
+                app.Call("ScaleGridView_CellMouseClick", app.Field<DataGridView>("ScaleGridView"),
+                    new DataGridViewCellMouseEventArgs(0, row, 5, 5, new MouseEventArgs(MouseButtons.Right, 1, 5, 5, 0)));
+            };
+            // Another scale is selected: the right-clicked row is the one acted on.
+            Select(app.PlusIp);
+            app.Ui(() => status.Value = "آفلاین");
+            rightClick();
+            Assert.EndsWith(app.LsgIp + " | ترازو آفلاین است | ناموفق", app.LastLog());
+            Assert.Contains("PLU\t7\tسیب", File.ReadAllLines(file));
+            app.Ui(() => status.Value = "آنلاین");
+            int before = app.Logs().Length;
+            rightClick();
+            Assert.EndsWith(app.LsgIp + " | حذف تمام کالاها | " + Ok, WaitLog("حذف تمام کالاها", before));
+            Assert.DoesNotContain(File.ReadAllLines(file), l => l.StartsWith("PLU"));
+        }
+    }
+}
