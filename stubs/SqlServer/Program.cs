@@ -811,8 +811,7 @@ static class TSql
                             string t = r.GetDataTypeName(i).ToLowerInvariant();
                             if (t == "text" && Regex.IsMatch((string)v, @"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d\.\d{3}$"))
                                 t = "datetime";
-                            result.Kinds[i] = t.Contains("bigint") ? 1 : t.Contains("int") ? 0 : t == "bit" ? 3 : t.Contains("date") ? 5 : t.Contains("timestamp") ? 6
-                                : t.Contains("float") || t.Contains("real") || t.Contains("doub") ? 2 : 4;
+                            result.Kinds[i] = Kind(t);
                             small[i] = t == "smalldatetime";
                         }
                         row[i] = Value(v, result.Kinds[i], small[i]);
@@ -821,14 +820,21 @@ static class TSql
                 }
                 for (int i = 0; i < r.FieldCount; i++)
                 {
+                    // An empty result still reports the declared types of table and view columns.
                     if (result.Kinds[i] < 0)
-                        result.Kinds[i] = 4;
+                        result.Kinds[i] = result.Rows.Count == 0 ? Kind(r.GetDataTypeName(i).ToLowerInvariant()) : 4;
                     if (result.Kinds[i] == 0 && result.Rows.Any(x => x[i] != null && (long)x[i] != (int)(long)x[i]))
                         result.Kinds[i] = 1;
                 }
                 return result;
             }
         }
+    }
+
+    static int Kind(string t)
+    {
+        return t.Contains("bigint") ? 1 : t.Contains("int") ? 0 : t == "bit" ? 3 : t.Contains("date") ? 5 : t.Contains("timestamp") ? 6
+            : t.Contains("float") || t.Contains("real") || t.Contains("doub") ? 2 : 4;
     }
 
     static object Value(object v, int kind, bool small)
