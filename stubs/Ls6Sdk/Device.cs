@@ -98,13 +98,7 @@ namespace Ls6Sdk
 
         static string FindFile(string ip)
         {
-            string dir = Environment.GetEnvironmentVariable("SCALE_DEVICES");
-            if (string.IsNullOrEmpty(dir))
-            {
-                for (var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); d != null && dir == null; d = d.Parent)
-                    if (Directory.Exists(Path.Combine(d.FullName, "stubs", "devices")))
-                        dir = Path.Combine(d.FullName, "stubs", "devices");
-            }
+            string dir = StandIns.DevicesFolder.Find();
             if (string.IsNullOrEmpty(dir) || !Directory.Exists(dir))
                 return null;
             return Directory.GetFiles(dir, "LS6_" + ip + "_*.txt").FirstOrDefault();

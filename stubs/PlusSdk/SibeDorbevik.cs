@@ -64,7 +64,7 @@ namespace SibeDorbevik
             lock (sync)
             {
                 if (folder == null)
-                    folder = FindDevicesFolder();
+                    folder = StandIns.DevicesFolder.Find() ?? throw new DirectoryNotFoundException("no devices folder: set SCALE_DEVICES");
                 if (!pending.Contains(address) && !devices.Exists(x => x.ClientIP == address))
                     pending.Add(address);
                 if (timer == null)
@@ -72,20 +72,6 @@ namespace SibeDorbevik
                 else
                     timer.Change(0, PollMilliseconds);
             }
-        }
-
-        static string FindDevicesFolder()
-        {
-            string env = Environment.GetEnvironmentVariable("SCALE_DEVICES");
-            if (!string.IsNullOrEmpty(env))
-                return env;
-            for (DirectoryInfo dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent)
-            {
-                string path = Path.Combine(dir.FullName, "stubs", "devices");
-                if (Directory.Exists(path))
-                    return path;
-            }
-            throw new DirectoryNotFoundException("no devices folder: set SCALE_DEVICES");
         }
 
         void Poll(object state)

@@ -30,19 +30,27 @@ namespace ValneNo.Tests
         /// <summary>Picks ip in the scale dialog the handler shows, as a person would, and clicks OK.</summary>
         void Read(string handler, string ip, Action<SelectScale> look = null)
         {
-            // An LSG scale answers nothing while it clears its display notice (TMS 192), 3 s after each request.
-            if (ip == app.LsgIp)
+            for (int attempt = 1; ; attempt++)
             {
-                Assert.True(app.WaitFor(() => File.ReadAllText(app.ScaleFile("LSG")).Contains("TMS\t192\t0")), File.ReadAllText(app.ScaleFile("LSG")));
-                Thread.Sleep(700);
+                // An LSG scale answers nothing while it clears its display notice (TMS 192), 3 s after each request.
+                if (ip == app.LsgIp)
+                {
+                    Assert.True(app.WaitFor(() => File.ReadAllText(app.ScaleFile("LSG")).Contains("TMS\t192\t0")), File.ReadAllText(app.ScaleFile("LSG")));
+                    Thread.Sleep(700);
+                }
+                mark = app.Logs().Length;
+                app.Answer<SelectScale>(s =>
+                {
+                    look?.Invoke(s);
+                    s.ComboScales.SelectedItem = ip;
+                });
+                app.Call(handler, null, EventArgs.Empty);
+                // Every LSG read logs the connector's result. A call that meets the connector's own status
+                // probe on the socket gets "no reply" at once, and a person tries again.
+                if (ip != app.LsgIp || attempt == 3 || !app.WaitFor(() => app.Logs().Skip(mark).Any(l => l.StartsWith(ip + " | ")))
+                    || !app.Logs().Skip(mark).Any(l => l.StartsWith(ip + " | ") && l.EndsWith(CyveVel.ErrorStrings.GetError(5))))
+                    return;
             }
-            mark = app.Logs().Length;
-            app.Answer<SelectScale>(s =>
-            {
-                look?.Invoke(s);
-                s.ComboScales.SelectedItem = ip;
-            });
-            app.Call(handler, null, EventArgs.Empty);
         }
 
         string[] Rows(string grid)
