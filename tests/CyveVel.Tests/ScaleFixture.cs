@@ -39,11 +39,20 @@ namespace CyveVel.Tests
             }
         }
 
-        /// <summary>Runs one call after the notices of the previous one have cleared (about 3.5 s).</summary>
+        /// <summary>
+        /// Runs one call after the notices of the previous one have cleared (about 3.5 s). A send that
+        /// meets the connector's own status probe on the socket is refused at once as busy (4), and is
+        /// tried again, as a person would.
+        /// </summary>
         public T Do<T>(Func<ScaleConnector, T> call)
         {
-            Thread.Sleep(4000);
-            return call(Scale);
+            for (int attempt = 1; ; attempt++)
+            {
+                Thread.Sleep(4000);
+                T result = call(Scale);
+                if (attempt == 3 || !(result is int) || (int)(object)result != 4)
+                    return result;
+            }
         }
 
         /// <summary>The record in the scale's memory that starts with the given fields, or null.</summary>
