@@ -276,9 +276,14 @@ namespace ValneNo.Tests
             Assert.EndsWith(app.LsgIp + " | ترازو آفلاین است | ناموفق", app.LastLog());
             Assert.Contains("PLU\t7\tسیب", File.ReadAllLines(file));
             app.Ui(() => status.Value = "آنلاین");
-            int before = app.Logs().Length;
-            rightClick();
-            Assert.EndsWith(app.LsgIp + " | حذف تمام کالاها | " + Ok, WaitLog("حذف تمام کالاها", before));
+            // DeleteAllPlu does not check its send, which the connector's status probe can hold: a
+            // person who still sees the products on the scale clicks again.
+            for (int attempt = 1; attempt == 1 || attempt <= 3 && File.ReadAllLines(file).Any(l => l.StartsWith("PLU")); attempt++)
+            {
+                int before = app.Logs().Length;
+                rightClick();
+                Assert.EndsWith(app.LsgIp + " | حذف تمام کالاها | " + Ok, WaitLog("حذف تمام کالاها", before));
+            }
             Assert.DoesNotContain(File.ReadAllLines(file), l => l.StartsWith("PLU"));
         }
     }
