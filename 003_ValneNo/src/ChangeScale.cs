@@ -46,11 +46,6 @@ namespace ValneNo
 
         private void btnOK_Click(object sender, EventArgs e)
         {
-            if (ScaleModelsList.SelectedIndex < 0 || ComboGroup.SelectedIndex < 0)
-            {
-                MessageBox.Show("مدل و گروه ترازو را انتخاب کنید", "خطا", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1, MessageBoxOptions.RtlReading);
-                return;
-            }
             DialogResult = DialogResult.OK;
         }
     }

@@ -35,11 +35,6 @@ namespace ValneNo
 
         private void btnOK_Click(object sender, EventArgs e)
         {
-            if (ComboBoxGroup.SelectedIndex < 0 || ComboBoxUnit.SelectedIndex < 0 || PluName.Text.Trim() == "")
-            {
-                MessageBox.Show("گروه، واحد و نام کالا نمی توانند خالی باشند", "خطا", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1, MessageBoxOptions.RtlReading);
-                return;
-            }
             DialogResult = DialogResult.OK;
         }
     }

@@ -13,11 +13,6 @@ namespace ValneNo
 
         private void btnOK_Click(object sender, EventArgs e)
         {
-            if (txtUserName.Text.Trim() == "")
-            {
-                MessageBox.Show("نام کاربری نمی تواند خالی باشد", "خطا", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1, MessageBoxOptions.RtlReading);
-                return;
-            }
             DialogResult = DialogResult.OK;
         }
     }

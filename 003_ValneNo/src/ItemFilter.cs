@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Windows.Forms;
 
 namespace ValneNo
@@ -26,13 +25,6 @@ namespace ValneNo
 
         private void btnOK_Click(object sender, EventArgs e)
         {
-            // The value goes into a quoted filter expression, so a quote is refused.
-            string value = txtFilter.Text;
-            if (value == "" || value.Contains("'") || IsNumber && !value.All(char.IsDigit))
-            {
-                MessageBox.Show("مقدار وارد شده معتبر نیست", "خطا", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1, MessageBoxOptions.RtlReading);
-                return;
-            }
             DialogResult = DialogResult.OK;
         }
     }

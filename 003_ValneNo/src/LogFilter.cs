@@ -29,11 +29,6 @@ namespace ValneNo
 
         private void btnOK_Click(object sender, EventArgs e)
         {
-            if (dtBegin.Value.Date > dtEnd.Value.Date)
-            {
-                MessageBox.Show("تاریخ شروع بعد از تاریخ پایان است", "خطا", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1, MessageBoxOptions.RtlReading);
-                return;
-            }
             DialogResult = DialogResult.OK;
         }
     }

@@ -610,9 +610,7 @@ namespace ValneNo
                         }
                     }
                 }
-                // One row is subtracted from the grid's row count before it is shown as the
-                // product count.
-                LabelPLUCount.Text = "تعداد کالا: " + (ItemGridView.RowCount - 1);
+                LabelPLUCount.Text = "تعداد کالا: " + ItemGridView.RowCount;
             }
             catch (Exception ex)
             {

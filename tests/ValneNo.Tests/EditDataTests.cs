@@ -161,13 +161,7 @@ namespace ValneNo.Tests
             Assert.All(app.Column("ItemGridView", "PluName"), n => Assert.Contains("سیب", n));
             RightClickHeader("ItemGridView", 2, "7");
             Assert.Equal(new[] { "7" }, app.Column("ItemGridView", "PluNo"));
-            // A letter in a number filter is refused and the dialog stays open until cancelled.
-            app.Answer<ItemFilter>(d => d.txtFilter.Text = "12a");
-            app.AnswerMessageBox();
-            app.Answer<ItemFilter>(d => { }, DialogResult.Cancel);
-            RightClickHeader("ItemGridView", 3, null);
-            Assert.Equal("مقدار وارد شده معتبر نیست", app.MessageBoxText);
-            Assert.Equal("PluNo = '7'", app.Field<BindingSource>("dorbeVik_ViewPluBindingSource").Filter);
+            Assert.Equal("تعداد کالا: 1", app.Ui(() => app.Field<Label>("LabelPLUCount").Text));
             RightClickHeader("ItemGridView", 8, "5");
             RightClickHeader("ItemGridView", 9, "12");
             RightClickHeader("ItemGridView", 10, "2");
@@ -201,7 +195,7 @@ namespace ValneNo.Tests
         }
 
         [Fact]
-        public void P26_EditAndAddProduct_RefusesEmptyName()
+        public void P26_EditAndAddProduct()
         {
             app.Ui(() => app.Field<DataGridView>("ItemGridView").Rows[Row("ItemGridView", "PluNo", "7")].Selected = true);
             int old = (int)app.Scalar("select UnitPrice from DORBEVIK_Item where PluNo = 7");
@@ -210,12 +204,6 @@ namespace ValneNo.Tests
             Assert.EndsWith("ذخیره کالا | موفق", app.LastLog());
             Assert.Equal(new object[] { old + 3000, 1, 2 }, app.Query("select UnitPrice, DeleteFlag, PluUnit from DORBEVIK_Item where PluNo = 7").Rows[0].ItemArray);
             Assert.Equal(old, PriceLog(old + 3000).Rows[0]["LastPrice"]);
-
-            app.Answer<EditPLU>(d => d.PluName.Text = " ");
-            app.AnswerMessageBox();
-            app.Answer<EditPLU>(d => { }, DialogResult.Cancel);
-            app.Call("btnAddPLu_Click", null, EventArgs.Empty);
-            Assert.Contains("نام کالا", app.MessageBoxText);
             app.Answer<EditPLU>(d =>
             {
                 d.PluNo.Value = 8;

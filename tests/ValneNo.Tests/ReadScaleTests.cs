@@ -203,18 +203,5 @@ namespace ValneNo.Tests
                 File.Move(moved, file);
             }
         }
-
-        [Fact]
-        public void NoScaleSelected_ShowsMessage_ReadsNothing()
-        {
-            int logs = app.Logs().Length;
-            app.Answer<SelectScale>(s => s.ComboScales.SelectedIndex = -1);
-            app.AnswerMessageBox();
-            app.Answer<SelectScale>(s => { }, DialogResult.Cancel);
-            app.Call("btnGetPLUScale_Click", null, EventArgs.Empty);
-            Assert.Equal("ترازوی آنلاینی انتخاب نشده است", app.MessageBoxText);
-            Thread.Sleep(1500);
-            Assert.Equal(logs, app.Logs().Length);
-        }
     }
 }

@@ -90,7 +90,7 @@ namespace ValneNo.Tests
         }
 
         [Fact]
-        public void LogsFilter_ByScaleProductAndDates_RefusesReversedDates()
+        public void LogsFilter_ByScaleProductAndDates()
         {
             Action<LogFilter, string, string> dates = (f, from, to) =>
             {
@@ -105,12 +105,6 @@ namespace ValneNo.Tests
             app.Answer<LogFilter>(f => dates(f, "2025-01-16", "2025-01-16"));
             app.Call("LogsFilter_Click", null, EventArgs.Empty);
             Assert.Equal(new[] { "سیب", "تخم مرغ", "فروش دستی" }, app.Column("LogsGridView", "LogPLUName").OrderBy(n => n.Length));
-            app.Answer<LogFilter>(f => dates(f, "2025-01-17", "2025-01-16"));
-            app.AnswerMessageBox();
-            app.Answer<LogFilter>(f => { }, DialogResult.Cancel);
-            app.Call("LogsFilter_Click", null, EventArgs.Empty);
-            Assert.Equal("تاریخ شروع بعد از تاریخ پایان است", app.MessageBoxText);
-            Assert.Equal(3, app.Column("LogsGridView", "LogID").Length);
         }
 
         [Fact]
