@@ -37,7 +37,7 @@ namespace ValneNo
         private DataGridViewTextBoxColumn LogID, LogDateTime, LogIdentify, LogDeviceNo, LogPLUName, LogUnitPrice,
             LogAmount, LogTotalPrice, LogSID, LogTax, LogUnit;
 
-        private Button btnChangeScale, btnSendFile, btnGetPLUScale, btnSavelPlu, btnEditPlu, btnAddPLu;
+        private Button btnChangeScale, btnSendFile, btnUserPlus, btnGetPLUScale, btnSavelPlu, btnEditPlu, btnAddPLu;
         private Button GetHotkeys, btnSaveKeyAssign, btnExportExcelKey, btnSaveGroup, btnSaveStore, GetSpec, GetText;
         private Button btnRefreshLog, btnRefreshLogFilter, LogsFilter, btnPrintLogs, btnExportInvoiceToExcel;
         private Label LabelPLUCount, ShowTotalCount, ShowTotalQuantity, ShowTotalWeight, ShowTotalPrice, DetailOfLogFilter;
@@ -90,7 +90,8 @@ namespace ValneNo
             ScaleGridView.CellMouseClick += ScaleGridView_CellMouseClick;
             btnChangeScale = NewButton("btnChangeScale", "ویرایش ترازو", btnChangeScale_Click);
             btnSendFile = NewButton("btnSendFile", "ارسال فایل به ترازو", btnSendFile_Click);
-            ScalesPage = Page("ScalesPage", "ترازوها", ScaleGridView, Bar(btnChangeScale, btnSendFile));
+            btnUserPlus = NewButton("btnUserPlus", "کاربر ترازو", btnUserPlus_Click);
+            ScalesPage = Page("ScalesPage", "ترازوها", ScaleGridView, Bar(btnChangeScale, btnSendFile, btnUserPlus));
 
             // Products: the columns keep MainForm.2.cs's order, which ItemGridView_ColumnHeaderMouseClick reads by index.
             ItemClassCode = Column<DataGridViewTextBoxColumn>("ItemClassCode", "گروه", "ItemClassCode");

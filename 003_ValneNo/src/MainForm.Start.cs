@@ -68,7 +68,8 @@ namespace ValneNo
             // Connecting waits on every scale, so it runs on a worker once the window is up.
             Load += delegate { new Thread(ConnectScales) { IsBackground = true }.Start(); };
             // An LSG/TSG connector's watch thread keeps the process alive until it is disconnected.
-            FormClosed += delegate
+            // FormClosing: Mono's Application.Exit, which Application.Restart calls, raises no FormClosed.
+            FormClosing += delegate
             {
                 lock (Scales)
                     Scales.ForEach(x => x.Dispose());
@@ -99,7 +100,7 @@ namespace ValneNo
             SqlConnectionStringBuilder master = new SqlConnectionStringBuilder(cs);
             string name = master.InitialCatalog;
             master.InitialCatalog = "master";
-            new PelroZa.PelroZa(master.ConnectionString).CreateDataBase(name);
+            int created = new PelroZa.PelroZa(master.ConnectionString).CreateDataBase(name);
             // The pool keeps the failed login above for a while; without this the next opens fail too.
             SqlConnection.ClearAllPools();
             PelroZa.PelroZa sql = new PelroZa.PelroZa(cs);
@@ -112,7 +113,7 @@ namespace ValneNo
                     continue;
                 sql.CreateTables(table, trigger);
             }
-            CreateLog("نرم افزار", "ایجاد پایگاه داده " + name, "موفق");
+            CreateLog("نرم افزار", "ایجاد پایگاه داده " + name, PelroZa.Result.GetResult(created));
         }
 
         /// <summary>Fills the data set, the group and store grids and the scale rows.</summary>
@@ -233,13 +234,16 @@ namespace ValneNo
             AutoCheckStatusPlusDone = true;
         }
 
-        /// <summary>A PLUS scale connected: list it online, mark its row and send it products.</summary>
+        /// <summary>A PLUS scale connected: list it online, mark its row, ask its own name, number and store, and send it products.</summary>
         private void PlusConnected(SibeDorbevik_Device device)
         {
             lock (PlusOnlineScales)
                 PlusOnlineScales.Add(device);
             CreateLog(GetIP(device.ClientIP), "اتصال به ترازو", "موفق");
             displayOnlineConnections();
+            // The reply (On_Parameters_Update) writes the scale's own name, number and store into its row and DORBEVIK_Scale.
+            GetParameterType = GetParameterType.GetScaleInfo;
+            device.Get_Parameters();
             BeginInvoke(new Action(() => SendItemsPlus(device)));
         }
 
@@ -267,6 +271,41 @@ namespace ValneNo
             PlusBusyScales.Add(device);
             device.Set_PLU_SET(items);
             CreateLog(GetIP(device.ClientIP), "ارسال کالاها", "در انتظار");
+        }
+
+        /// <summary>Shows the selected online PLUS scale's user in EditUserPlusForm and writes it back on OK.</summary>
+        private void btnUserPlus_Click(object sender, EventArgs e)
+        {
+            try
+            {
+                SibeDorbevik_Device device = null;
+                if (ScaleGridView.SelectedRows.Count > 0 && ScaleGridView.SelectedRows[0].Cells["Model"].Value.ToString() == "PLUS")
+                {
+                    string id = ScaleGridView.SelectedRows[0].Cells["PlusID"].Value.ToString();
+                    lock (PlusScales)
+                        device = PlusScales.FirstOrDefault(x => x.ID == id);
+                }
+                if (device == null)
+                {
+                    CreateLog("نرم افزار", "ابتدا یک ترازو انتخاب کنید", "ناموفق");
+                    return;
+                }
+                // The reply (On_UserRecieved) fills the form while it is shown.
+                device.Get_User();
+                if (EditUserPlusForm.ShowDialog() == DialogResult.OK)
+                    device.Set_User(new WelteNix.DeviceUser
+                    {
+                        Username = EditUserPlusForm.txtUserName.Text, Password = EditUserPlusForm.txtPass.Text, Enabled = EditUserPlusForm.EnabelUser.Checked,
+                        AccessToDeviceSettings = EditUserPlusForm.AccessSetting.Checked, AccessToFalshMemoryFunctions = EditUserPlusForm.AccessMemory.Checked,
+                        AccessToNetworkSettings = EditUserPlusForm.AccessNetwork.Checked, AccessToPluProperties = EditUserPlusForm.AccessPluSet.Checked,
+                        AccessToPrinterSettings = EditUserPlusForm.AccessPrinter.Checked, AccessToReports = EditUserPlusForm.AccessReport.Checked,
+                        AccessToUserProperties = EditUserPlusForm.AccessUserSetting.Checked
+                    });
+            }
+            catch (Exception ex)
+            {
+                CreateError.InsertErrorLog("btnUserPlus_Click", ex.Message);
+            }
         }
 
         /// <summary>Asks the server to connect a dropped PLUS scale again; PlusConnected marks it.</summary>

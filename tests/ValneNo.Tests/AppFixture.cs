@@ -51,7 +51,8 @@ namespace ValneNo.Tests
             LsgPort = random.Next(20000, 40000);
             File.WriteAllText(ScaleFile("LSG"), "INF\tفروشگاه\tترازو یک\t1\tLSG V3.01\nINM\t00:1A:2B:3C:4D:02\nTMS\t50\t0\n");
             File.WriteAllText(ScaleFile("LS6"), "PLU|1|1001|خیار|380000|4|0|5\n");
-            File.WriteAllText(ScaleFile("PLUS"), "ID PLUS-4\nPARAM ScaleID=4\n");
+            // The PLUS scale's own name (End1), number and store differ from its row's until it connects.
+            File.WriteAllText(ScaleFile("PLUS"), "ID PLUS-4\nPARAM ScaleID=4\nPARAM Markat=بازار\nPARAM End1=با تشکر\n");
             Cs = "Data Source=127.0.0.1,1433;Initial Catalog=T" + Guid.NewGuid().ToString("N") + ";User ID=sa;Password=sa;Connect Timeout=5";
             ValneNoetting.Default.Reset();
             ValneNoetting.Default.ConnectionString = Cs;
@@ -68,7 +69,7 @@ namespace ValneNo.Tests
             {
                 sql.InsertScaleWithoutMac(LsgIp, "LSG", "ترازو یک", "فروشگاه", 1, "0", LsgPort, false, autoGetInvoice, false, true),
                 sql.InsertScaleWithMac(Ls6Ip, "LS6", "ترازو دو", "فروشگاه", 3, "0", Ls6Port, false, autoGetInvoice, false, true, "LS6-3"),
-                sql.InsertScaleWithMac(PlusIp, "PLUS", "ترازو پلاس", "فروشگاه", 4, "0", PlusPort, false, autoGetInvoice, false, true, "PLUS-4"),
+                sql.InsertScaleWithMac(PlusIp, "PLUS", "ترازو پلاس", "فروشگاه", 14, "0", PlusPort, false, autoGetInvoice, false, true, "PLUS-4"),
                 sql.InsertSavePLUs(new List<CyveVel.PluItems> { new CyveVel.PluItems { Group = "0", PluNo = 7, PluName = "سیب", UnitPrice = 120000, ItemCode = "1007", IndexBarcode = "" } })
             });
             ManualResetEventSlim up = new ManualResetEventSlim();
@@ -84,14 +85,23 @@ namespace ValneNo.Tests
             ui.SetApartmentState(ApartmentState.STA);
             ui.Start();
             Assert.True(up.Wait(60000) && WaitFor(() => Column("ScaleGridView", "Status").All(s => s == "آنلاین"), 60000), "scales not online");
+            // The info the program asks a connecting PLUS scale for comes in before a test asks it for its parameters.
+            WaitFor(() => Logs().Any(l => l.StartsWith(PlusIp + " | دریافت اطلاعات ترازو")), 10000);
         }
 
         public void Dispose()
         {
-            Ui(() => Form.Close());
+            if (ui.IsAlive)
+                Ui(() => Form.Close());
             ui.Join(30000);
             Simulator.Stop();
             Directory.Delete(Dir, true);
+        }
+
+        /// <summary>False once the window's message loop has ended.</summary>
+        public bool Running
+        {
+            get { return ui.IsAlive; }
         }
 
         /// <summary>Runs f on the UI thread; throws its exception, a failed Answer fill, or names unanswered dialogs.</summary>
@@ -147,13 +157,13 @@ namespace ValneNo.Tests
             Ui(() => typeof(MainForm).GetMethod(handler, Any).Invoke(Form, args));
         }
 
-        /// <summary>The next dialog T (a Form, file or print dialog) to show gets filled, then its OK/Cancel clicked.</summary>
-        public void Answer<T>(Action<T> fill, DialogResult result = DialogResult.OK) where T : class
+        /// <summary>The next dialog T (a Form, file or print dialog) to show gets filled, once ready, then its OK/Cancel clicked.</summary>
+        public void Answer<T>(Action<T> fill, DialogResult result = DialogResult.OK, Func<T, bool> ready = null) where T : class
         {
             answers.Enqueue(d =>
             {
                 T target = d as T ?? d.GetType().GetField("owner", Any)?.GetValue(d) as T;
-                return target == null ? null : (Action)(() =>
+                return target == null || ready != null && !ready(target) ? null : (Action)(() =>
                 {
                     try
                     {

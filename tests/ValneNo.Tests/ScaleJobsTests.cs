@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -8,12 +7,11 @@ using System.Threading;
 using System.Windows.Forms;
 using MiniExcelLibs;
 using SibeDorbevik;
-using WelteNix;
 using Xunit;
 
 namespace ValneNo.Tests
 {
-    /// <summary>P7, P13, P18-P21, P24, P27, P28: key export, scale settings, PLUS events, files to scales, DB watch, delete-all.</summary>
+    /// <summary>P7, P13, P18-P21, P24, P28: key export, scale settings, PLUS events, files to scales, delete-all.</summary>
     public class ScaleJobsTests : IClassFixture<AppFixture>
     {
         const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
@@ -61,11 +59,6 @@ namespace ValneNo.Tests
             if (refused)
                 app.AnswerMessageBox();
             app.Call("btnChangeScale_Click", null, EventArgs.Empty);
-        }
-
-        SibeDorbevik_Device Plus()
-        {
-            return app.Ui(() => app.Field<List<SibeDorbevik_Device>>("PlusOnlineScales").Single());
         }
 
         [Fact]
@@ -151,33 +144,36 @@ namespace ValneNo.Tests
         }
 
         [Fact]
-        public void P19_PlusScaleInfo_UpdatesRowAndDatabase()
+        public void P19_PlusScaleInfo_OnConnect_UpdatesRowAndDatabase()
         {
-            File.AppendAllText(app.ScaleFile("PLUS"), "PARAM Markat=بازار\nPARAM End1=با تشکر\n");
-            FieldInfo type = typeof(MainForm).GetField("GetParameterType", Any);
-            app.Ui(() => type.SetValue(app.Form, GetParameterType.GetScaleInfo));
-            Plus().Get_Parameters();
+            // The fixture's row holds "ترازو پلاس", 14 and "فروشگاه"; the scale's file End1, ScaleID 4 and Markat.
             Assert.True(app.WaitFor(() => (string)Cell(app.PlusIp, "DeviceName") == "با تشکر"));
             Assert.Equal(new object[] { 4, "بازار" }, new[] { Cell(app.PlusIp, "DeviceNo"), Cell(app.PlusIp, "StorName") });
-            Assert.True(app.WaitFor(() => app.Query("select DeviceName, StoreName, ScaleID from DORBEVIK_Scale where ScaleIP = @p0 and StoreName = N'بازار'", app.PlusIp)
-                .Rows.Cast<System.Data.DataRow>().Any(r => r[0].Equals("با تشکر") && r[2].Equals(4))));
-            app.Ui(() => type.SetValue(app.Form, GetParameterType.GetAllSetting));
+            Assert.True(app.WaitFor(() => app.Query("select DeviceName, StoreName, ScaleID from DORBEVIK_Scale where ScaleIP = @p0", app.PlusIp)
+                .Rows[0].ItemArray.SequenceEqual(new object[] { "با تشکر", "بازار", 4 })));
         }
 
         [Fact]
-        public void P20_PlusUser_ReadIntoForm_WriteConfirmed()
+        public void P20_PlusUser_ShownInForm_WrittenBackOnOk()
         {
             string file = app.ScaleFile("PLUS");
             File.AppendAllText(file, "USER ali|1234|1|1|0|1|0|1|0|1\n");
-            EditUserPlus form = app.Field<EditUserPlus>("EditUserPlusForm");
-            Plus().Get_User();
-            Assert.True(app.WaitFor(() => app.Ui(() => form.txtUserName.Text) == "ali"));
-            Assert.Equal("1234|True|True|False|True|False|True|False|True", app.Ui(() => string.Join("|", form.txtPass.Text, form.EnabelUser.Checked, form.AccessSetting.Checked,
-                form.AccessMemory.Checked, form.AccessNetwork.Checked, form.AccessPluSet.Checked, form.AccessPrinter.Checked, form.AccessReport.Checked, form.AccessUserSetting.Checked)));
+            Select(app.LsgIp);
+            app.Call("btnUserPlus_Click", null, EventArgs.Empty);
+            Assert.EndsWith("ابتدا یک ترازو انتخاب کنید | ناموفق", app.LastLog());
+            Select(app.PlusIp);
             int before = app.Logs().Length;
-            Plus().Set_User(new DeviceUser { Username = "reza", Password = "99", Enabled = true, AccessToReports = true });
+            string shown = null;
+            app.Answer<EditUserPlus>(form =>
+            {
+                shown = string.Join("|", form.txtPass.Text, form.EnabelUser.Checked, form.AccessSetting.Checked, form.AccessMemory.Checked, form.AccessNetwork.Checked,
+                    form.AccessPluSet.Checked, form.AccessPrinter.Checked, form.AccessReport.Checked, form.AccessUserSetting.Checked);
+                form.txtPass.Text = "99";
+            }, ready: form => form.txtUserName.Text == "ali");
+            app.Call("btnUserPlus_Click", null, EventArgs.Empty);
+            Assert.Equal("1234|True|True|False|True|False|True|False|True", shown);
             Assert.EndsWith(app.PlusIp + " | بروزرسانی تنظیمات کاربر ترازو | " + Ok, WaitLog("تنظیمات کاربر", before));
-            Assert.Contains("USER reza|99|1|0|0|0|0|0|1|0", File.ReadAllLines(file));
+            Assert.Contains("USER ali|99|1|1|0|1|0|1|0|1", File.ReadAllLines(file));
         }
 
         [Fact]
@@ -227,33 +223,6 @@ namespace ValneNo.Tests
             Select(null);
             app.Call("btnSendFile_Click", null, EventArgs.Empty);
             Assert.EndsWith("ابتدا یک ترازو انتخاب کنید | ناموفق", app.LastLog());
-        }
-
-        [Fact]
-        public void P27_DatabaseWatch_RestartsOnlyWhenTheDatabaseIsLost()
-        {
-            bool restarted = false;
-            app.Ui(() => typeof(MainForm).GetField("Restart", Any).SetValue(app.Form, new Action(() => restarted = true)));
-            System.Windows.Forms.Timer timer = app.Field<System.Windows.Forms.Timer>("CheckSQLConnection");
-            app.Call("CheckSQLConnection_Tick", null, EventArgs.Empty);
-            Thread.Sleep(1500);
-            Assert.False(restarted);
-            Assert.True(app.Ui(() => timer.Enabled));
-            string cs = ValneNoetting.Default.ConnectionString;
-            try
-            {
-                ValneNoetting.Default.ConnectionString = new SqlConnectionStringBuilder(cs) { InitialCatalog = "Lost" + Guid.NewGuid().ToString("N") }.ConnectionString;
-                int before = app.Logs().Length;
-                app.Call("CheckSQLConnection_Tick", null, EventArgs.Empty);
-                Assert.True(app.WaitFor(() => restarted));
-                Assert.EndsWith("قطع ارتباط با پایگاه داده، اجرای دوباره برنامه | ناموفق", WaitLog("قطع ارتباط", before));
-                Assert.False(app.Ui(() => timer.Enabled));
-            }
-            finally
-            {
-                ValneNoetting.Default.ConnectionString = cs;
-                app.Ui(() => timer.Enabled = true);
-            }
         }
 
         [Fact]
