@@ -36,3 +36,5 @@ if [ -z "${DISPLAY:-}" ]; then
   Xvfb :77 -screen 0 1280x1024x24 -nolisten tcp & PIDS="$PIDS $!"; export DISPLAY=:77; sleep 1
 fi
 mono 003_ValneNo/bin/Debug/net48/ValneNo.exe
+# The database watch restarts the program as a new process and ends this one: keep the stand-ins while it runs.
+while pgrep -f 003_ValneNo/bin/Debug/net48/ValneNo.exe >/dev/null; do sleep 2; done
