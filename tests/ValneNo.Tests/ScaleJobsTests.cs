@@ -159,10 +159,10 @@ namespace ValneNo.Tests
             string file = app.ScaleFile("PLUS");
             File.AppendAllText(file, "USER ali|1234|1|1|0|1|0|1|0|1\n");
             Select(app.LsgIp);
-            app.Call("btnUserPlus_Click", null, EventArgs.Empty);
-            Assert.EndsWith("ابتدا یک ترازو انتخاب کنید | ناموفق", app.LastLog());
-            Select(app.PlusIp);
             int before = app.Logs().Length;
+            app.Call("btnUserPlus_Click", null, EventArgs.Empty);
+            Assert.EndsWith("نرم افزار | ابتدا یک ترازو انتخاب کنید | ناموفق", WaitLog("ابتدا یک ترازو", before));
+            Select(app.PlusIp);
             string shown = null;
             app.Answer<EditUserPlus>(form =>
             {
