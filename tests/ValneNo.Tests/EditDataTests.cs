@@ -60,8 +60,7 @@ namespace ValneNo.Tests
 
         void RightClickHeader(string grid, int column, string value)
         {
-            if (value != null)
-                app.Answer<ItemFilter>(d => d.txtFilter.Text = value);
+            app.Answer<ItemFilter>(d => d.txtFilter.Text = value);
             app.Call(grid + "_ColumnHeaderMouseClick", app.Field<DataGridView>(grid),
                 new DataGridViewCellMouseEventArgs(column, -1, 5, 5, new MouseEventArgs(MouseButtons.Right, 1, 5, 5, 0)));
         }
