@@ -12,8 +12,8 @@ namespace CyveVel
 {
     /// <summary>
     /// One instance drives one scale over one TCP connection. TransactionDone guards public calls
-    /// and TcpConnectDone guards single socket exchanges. Both are plain bools, so a busy call
-    /// returns code 4 (or an empty result) instead of waiting.
+    /// and TcpConnectDone (1 free, 0 busy, taken atomically) guards single socket exchanges. A busy
+    /// call returns code 4 (or an empty result) instead of waiting.
     /// </summary>
     public class ScaleConnector
     {
@@ -21,7 +21,7 @@ namespace CyveVel
         internal bool TransactionDone = true;
         internal bool CheckAutoStatus = true;
         internal bool ScaleConnected = false;
-        internal bool TcpConnectDone = true;
+        internal int TcpConnectDone = 1;
         internal bool GetInvoiceDone = true;
         internal bool AutoGetInvoiceEnabel = false;
         internal bool shownetworkinfo = false;
@@ -75,11 +75,10 @@ namespace CyveVel
             // TcpConnectDone lets one socket exchange run at a time. A second caller gets an empty
             // string at once instead of waiting, so an empty result means either busy,
             // disconnected, failed or no data.
-            if (!TcpConnectDone)
+            if (Interlocked.CompareExchange(ref TcpConnectDone, 0, 1) == 0)
             {
                 return result;
             }
-            TcpConnectDone = false;
             try
             {
                 if (!TcpClient.Connected)
@@ -120,20 +119,20 @@ namespace CyveVel
                         }
                         break;
                     }
-                    // This only fires when the buffer is still empty. A read of zero bytes after
-                    // partial data keeps looping.
-                    if (responseData == "")
+                    // A read of zero bytes means the scale closed the connection; a partial reply
+                    // is dropped and the empty result returned.
+                    if (bytesRead == 0)
                     {
-                        break;
+                        return result;
                     }
                 }
+                ScaleDisconnectCount = 0;
                 return responseData;
             }
             catch (Exception ex)
             {
                 // One failure is tolerated. The second failure in a row marks the scale
-                // disconnected and restarts the count. The count is never reset on success, so any
-                // two failures trigger it.
+                // disconnected and restarts the count. A successful exchange resets the count.
                 ScaleDisconnectCount++;
                 if (ScaleDisconnectCount == 2)
                 {
@@ -145,7 +144,7 @@ namespace CyveVel
             }
             finally
             {
-                TcpConnectDone = true;
+                TcpConnectDone = 1;
             }
         }
 
@@ -153,11 +152,10 @@ namespace CyveVel
         {
             string result = string.Empty;
 
-            if (!TcpConnectDone)
+            if (Interlocked.CompareExchange(ref TcpConnectDone, 0, 1) == 0)
             {
                 return result;
             }
-            TcpConnectDone = false;
             try
             {
                 if (!TcpClient.Connected)
@@ -182,9 +180,10 @@ namespace CyveVel
                         result = System.Text.Encoding.UTF8.GetString(MemoryStream.ToArray());
                         Wbuffer = System.Text.Encoding.UTF8.GetBytes(Command = "UPL\tEND\t\r\n");
                         Stream.Write(Wbuffer, 0, Wbuffer.Length);
+                        ScaleDisconnectCount = 0;
                         break;
                     }
-                    if (responseData == "")
+                    if (bytesRead == 0)
                     {
                         break;
                     }
@@ -204,7 +203,7 @@ namespace CyveVel
             }
             finally
             {
-                TcpConnectDone = true;
+                TcpConnectDone = 1;
             }
         }
 
@@ -216,11 +215,10 @@ namespace CyveVel
         internal int TCPConnectionSendData(string Command, int Timeout)
         {
 
-            if (!TcpConnectDone)
+            if (Interlocked.CompareExchange(ref TcpConnectDone, 0, 1) == 0)
             {
                 return 4;
             }
-            TcpConnectDone = false;
             try
             {
                 if (!TcpClient.Connected)
@@ -229,9 +227,10 @@ namespace CyveVel
                 }
                 byte[] Wbuffer = Encoding.UTF8.GetBytes(Command);
                 Stream.Write(Wbuffer, 0, Wbuffer.Length);
-                // The pause holds TcpConnectDone false, so no other exchange starts while the
+                // The pause keeps TcpConnectDone taken, so no other exchange starts while the
                 // scale processes the command just sent.
                 Thread.Sleep(Timeout);
+                ScaleDisconnectCount = 0;
                 return 0;
             }
             catch (Exception ex)
@@ -247,26 +246,24 @@ namespace CyveVel
             }
             finally
             {
-                TcpConnectDone = true;
+                TcpConnectDone = 1;
             }
 
         }
 
         /// <summary>
         /// Returns 0 when the scale answers with an ASK or TIM reply, and also when another
-        /// exchange is busy, so a busy connection counts as alive. It returns 1 only for a closed
-        /// socket or an unrecognised reply. After an exception it returns the value set so far,
-        /// which is 0.
+        /// exchange is busy, so a busy connection counts as alive. It returns 1 for a closed
+        /// socket, an unrecognised reply, or a write or read that fails or times out.
         /// </summary>
         internal int TCPConnectionCheckStatus(string Command)
         {
-            if (!TcpConnectDone)
+            if (Interlocked.CompareExchange(ref TcpConnectDone, 0, 1) == 0)
             {
                 return 0;
             }
             string responseData = string.Empty;
             int result = 0;
-            TcpConnectDone = false;
             try
             {
                 if (!TcpClient.Connected)
@@ -301,11 +298,11 @@ namespace CyveVel
             catch (Exception ex)
             {
                 CreateErrorLog.InsertErrorLog("TCPConnectionCheckStatus", IP.ToString(), ex.Message);
-                return result;
+                return 1;
             }
             finally
             {
-                TcpConnectDone = true;
+                TcpConnectDone = 1;
             }
         }
 
@@ -338,17 +335,18 @@ namespace CyveVel
         /// <summary>
         /// Runs on its own thread, started by ConnectToScale, and probes every 10 s. On the first
         /// failed probe it stops the loop and disconnects. TransactionDone is forced true first
-        /// because DisconnectFromScale refuses to run while it is false.
+        /// because DisconnectFromScale refuses to run while it is false. It ends without a probe
+        /// once DisconnectFromScale has run, and when a later ConnectToScale has started another.
         /// </summary>
         internal void CheckScaleConnection()
         {
 
-            while (CheckAutoStatus)
+            while (CheckAutoStatus && Connected == Thread.CurrentThread)
             {
                 Thread.Sleep(10000);
                 try
                 {
-                    if (!IsConnected())
+                    if (CheckAutoStatus && !IsConnected())
                     {
                         TransactionDone = true;
                         CheckAutoStatus = false;
@@ -509,8 +507,8 @@ namespace CyveVel
         }
 
         /// <summary>
-        /// A new Ping is made for each check, with a 1 s timeout. Any exception counts as
-        /// unreachable.
+        /// A new Ping is made for each check, with a 1 s timeout, and disposed after it. Any
+        /// exception counts as unreachable.
         /// </summary>
         internal bool CheckNetworkConnection()
         {
@@ -529,6 +527,10 @@ namespace CyveVel
             {
                 CreateErrorLog.InsertErrorLog("CheckNetworkConnection", IP.ToString(), ex.Message);
                 return false;
+            }
+            finally
+            {
+                ping.Dispose();
             }
         }
         
@@ -565,8 +567,8 @@ namespace CyveVel
             
             try
             {
-                // A new client and buffer are created on every connect. On failure the catch
-                // closes them, so a later ConnectToScale starts fresh.
+                // A new client and buffer are created on every connect. On failure the client is
+                // closed, so a later ConnectToScale starts fresh.
                 TcpClient = new TcpClient();
                 MemoryStream = new MemoryStream();
                 TcpClient.ReceiveTimeout = NormalTimeOut;
@@ -578,6 +580,7 @@ namespace CyveVel
                 tempScaleInfo = TCPConnectionGetData("UPL\tINF\t\r\n", "\r\nDWL\tINF", "END\tINF\t\r\n");
                 if (tempScaleInfo == "")
                 {
+                    TcpClient.Close();
                     detail.Result = 5;
                     return detail;
                 }
@@ -662,6 +665,7 @@ namespace CyveVel
                 }
                 else
                 {
+                    TcpClient.Close();
                     detail.Result = 2;
                     return detail;
                 }
@@ -669,6 +673,10 @@ namespace CyveVel
             catch (Exception ex)
             {
                 CreateErrorLog.InsertErrorLog("ConnectToScale", IP.ToString(), ex.Message);
+                // The INF reply may have been accepted before the failure, so the connection and
+                // its monitor are given up as well.
+                ScaleConnected = false;
+                CheckAutoStatus = false;
                 detail.Result = 5;
                 TcpClient.Close();
                 MemoryStream.Close();
@@ -697,6 +705,7 @@ namespace CyveVel
             try
             {
                 ScaleConnected = false;
+                CheckAutoStatus = false;
                 // Polling stops before the socket closes, so a timer tick after this point does
                 // not start a new invoice read on a closed client.
                 CheckLogs.Enabled = false;
@@ -1642,6 +1651,7 @@ namespace CyveVel
             {
                 TransactionDone = true;
                 DisconnectFromScale();
+                ping.Dispose();
             }
             catch (Exception ex)
             {
@@ -2791,9 +2801,9 @@ namespace CyveVel
                     TcpClient.ReceiveTimeout = NormalTimeOut;
                     TcpClient.SendTimeout = NormalTimeOut;
                     int result = TCPConnectionSendData(strsend, 500);
-                    // The clear is resent every second until one write succeeds, for as long as
-                    // sends keep failing.
-                    while (result != 0)
+                    // The clear is resent every second while another exchange holds the socket;
+                    // a closed or failed connection ends it.
+                    while (result == 4)
                     {
                         Thread.Sleep(1000);
                         strsend = "\r\nDWL\tTMS\t\r\n";
@@ -2884,8 +2894,8 @@ namespace CyveVel
                 TcpClient.ReceiveTimeout = NormalTimeOut;
                 TcpClient.SendTimeout = NormalTimeOut;
                 int result = TCPConnectionSendData(strsend, 500);
-                // Like unlocknotify, the reset is retried every second until a send returns 0.
-                while (result != 0)
+                // Like unlocknotify, the reset is retried every second while the socket is busy.
+                while (result == 4)
                 {
                     Thread.Sleep(1000);
                     strsend = "\r\nDWL\tTMS\t\r\n";
