@@ -2,6 +2,7 @@ using System.Collections;
 using System.Drawing.Printing;
 using System;
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace ValneNo
@@ -130,8 +131,7 @@ namespace ValneNo
         }
 
         /// <summary>
-        /// Same layout pass as the other constructor, but with a records title and no footer, and
-        /// TotalPages is not raised to 1 when no page break occurred.
+        /// Same layout pass as the other constructor, but with a records title and no footer.
         /// </summary>
         public DataGridViewPrinter(DataGridView aDataGridView, PrintDocument aPrintDocument
             , bool CenterOnPage, bool WithTitle, string aTitleText, string recordTitle, Font titleFont, Color titleColor, bool WithPaging)
@@ -148,12 +148,12 @@ namespace ValneNo
 
             CurrentPage = 0; //Clear
 
-            ColumnWidth = new int[TheDataGridView.Columns.GetColumnCount(DataGridViewElementStates.Visible)];
+            ColumnWidth = new int[TheDataGridView.Columns.Count];
             ColumnsWidthSum = 0;
             int ColumnWidthSum2 = 0;
             CurrentY = 0;
 
-            DataGridViewColumn[] _Columns = new DataGridViewColumn[TheDataGridView.Columns.GetColumnCount(DataGridViewElementStates.Visible)];
+            DataGridViewColumn[] _Columns = new DataGridViewColumn[TheDataGridView.Columns.Count];
 
 
             // To Get The Full Size Of The Page That Will Be Printed
@@ -174,6 +174,8 @@ namespace ValneNo
 
             // To Get The SUM Width Of Each Column
             int VisibleColumnsCount = TheDataGridView.Columns.GetColumnCount(DataGridViewElementStates.Visible);
+            // The first page starts at column 0
+            PagesArray.Add(0);
             foreach (DataGridViewColumn GridCol in TheDataGridView.Columns)
             {
                 if (GridCol.Visible)
@@ -226,13 +228,13 @@ namespace ValneNo
                 Font _HeaderFont = TheDataGridView.ColumnHeadersDefaultCellStyle.Font;
                 Font _RowFont = TheDataGridView.RowsDefaultCellStyle.Font;
 
-                // The available height is paper height minus top and bottom margins; the header
-                // needs 20 units of it.
-                if ((CurrentY == 0) | (CurrentY + HeaderHeight(g) >= (ThePrintDocument.DefaultPageSettings.PaperSize.Height - ThePrintDocument.DefaultPageSettings.Margins.Top - ThePrintDocument.DefaultPageSettings.Margins.Bottom)))
+                // The available height is the page height (as the page is turned) minus top and
+                // bottom margins; the header needs 20 units of it.
+                if ((CurrentY == 0) | (CurrentY + HeaderHeight(g) >= (ThePrintDocument.DefaultPageSettings.Bounds.Height - ThePrintDocument.DefaultPageSettings.Margins.Top - ThePrintDocument.DefaultPageSettings.Margins.Bottom)))
                 {
                     #region For the First Page Or New Page
 
-                    if ((CurrentY + HeaderHeight(g) >= (ThePrintDocument.DefaultPageSettings.PaperSize.Height - ThePrintDocument.DefaultPageSettings.Margins.Top - ThePrintDocument.DefaultPageSettings.Margins.Bottom)))
+                    if ((CurrentY + HeaderHeight(g) >= (ThePrintDocument.DefaultPageSettings.Bounds.Height - ThePrintDocument.DefaultPageSettings.Margins.Top - ThePrintDocument.DefaultPageSettings.Margins.Bottom)))
                     {
                         // Only moves to a new page when the header would overflow; a fresh page
                         // that starts at CurrentY 0 skips this.
@@ -262,12 +264,12 @@ namespace ValneNo
 
                     #region Row Separator
 
-                    g.DrawLine(new Pen(new SolidBrush(Color.Black))
+                    g.DrawLine(Pens.Black
                         , ThePrintDocument.DefaultPageSettings.Margins.Left
                         , CurrentY
                         , ColumnsWidthSum + ThePrintDocument.DefaultPageSettings.Margins.Left
                         , CurrentY);
-                    g.DrawLine(new Pen(new SolidBrush(Color.Black))
+                    g.DrawLine(Pens.Black
                         , ThePrintDocument.DefaultPageSettings.Margins.Left
                         , CurrentY + HeaderHeight(g) - 5
                         , ColumnsWidthSum + ThePrintDocument.DefaultPageSettings.Margins.Left
@@ -281,7 +283,7 @@ namespace ValneNo
                     // always takes this branch and reserves 35 units even with no text.
                     if (TheRecordsTitleText != null)
                     {
-                        g.DrawString(TheRecordsTitleText, new Font(_HeaderFont.Name, 13, FontStyle.Bold), new SolidBrush(Color.Black),
+                        g.DrawString(TheRecordsTitleText, new Font(_HeaderFont.Name, 13, FontStyle.Bold), Brushes.Black,
                             (int)((ColumnsWidthSum / 2 - g.MeasureString(TheRecordsTitleText, new Font(_HeaderFont.Name,13,FontStyle.Bold)).Width / 2)), CurrentY, new StringFormat());
 
                         CurrentY += 35;
@@ -299,17 +301,19 @@ namespace ValneNo
                     int _NextX = ThePrintDocument.DefaultPageSettings.Margins.Left;
                     foreach (DataGridViewColumn GridCol in TheDataGridView.Columns)
                     {
-                        if (!GridCol.Visible)
+                        // Only the columns of the current column page
+                        if (!GridCol.Visible || GridCol.Index < (int)PagesArray[CurrentPage * 2] || GridCol.Index >= (int)PagesArray[CurrentPage * 2 + 1])
                             continue;
 
-                        g.FillRectangle(new SolidBrush(Color.LightGray), _NextX, CurrentY, ColumnWidth[GridCol.Index],
+                        g.FillRectangle(Brushes.LightGray, _NextX, CurrentY, ColumnWidth[GridCol.Index],
                             HeaderHeight(g));
 
-                        g.DrawRectangle(new Pen(new SolidBrush(Color.Black)), _NextX, CurrentY -2, ColumnWidth[GridCol.Index],
+                        g.DrawRectangle(Pens.Black, _NextX, CurrentY -2, ColumnWidth[GridCol.Index],
                             HeaderHeight(g));
 
 
-                        g.DrawString("" + TheDataGridView.Columns[GridCol.Index].HeaderText, _HeaderFont, new SolidBrush(TheDataGridView.ColumnHeadersDefaultCellStyle.ForeColor), _NextX, CurrentY + 5, new StringFormat());
+                        using (SolidBrush _HeaderBrush = new SolidBrush(TheDataGridView.ColumnHeadersDefaultCellStyle.ForeColor))
+                            g.DrawString("" + TheDataGridView.Columns[GridCol.Index].HeaderText, _HeaderFont, _HeaderBrush, _NextX, CurrentY + 5);
 
                             _NextX += ColumnWidth[GridCol.Index];
                         // Give Left Pading For The Next Coloum Header
@@ -339,11 +343,10 @@ namespace ValneNo
             }
             catch (Exception exc)
             {
-                // Any error is swallowed and the method reports more pages, so a repeated failure
-                // would keep asking for pages.
+                // Any error ends the printing, as a repeated failure would keep asking for pages.
                 string str = exc.Message.ToString();                
             }
-            return true;
+            return false;
         }
 
         #endregion Public Functions
@@ -396,9 +399,10 @@ namespace ValneNo
             // The loop stops when the height overflows or the rows run out.
             while (_RowIndex < TheDataGridView.RowCount)
             {
-                _SumHeight += TheDataGridView.Rows[_RowIndex].Height;
+                // A row prints as tall as its tallest cell (see DrawRows)
+                _SumHeight += TheDataGridView.Columns.Cast<DataGridViewColumn>().Where(c => c.Visible).Max(c => genderRowHeight(g, c.Index, _RowIndex));
 
-                if (CurrentY + _SumHeight > (ThePrintDocument.DefaultPageSettings.PaperSize.Height - ThePrintDocument.DefaultPageSettings.Margins.Top - ThePrintDocument.DefaultPageSettings.Margins.Bottom))
+                if (CurrentY + _SumHeight > (ThePrintDocument.DefaultPageSettings.Bounds.Height - ThePrintDocument.DefaultPageSettings.Margins.Top - ThePrintDocument.DefaultPageSettings.Margins.Bottom))
                 {
 
                     break;
@@ -468,14 +472,14 @@ namespace ValneNo
                     if (_RowIndex != GridRow.Index)
                         continue;
 
-                    RowHeight = GridRow.Height;
+                    // The row is as tall as its tallest cell, as its borders are
+                    RowHeight = TheDataGridView.Columns.Cast<DataGridViewColumn>().Where(c => c.Visible).Max(c => genderRowHeight(g, c.Index, GridRow.Index));
                     #region Printing
                     // Print each value in the current row
                     int _OtherRight = 0;
                     _OtherRight = (PagesArray.Count == 2) ? 0 : 5;
                     int aStartIndex, aEndIndex;
-                    // Start and end columns of the current column page are read here but the loop
-                    // below still draws every visible column.
+                    // Start and end columns of the current column page
                     aStartIndex = (int)PagesArray[CurrentPage * 2];
                     aEndIndex = (int)PagesArray[CurrentPage * 2 + 1];
 
@@ -486,7 +490,7 @@ namespace ValneNo
 
                     foreach (DataGridViewColumn GridCol in TheDataGridView.Columns)
                     {
-                        if (!GridCol.Visible)
+                        if (!GridCol.Visible || GridCol.Index < aStartIndex || GridCol.Index >= aEndIndex)
                             continue;
 
                         #region Find value by column and row
@@ -506,16 +510,14 @@ namespace ValneNo
                         #endregion Find value by column and row
 
                         // Start Drawing
-                        g.DrawRectangle(new Pen(new SolidBrush(Color.Black)), _CurrentX, yBorder, ColumnWidth[GridCol.Index], genderRowHeight(g, GridCol.Index, GridRow.Index));
-                        g.DrawString(strValue, _RowFont, Brushes.Black, _CurrentX, CurrentY, new StringFormat());
+                        g.DrawRectangle(Pens.Black, _CurrentX, yBorder, ColumnWidth[GridCol.Index], RowHeight);
+                        g.DrawString(strValue, _RowFont, Brushes.Black, _CurrentX, CurrentY);
 
                         // Move to the next column
                         _CurrentX += ColumnWidth[GridCol.Index];
                         // Give Left Pading For The Next Cell content
                         _CurrentX += _OtherRight;
                     }
-                    // CurrentY grows by the grid row height, while the border drawn above may be
-                    // taller when the text wraps.
                     CurrentY += RowHeight;
                     #endregion Printing
 
@@ -529,10 +531,12 @@ namespace ValneNo
                     break;
             }
 
-            // Checking for ending
+            // Checking for ending: after the last row, the next column page starts again at the first
             if (_RowIndex == TheDataGridView.RowCount)
             {
-                return false;
+                if (++CurrentPage >= TotalPages)
+                    return false;
+                _RowIndex = 0;
             }
 
 

@@ -1,9 +1,12 @@
 using System;
+using System.Data;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Xunit;
@@ -132,6 +135,23 @@ namespace ValneNo.Tests
                 // Six rows dated 2025 (cairo's Type 3 glyphs make some other numbers unreadable to pdftotext).
                 Assert.Equal(6, Regex.Matches(text, "2025").Count);
                 Assert.Contains("1800.5", text);
+            }
+            // A longer log: each page's stroked cell borders stay on the paper and none overlaps another.
+            app.Ui(() => { DataTable t = app.Field<DataSet>("dorbevikScaleDataSet").Tables["DORBEVIK_Logs"]; for (int i = 0; i < 30; i++) t.ImportRow(t.Rows[0]); });
+            start = File.GetLastWriteTime(pdf());
+            app.Answer<PrintDialog>(d => { });
+            app.Call("btnPrintLogs_Click", null, EventArgs.Empty);
+            Assert.True(app.WaitFor(() => pdf() != null, 60000), "no PDF printed");
+            Encoding latin = Encoding.GetEncoding(28591);
+            Func<double[], double[], int, double> overlap = (a, b, i) => Math.Min(a[i] + a[i + 2], b[i] + b[i + 2]) - Math.Max(a[i], b[i]);
+            foreach (Match page in Regex.Matches(latin.GetString(File.ReadAllBytes(pdf())), "FlateDecode>>\\s*stream\r?\n(.*?)endstream", RegexOptions.Singleline))
+            {
+                byte[] zip = latin.GetBytes(page.Groups[1].Value);
+                double[][] boxes = Regex.Matches(new StreamReader(new DeflateStream(new MemoryStream(zip, 2, zip.Length - 2), CompressionMode.Decompress), latin).ReadToEnd(),
+                    "([-\\d.]+) ([-\\d.]+) ([\\d.]+) ([\\d.]+) re\nS").Cast<Match>()
+                    .Select(m => m.Groups.Cast<Group>().Skip(1).Select(g => double.Parse(g.Value, CultureInfo.InvariantCulture)).ToArray()).ToArray();
+                Assert.NotEmpty(boxes);
+                Assert.DoesNotContain(boxes, a => a[1] < 0 || boxes.Any(b => b != a && overlap(a, b, 0) > 5 && overlap(a, b, 1) > 5));
             }
             Barcode("25004000000999");
             app.AnswerMessageBox();
