@@ -310,29 +310,13 @@ namespace PelroZa
                 // together split lines by unit. The log's Tax float goes into the int column
                 // TaxRtNo, and the log ID goes into Detail.TotalID.
                 SQLReader = " Create trigger [dbo].[InT_Dorbevik_detailU2] on [dbo].[DORBEVIK_Logs] after insert as " +
-                            " declare @ID int;declare @DeviceNo varchar(13); " +
-                            " declare @FID int;declare @TotalPrice float; " +
-                            " declare @PLU int;declare @Amount float; " +
-                            " declare @Unit int;declare @LogType int; " +
-                            " declare @Tax float;declare @UnitPrice float; " +
-                            " declare @SubID int;declare @TotalBarcode varchar(100); " +
-                            " declare @TotalBarcode2 varchar(100); " +
                             " declare @TotalBarcode3 bigint; " +
-                            " declare @TotalID varchar(50);declare @TotalID1 bigint; " +
-                            " declare @TotalID2 varchar(50); " +
+                            " declare @TotalID1 bigint; " +
                             " set @TotalBarcode3=1000000000; " +
                             " set @TotalID1=1000000000000; " +
-                            " select @ID=ID from inserted;select @DeviceNo=DeviceNo from inserted; " +
-                            " select @FID=FID from inserted;select @TotalPrice=TotalPrice from inserted; " +
-                            " select @PLU=PLU from inserted;select @Amount=Amount from inserted; " +
-                            " select @LogType=LogType from inserted;select @Tax=Tax from inserted; " +
-                            " select @UnitPrice=UnitPrice from inserted;select @SubID=SubID from inserted; " +
-                            " select @Unit=Unit from inserted; " +
-                            " set @TotalBarcode2=(@DeviceNo*@TotalBarcode3); " +
-                            " set @TotalBarcode= (25000000000000+@TotalBarcode2+@FID); " +
-                            " set @TotalID2=(@TotalID1*@SubID); " +
-                            " set @TotalID= (2500000000000000+@TotalID2+@TotalBarcode2+@FID); " +
-                            " if @Unit=2 insert into DORBEVIK_Detail (TotalID,TotalBarcode,ItemBarcode,TransNo,PluNo,QTY,Uprice,ActPrice,TaxRtNo,ItemStatus) values(@ID,@TotalBarcode,@TotalID,@SubID,@PLU,@Amount,@UnitPrice,@TotalPrice,@Tax,@LogType); " +
+                            " insert into DORBEVIK_Detail (TotalID,TotalBarcode,ItemBarcode,TransNo,PluNo,QTY,Uprice,ActPrice,TaxRtNo,ItemStatus) " +
+                            " select ID,(25000000000000+DeviceNo*@TotalBarcode3+FID),(2500000000000000+@TotalID1*SubID+DeviceNo*@TotalBarcode3+FID), " +
+                            " SubID,PLU,Amount,UnitPrice,TotalPrice,Tax,LogType from inserted where Unit=2; " +
                             " set ansi_nulls on;set quoted_identifier on;";
             }
 
@@ -341,31 +325,13 @@ namespace PelroZa
                 // This is the same composition as the Unit 2 trigger, but it fires only for Unit 3
                 // (weighed) lines and fills Weight instead of QTY.
                 SQLReader = " Create trigger [dbo].[InT_Dorbevik_detailU3] on [dbo].[DORBEVIK_Logs] after insert as " +
-                            " declare @ID int; " +
-                            " declare @FID int;declare @TotalPrice float; " +
-                            " declare @PLU int;declare @Amount float; " +
-                            " declare @Unit int;declare @LogType int; " +
-                            " declare @Tax float;declare @UnitPrice float; " +
-                            " declare @SubID int;declare @TotalBarcode varchar(100); " +
-                            " declare @TotalBarcode2 varchar(100); " +
                             " declare @TotalBarcode3 bigint; " +
-                            " declare @DeviceNo varchar(13); " +
-                            " declare @TotalID varchar(50);declare @TotalID1 bigint; " +
-                            " declare @TotalID2 varchar(50); " +
+                            " declare @TotalID1 bigint; " +
                             " set @TotalID1=1000000000000; " +
                             " set @TotalBarcode3=1000000000; " +
-                            " select @ID=ID from inserted; " +
-                            " select @FID=FID from inserted; " +
-                            " select @TotalPrice=TotalPrice from inserted;select @PLU=PLU from inserted; " +
-                            " select @Amount=Amount from inserted;select @LogType=LogType from inserted; " +
-                            " select @Tax=Tax from inserted;select @UnitPrice=UnitPrice from inserted; " +
-                            " select @SubID=SubID from inserted;select @Unit=Unit from inserted; " +
-                            " select @DeviceNo=DeviceNo from inserted; " +
-                            " set @TotalBarcode2=(@DeviceNo*@TotalBarcode3); " +
-                            " set @TotalBarcode= (25000000000000+@TotalBarcode2+@FID); " +
-                            " set @TotalID2=(@TotalID1*@SubID); " +
-                            " set @TotalID= (2500000000000000+@TotalID2+@TotalBarcode2+@FID); " +
-                            " if @Unit=3 insert into DORBEVIK_Detail (TotalID,TotalBarcode,ItemBarcode,TransNo,PluNo,Weight,Uprice,ActPrice,TaxRtNo,ItemStatus) values(@ID,@TotalBarcode,@TotalID,@SubID,@PLU,@Amount,@UnitPrice,@TotalPrice,@Tax,@LogType); " +
+                            " insert into DORBEVIK_Detail (TotalID,TotalBarcode,ItemBarcode,TransNo,PluNo,Weight,Uprice,ActPrice,TaxRtNo,ItemStatus) " +
+                            " select ID,(25000000000000+DeviceNo*@TotalBarcode3+FID),(2500000000000000+@TotalID1*SubID+DeviceNo*@TotalBarcode3+FID), " +
+                            " SubID,PLU,Amount,UnitPrice,TotalPrice,Tax,LogType from inserted where Unit=3; " +
                             " set ansi_nulls on;set quoted_identifier on;";
             }
 
@@ -374,25 +340,13 @@ namespace PelroZa
                 // Writes one receipt header per log row, with no Unit filter. DeviceNo is stored
                 // as the int ScaleID, SID as ReceiptNo, SubID as NTrans and Salesman as ClerkNo.
                 SQLReader = " Create trigger [dbo].[InT_Dorbevik_total] on [dbo].[DORBEVIK_Logs] after insert as " +
-                            " declare @ID int;declare @DeviceNo varchar(13); " +
-                            " declare @DateTime datetime;declare @FID int; " +
-                            " declare @SID int;declare @Salesman int; " +
-                            " declare @SubID int;declare @TotalBarcode varchar(100); " +
-                            " declare @TotalBarcode2 varchar(100); " +
                             " declare @TotalBarcode3 bigint; " +
-                            " declare @TotalID varchar(50);declare @TotalID1 bigint; " +
-                            " declare @TotalID2 varchar(50); " +
+                            " declare @TotalID1 bigint; " +
                             " set @TotalBarcode3=1000000000; " +
                             " set @TotalID1=1000000000000 " +
-                            " select @ID=ID from inserted;select @DeviceNo=DeviceNo from inserted; " +
-                            " select @DateTime=DateTime from inserted;select @FID=FID from inserted;" +
-                            " select @SID=SID from inserted;select @Salesman=Salesman from inserted; " +
-                            " select @SubID=SubID from inserted; " +
-                            " set @TotalBarcode2=(@DeviceNo*@TotalBarcode3); " +
-                            " set @TotalBarcode= (25000000000000+@TotalBarcode2+@FID); " +
-                            " set @TotalID2=(@TotalID1*@SubID); " +
-                            " set @TotalID= (2500000000000000+@TotalID2+@TotalBarcode2+@FID); " +
-                            " insert into DORBEVIK_Total (TotalID,ScaleID,SaleDateTime,TotalBarcode,ItemBarcode,ReceiptNo,NTrans,ClerkNo) values(@ID,@DeviceNo,@DateTime,@TotalBarcode,@TotalID,@SID,@SubID,@Salesman); " +
+                            " insert into DORBEVIK_Total (TotalID,ScaleID,SaleDateTime,TotalBarcode,ItemBarcode,ReceiptNo,NTrans,ClerkNo) " +
+                            " select ID,DeviceNo,DateTime,(25000000000000+DeviceNo*@TotalBarcode3+FID),(2500000000000000+@TotalID1*SubID+DeviceNo*@TotalBarcode3+FID), " +
+                            " SID,SubID,Salesman from inserted; " +
                             " set ansi_nulls on;set quoted_identifier on;";
             }
             if (Table == 13)

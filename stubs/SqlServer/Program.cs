@@ -7,7 +7,9 @@
 // IDENTITY(1,1), timestamp (rowversion), ALTER TABLE ADD CONSTRAINT FOREIGN KEY / DEFAULT ... FOR,
 // IF cond statement, sys.triggers with OBJECT_ID, CREATE DATABASE, GETDATE, ISNULL, SCOPE_IDENTITY,
 // TOP n, and AFTER INSERT triggers made of DECLARE / SET @x = / SELECT @x = col FROM inserted /
-// [IF cond] INSERT. DateTime values are stored as sortable text (yyyy-MM-dd HH:mm:ss.fff).
+// [IF cond] INSERT ... VALUES / INSERT ... SELECT ... FROM inserted, run as SQL Server runs them: once per
+// INSERT statement, with the rows it added as inserted (so SELECT @x = col reads one of them).
+// DateTime values are stored as sortable text (yyyy-MM-dd HH:mm:ss.fff).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -514,7 +516,7 @@ static class TSql
                 results.Add(AlterTable(db, Sql(st)));
             else
             {
-                Result r = Run(db, Sql(st), values);
+                Result r = first == "INSERT" ? Insert(db, Sql(st), values) : Run(db, Sql(st), values);
                 if (r.Rows == null && first != "INSERT" && first != "UPDATE" && first != "DELETE")
                     r.Count = -1;
                 results.Add(r);
@@ -715,7 +717,8 @@ static class TSql
     }
 
     /// <summary>An AFTER INSERT trigger whose body declares variables, sets them from inserted or from expressions,
-    /// and inserts rows (optionally under IF): each variable becomes its expression over NEW, converted to its type.</summary>
+    /// and inserts rows (optionally under IF): each variable becomes its expression over inserted (its first row),
+    /// converted to its type. The SQLite trigger of that name never fires; it keeps the body for Insert.</summary>
     static Result CreateTrigger(SqliteConnection db, List<string> st)
     {
         int at = st.FindIndex(x => x.ToUpperInvariant() == "AS");
@@ -739,7 +742,7 @@ static class TSql
             else if ((m = Regex.Match(text, @"^SET (@\w+) = (.*)$", I | RegexOptions.Singleline)).Success)
                 vars[m.Groups[1].Value] = Cast(types, m.Groups[1].Value, Substitute(m.Groups[2].Value, vars));
             else if ((m = Regex.Match(text, @"^SELECT (@\w+) = " + Name + " FROM inserted$", I)).Success)
-                vars[m.Groups[1].Value] = Cast(types, m.Groups[1].Value, "NEW." + m.Groups[2].Value);
+                vars[m.Groups[1].Value] = Cast(types, m.Groups[1].Value, "SELECT " + m.Groups[2].Value + " FROM inserted");
             else if (first == "IF")
                 when = Substitute(Sql(b.Skip(1)), vars);
             else if (first == "INSERT")
@@ -752,8 +755,38 @@ static class TSql
             if (first != "IF")
                 when = null;
         }
-        Exec(db, "CREATE TRIGGER " + head.Groups[1].Value + " AFTER INSERT ON " + head.Groups[2].Value + " BEGIN " + string.Join("; ", actions) + "; END");
+        Exec(db, "CREATE TRIGGER " + head.Groups[1].Value + " AFTER INSERT ON " + head.Groups[2].Value + " WHEN 0 BEGIN SELECT '"
+            + string.Join("; ", actions).Replace("'", "''") + "'; END");
         return new Result();
+    }
+
+    /// <summary>An INSERT, then the body of each trigger of its table once, over a temp table inserted of the rows it
+    /// added; a failing body undoes the INSERT, and last_insert_rowid (SCOPE_IDENTITY) stays the INSERT's.</summary>
+    static Result Insert(SqliteConnection db, string sql, List<KeyValuePair<string, object>> values)
+    {
+        string table = Regex.Match(sql, "^INSERT (?:INTO )?" + Name, I).Groups[1].Value;
+        List<string> bodies = Run(db, "SELECT sql FROM sqlite_master WHERE type = 'trigger' AND tbl_name = " + Literal(table) + " COLLATE NOCASE", null).Rows
+            .Select(x => Regex.Match((string)x[0], " WHEN 0 BEGIN SELECT '(.*)'; END$", RegexOptions.Singleline)).Where(m => m.Success)
+            .Select(m => m.Groups[1].Value.Replace("''", "'")).ToList();
+        if (bodies.Count == 0)
+            return Run(db, sql, values);
+        Exec(db, "SAVEPOINT tsql_insert");
+        try
+        {
+            object before = Run(db, "SELECT IFNULL(MAX(rowid), 0) FROM " + table, null).Rows[0][0];
+            Result r = Run(db, sql, values);
+            object id = Run(db, "SELECT last_insert_rowid()", null).Rows[0][0];
+            Exec(db, "CREATE TEMP TABLE inserted AS SELECT * FROM " + table + " WHERE rowid > " + before);
+            foreach (string body in bodies)
+                Exec(db, body);
+            Exec(db, "DROP TABLE temp.inserted; CREATE TEMP TABLE __identity (x); INSERT INTO __identity (rowid) VALUES (" + id + "); DROP TABLE __identity; RELEASE tsql_insert");
+            return r;
+        }
+        catch
+        {
+            Exec(db, "ROLLBACK TO tsql_insert; RELEASE tsql_insert");
+            throw;
+        }
     }
 
     static string Substitute(string s, Dictionary<string, string> vars)

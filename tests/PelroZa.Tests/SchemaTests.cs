@@ -84,6 +84,21 @@ namespace PelroZa.Tests
         }
 
         [Fact]
+        public void CreateTables_WithTriggers_MultiRowInsertFillsEveryRow()
+        {
+            string cs = TestDb.Create(true, true);
+            // One statement adds lines 1 (pieces), 2 (weighed) and 3 (unit 1) of receipt 5.
+            TestDb.Query(cs, "INSERT INTO DORBEVIK_Logs (DeviceNo, DateTime, FID, SID, Salesman, SubID, TotalPrice, PLU, Class, Dept, Amount, Unit, LogType, Tax, UnitPrice, CoFID, PLUName)"
+                + " VALUES ('12', @Sold, 5, 7, 3, 1, 1000, 42, 1, 1, 2, 2, 0, 9, 500, 0, 'a'), ('12', @Sold, 5, 7, 3, 2, 600, 43, 1, 1, 1.5, 3, 0, 0, 400, 0, 'b'),"
+                + " ('12', @Sold, 5, 7, 3, 3, 100, 44, 1, 1, 1, 1, 0, 0, 100, 0, 'c')", "Sold", Sold);
+            Func<string, string> rows = sql => string.Join(" ", TestDb.Query(cs, sql).Rows.Cast<DataRow>().Select(r => string.Join(":", r.ItemArray)));
+            Assert.Equal("1:12:25012000000005:2501012000000005:7:1:3 2:12:25012000000005:2502012000000005:7:2:3 3:12:25012000000005:2503012000000005:7:3:3",
+                rows("SELECT TotalID, ScaleID, TotalBarcode, ItemBarcode, ReceiptNo, NTrans, ClerkNo FROM DORBEVIK_Total ORDER BY TotalID"));
+            Assert.Equal("1:25012000000005:2501012000000005:1:42:2:0:500:1000:9:0 2:25012000000005:2502012000000005:2:43:0:1.5:400:600:0:0",
+                rows("SELECT TotalID, TotalBarcode, ItemBarcode, TransNo, PluNo, QTY, Weight, Uprice, ActPrice, TaxRtNo, ItemStatus FROM DORBEVIK_Detail ORDER BY TotalID"));
+        }
+
+        [Fact]
         public void DeleteTriggers_RemovesThemAndRepeats()
         {
             string cs = TestDb.Create(true, true);
