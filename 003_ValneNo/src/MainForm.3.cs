@@ -83,9 +83,9 @@ namespace ValneNo
         //ذخیره کردن شعبات
         private void btnSaveStore_Click(object sender, EventArgs e)
         {
-            // Runs on a worker thread, so the grid and message boxes are touched from outside the
-            // UI thread.
-            Thread _Thread = new Thread(new ThreadStart(SaveStore));
+            // The worker thread hands the save to the UI thread, which owns the grid and the
+            // message boxes.
+            Thread _Thread = new Thread(new ThreadStart(() => Invoke(new Action(SaveStore))));
             _Thread.Start();
         }
 
@@ -123,8 +123,8 @@ namespace ValneNo
                         else
                         {
                             MessageBox.Show("مقادیر زیر نمی توانند خالی باشند:\r\n" + Error);
-                            // Rows gathered before the empty code are still saved below, since
-                            // only an empty list blocks the save.
+                            // Rows gathered before the empty code are dropped, so nothing is saved.
+                            StoreDetail.Clear();
                             break;
                         }
                     }
@@ -229,9 +229,9 @@ namespace ValneNo
                                     {
                                         lock (Scales)
                                         {
-                                            // Matches on the new port from the dialog, so a scale
-                                            // whose port was changed is not found.
-                                            _Scale = Scales.Where(x => x.IP.Equals(IPAddress.Parse(IP)) && x.Port == Port).FirstOrDefault();
+                                            // Matches on the port the row held before this dialog;
+                                            // the row takes the new port below.
+                                            _Scale = Scales.Where(x => x.IP.Equals(IPAddress.Parse(IP)) && x.Port == (int)Lv.Cells["Port"].Value).FirstOrDefault();
                                         }
                                         if (_Scale != null)
                                         {
@@ -430,16 +430,16 @@ namespace ValneNo
                     // each branch.
                     if (Filter.ListIP.SelectedIndex != 0 && Filter.ListPLU.SelectedIndex != 0)
                     {
-                        // Selected values go into the filter text unescaped, so a name with a
-                        // quote breaks the expression.
-                        dorbeVik_LogsBindingSource1.Filter = string.Format("Identify LIKE '{0}' AND PLUName LIKE '{1}' AND DateTime >= '{2}' AND DateTime <= '{3}'", _DeviceNo, _PLUName, _BeginDate, _EndDate);
+                        // A quote in the product name is doubled to stay inside the filter's
+                        // string literal.
+                        dorbeVik_LogsBindingSource1.Filter = string.Format("Identify LIKE '{0}' AND PLUName LIKE '{1}' AND DateTime >= '{2}' AND DateTime <= '{3}'", _DeviceNo, _PLUName.Replace("'", "''"), _BeginDate, _EndDate);
                         // The same filter text is kept in LogFilterValue for later use.
-                        LogFilterValue = string.Format("Identify LIKE '{0}' AND PLUName LIKE '{1}' AND DateTime >= '{2}' AND DateTime <= '{3}'", _DeviceNo, _PLUName, _BeginDate, _EndDate);
+                        LogFilterValue = string.Format("Identify LIKE '{0}' AND PLUName LIKE '{1}' AND DateTime >= '{2}' AND DateTime <= '{3}'", _DeviceNo, _PLUName.Replace("'", "''"), _BeginDate, _EndDate);
                     }
                     else if (Filter.ListIP.SelectedIndex == 0 && Filter.ListPLU.SelectedIndex != 0)
                     {
-                        dorbeVik_LogsBindingSource1.Filter = string.Format("PLUName LIKE '{0}' AND DateTime >= '{1}' AND DateTime <= '{2}'", _PLUName, _BeginDate, _EndDate);
-                        LogFilterValue = string.Format("PLUName LIKE '{0}' AND DateTime >= '{1}' AND DateTime <= '{2}'", _PLUName, _BeginDate, _EndDate);
+                        dorbeVik_LogsBindingSource1.Filter = string.Format("PLUName LIKE '{0}' AND DateTime >= '{1}' AND DateTime <= '{2}'", _PLUName.Replace("'", "''"), _BeginDate, _EndDate);
+                        LogFilterValue = string.Format("PLUName LIKE '{0}' AND DateTime >= '{1}' AND DateTime <= '{2}'", _PLUName.Replace("'", "''"), _BeginDate, _EndDate);
                     }
 
                     else if (Filter.ListIP.SelectedIndex != 0 && Filter.ListPLU.SelectedIndex == 0)
@@ -655,9 +655,10 @@ namespace ValneNo
                 // runs.
                 if (_SibeDorbevikDevice != null)
                 {
-                    // These removals run outside the locks that guard other access to the lists.
-                    PlusScales.Remove(_SibeDorbevikDevice);
-                    PlusOnlineScales.Remove(_SibeDorbevikDevice);
+                    lock (PlusScales)
+                        PlusScales.Remove(_SibeDorbevikDevice);
+                    lock (PlusOnlineScales)
+                        PlusOnlineScales.Remove(_SibeDorbevikDevice);
 
                     // The event comes on a device thread; the rows are written on the UI thread.
                     Invoke(new Action(() =>

@@ -552,7 +552,7 @@ namespace ValneNo
                         if (Filter.ShowDialog() == DialogResult.OK)
                         {
                             // The % on both sides makes this a "contains" match on the name.
-                            dorbeVik_ViewPluBindingSource.Filter = string.Format("PluName LIKE '%{0}%'", Filter.txtFilter.Text);
+                            dorbeVik_ViewPluBindingSource.Filter = string.Format("PluName LIKE '%{0}%'", Filter.txtFilter.Text.Replace("'", "''"));
                         }
                     }
                     if (e.ColumnIndex == 8)
@@ -677,7 +677,7 @@ namespace ValneNo
                         Filter.IsNumber = false;
                         if (Filter.ShowDialog() == DialogResult.OK)
                         {
-                            dorbeVik_ViewPluBindingSource.Filter = string.Format("PluName LIKE '%{0}%'", Filter.txtFilter.Text);
+                            dorbeVik_ViewPluBindingSource.Filter = string.Format("PluName LIKE '%{0}%'", Filter.txtFilter.Text.Replace("'", "''"));
                         }
                     }
                 }

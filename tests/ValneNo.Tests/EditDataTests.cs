@@ -141,14 +141,15 @@ namespace ValneNo.Tests
             Assert.EndsWith("ذخیره تمام گروه ها | موفق", Click("btnSaveGroup_Click", "ذخیره تمام گروه ها"));
             Assert.Equal(new object[] { "بی شماره", "" }, app.Query("select ItemClassName, Descriptions from DORBEVIK_ItemClass where ItemClassCode = '5'").Rows[0].ItemArray);
 
-            // The stores before a row without a code are still saved.
+            // A row without a code stops the save: the stores before it are not saved either.
             Type("StoreGridView", -1, "StoreCode", "12");
             Type("StoreGridView", -1, "StoreName", "شعبه دو");
             Assert.Contains("شماره شعبه", ClickMistake("btnSaveStore_Click"));
-            Assert.True(app.WaitFor(() => app.LastLog().EndsWith("ذخیره تمام شعب | موفق")));
-            Assert.Equal("", app.Scalar("select StoreName from DORBEVIK_Store where StoreCode = '12'"));
+            Assert.True(app.WaitFor(() => app.LastLog().EndsWith("شعبه ای برای ذخیره وجود ندارد | ناموفق")));
+            Assert.Empty(app.Query("select * from DORBEVIK_Store where StoreCode = '12'").Rows);
             Type("StoreGridView", Row("StoreGridView", "StoreName", "شعبه دو"), "StoreCode", "13");
             Assert.EndsWith("ذخیره تمام شعب | موفق", Click("btnSaveStore_Click", "ذخیره تمام شعب"));
+            Assert.Equal("", app.Scalar("select StoreName from DORBEVIK_Store where StoreCode = '12'"));
             Assert.Equal("شعبه دو", app.Scalar("select StoreName from DORBEVIK_Store where StoreCode = '13'"));
         }
 
@@ -158,6 +159,9 @@ namespace ValneNo.Tests
             RightClickHeader("ItemGridView", 5, "سیب");
             Assert.Equal("PluName LIKE '%سیب%'", app.Field<BindingSource>("dorbeVik_ViewPluBindingSource").Filter);
             Assert.All(app.Column("ItemGridView", "PluName"), n => Assert.Contains("سیب", n));
+            // A name with an apostrophe is matched as typed.
+            RightClickHeader("ItemGridView", 5, "سیب'");
+            Assert.Empty(app.Column("ItemGridView", "PluName"));
             RightClickHeader("ItemGridView", 2, "7");
             Assert.Equal(new[] { "7" }, app.Column("ItemGridView", "PluNo"));
             Assert.Equal("تعداد کالا: 1", app.Ui(() => app.Field<Label>("LabelPLUCount").Text));
@@ -174,7 +178,7 @@ namespace ValneNo.Tests
         {
             RightClickHeader("KeyItemGridView", 1, "7");
             Assert.Equal(new[] { "7" }, app.Column("KeyItemGridView", "KeyItemPluNo"));
-            RightClickHeader("KeyItemGridView", 3, "ناموجود");
+            RightClickHeader("KeyItemGridView", 3, "نا'موجود");
             Assert.Empty(app.Column("KeyItemGridView", "KeyItemPluNo"));
             app.Ui(() => app.Field<BindingSource>("dorbeVik_ViewPluBindingSource").Filter = "");
         }

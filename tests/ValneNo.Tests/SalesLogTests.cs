@@ -108,6 +108,11 @@ namespace ValneNo.Tests
             app.Answer<LogFilter>(f => dates(f, "2025-01-16", "2025-01-16"));
             app.Call("LogsFilter_Click", null, EventArgs.Empty);
             Assert.Equal(new[] { "سیب", "تخم مرغ", "فروش دستی" }, app.Column("LogsGridView", "LogPLUName").OrderBy(n => n.Length));
+            // A product name with an apostrophe (set in the loaded rows; the refresh reloads them).
+            app.Ui(() => ((System.Data.DataRowView)app.Field<BindingSource>("dorbeVik_LogsBindingSource1")[0])["PLUName"] = "چای 'دبش'");
+            app.Answer<LogFilter>(f => { f.ListPLU.SelectedItem = "چای 'دبش'"; dates(f, "2025-01-01", "2025-01-31"); });
+            app.Call("LogsFilter_Click", null, EventArgs.Empty);
+            Assert.Equal(new[] { "چای 'دبش'" }, app.Column("LogsGridView", "LogPLUName"));
         }
 
         [Fact]

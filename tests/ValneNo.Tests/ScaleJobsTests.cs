@@ -104,11 +104,13 @@ namespace ValneNo.Tests
                 Assert.EndsWith(ip + " | شروع دریافت خودکار فاکتور | " + ok, WaitLog("شروع دریافت", before));
                 Assert.True(polling());
                 Assert.Equal(true, app.Scalar("select AutoGetInvoice from DORBEVIK_Scale where ScaleIP = @p0", ip));
-                ChangeScale(ip, d => d.AutoGetInvoice.Checked = false);
+                // A port changed along with the switch: the connector is the one started on the old port.
+                ChangeScale(ip, d => { d.AutoGetInvoice.Checked = false; d.numPort.Value++; });
                 Assert.EndsWith(ip + " | توقف دریافت خودکار فاکتور | " + ok, WaitLog("توقف دریافت", before));
                 Assert.False(polling());
                 Assert.Equal(new object[] { "ترازو نو", false }, app.Query("select DeviceName, AutoGetInvoice from DORBEVIK_Scale where ScaleIP = @p0", ip).Rows[0].ItemArray);
                 Assert.Equal(new object[] { "ترازو نو", false }, new[] { Cell(ip, "DeviceName"), Cell(ip, "AutoGetInvoice") });
+                ChangeScale(ip, d => d.numPort.Value--);
             }
             Assert.Equal("LS6-3", app.Scalar("select Mac from DORBEVIK_Scale where ScaleIP = @p0", app.Ls6Ip));
             foreach (var bad in new[] { Tuple.Create<Action<ChangeScale>, string>(d => d.numPort.Value = 0, "پورت نامعتبر"), Tuple.Create<Action<ChangeScale>, string>(d => d.numID.Value = 100, "شماره ترازو نامعتبر") })
