@@ -63,10 +63,11 @@ namespace ValneNo
         {
             // Any failure in Excel or in reading the grid is shown as a message box in
             // right-to-left layout. In that case no log entry is written.
+            Excel._Application excel = null;
             try
             {
                 object misValue = System.Reflection.Missing.Value;
-                Excel._Application excel = new Excel.Application();
+                excel = new Excel.Application();
                 Excel._Workbook wb = excel.Workbooks.Add(Type.Missing);
                 Excel._Worksheet ws = null;
                 excel.Visible = false;
@@ -128,8 +129,8 @@ namespace ValneNo
                     }
                 }
 
-                // The workbook is built before the dialog opens. Cancelling discards it, but Quit
-                // and the log entry still run.
+                // The workbook is built before the dialog opens. Cancelling discards it; Quit
+                // still runs, the log entry only for a saved file.
                 SaveFileDialog sfg = new SaveFileDialog();
                 sfg.Filter = "ExcelCode Document(*.xlsx)|*.xlsx";
                 sfg.FileName = "لیست کلیدهای سریع";
@@ -150,15 +151,18 @@ namespace ValneNo
                              System.Reflection.Missing.Value,
                              System.Reflection.Missing.Value,
                              System.Reflection.Missing.Value);
+                    CreateLog("نرم افزار", "ذخیره کلیدهای سریع در فایل اکسل", "موفق");
                 }
-                // Quit is reached only on the normal path. If an exception is thrown earlier, the
-                // hidden Excel instance is not closed here.
-                excel.Quit();
-                CreateLog("نرم افزار", "ذخیره کلیدهای سریع در فایل اکسل", "موفق");
             }
             catch (Exception ex)
             {
                 MessageBox.Show("خطای زیر رخ داده است\n" + ex.Message, "خطا", MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1, MessageBoxOptions.RtlReading);
+            }
+            finally
+            {
+                // The hidden Excel instance is closed on every path, also after an exception.
+                if (excel != null)
+                    excel.Quit();
             }
         }
         #endregion
@@ -170,10 +174,11 @@ namespace ValneNo
         {
             // Same layout as the quick-key export: headers in row 1, data from row 2. The sheet is
             // renamed to the report title.
+            Excel._Application excel = null;
             try
             {
                 object misValue = System.Reflection.Missing.Value;
-                Excel._Application excel = new Excel.Application();
+                excel = new Excel.Application();
                 Excel._Workbook wb = excel.Workbooks.Add(Type.Missing);
                 Excel._Worksheet ws = null;
                 excel.Visible = false;
@@ -199,7 +204,7 @@ namespace ValneNo
                 sfg.Filter = "ExcelCode Document(*.xlsx)|*.xlsx";
                 sfg.FileName = "گزارش فروش";
 
-                // Without OK the file is not written. The log below still records the export.
+                // Without OK the file is not written and no export is logged.
                 if (sfg.ShowDialog() == DialogResult.OK)
                 {
                     wb.SaveAs(sfg.FileName,
@@ -214,13 +219,17 @@ namespace ValneNo
                              System.Reflection.Missing.Value,
                              System.Reflection.Missing.Value,
                              System.Reflection.Missing.Value);
+                    CreateLog("نرم افزار", "ذخیره فاکتورها در فایل اکسل", "موفق");
                 }
-                excel.Quit();
-                CreateLog("نرم افزار", "ذخیره فاکتورها در فایل اکسل", "موفق");
             }
             catch (Exception ex)
             {
                 MessageBox.Show("خطای زیر رخ داده است\n" + ex.Message, "خطا", MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1, MessageBoxOptions.RtlReading);
+            }
+            finally
+            {
+                if (excel != null)
+                    excel.Quit();
             }
         }
         #endregion
@@ -238,6 +247,8 @@ namespace ValneNo
             }
             else
             {
+                // Cleared before the worker starts, so a second quick click is refused.
+                SavePluDone = false;
                 // LannoBexMode picks the routine. SavePlusHyper always requires a group, looks up
                 // old prices by IndexBarcode and stores through InsertSavePLUsHyper. SavePlus
                 // looks up old prices by PluNo and stores through InsertSavePLUs.
@@ -263,8 +274,8 @@ namespace ValneNo
         {
             try
             {
-            // The flag is cleared here, inside the worker thread, not in the click handler. The
-            // finally block below restores it on every exit path, including the early return.
+            // The flag is cleared in the click handler and again here. The finally block below
+            // restores it on every exit path, including the early return.
             SavePluDone = false;
             ValneNoetting st = new ValneNoetting();
             PelroZa.PelroZa sadrconnection = new PelroZa.PelroZa(ValneNoetting.Default.ConnectionString);
@@ -646,6 +657,7 @@ namespace ValneNo
             }
             else
             {
+                SaveHotkeyDone = false;
                 Thread thr = new Thread(SaveHotKey);
                 thr.Start();
             }

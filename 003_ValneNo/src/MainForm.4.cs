@@ -178,6 +178,8 @@ namespace ValneNo
                 ValneNoetting setting = new ValneNoetting();
                 // The last argument is the inverse of InsertWithTrigger.
                 int res = sql.InsertInvoiceItemPlus(records, ip, setting.ConvertToToman, setting.WorkWithHoloo, !setting.InsertWithTrigger);
+                // Each batch runs on a thread of its own: one batch at a time reads and sets PlusFID.
+                lock (PlusScales)
                 foreach (var item in records)
                 {
                     if (res == 0)
@@ -249,6 +251,9 @@ namespace ValneNo
 
                 // Every row needs non-null PlusID, IP and Group cells. If a device ID appears on
                 // several rows, its products are inserted once per row.
+                // The event comes on a device thread; the rows are read on the UI thread.
+                Invoke(new Action(() =>
+                {
                 foreach (DataGridViewRow row in ScaleGridView.Rows)
                 {
                     string PlusID = row.Cells["PlusID"].Value.ToString();
@@ -257,8 +262,6 @@ namespace ValneNo
 
                     if (PlusID == device.ID)
                     {
-                        // The insert runs on the calling thread. Only the grid refresh below is
-                        // marshalled to the UI thread.
                         sql.InsertGetPLUsPlus(device.PLU_SET, gname);
                         this.BeginInvoke(new Action(() =>
                         {
@@ -271,6 +274,7 @@ namespace ValneNo
 
                     }
                 }
+                }));
             }
             catch (Exception ex)
             {
@@ -806,7 +810,17 @@ namespace ValneNo
                                         // The flag is set before the update starts, so a second
                                         // click during the transfer is rejected.
                                         PlusScaleUpdate = true;
-                                        ccon.UpdateFirmeware(Fdata);
+                                        try
+                                        {
+                                            ccon.UpdateFirmeware(Fdata);
+                                        }
+                                        catch
+                                        {
+                                            // A call that fails gets no confirmation to clear the flag.
+                                            PlusScaleUpdate = false;
+                                            TaskProgressBar.Visible = false;
+                                            throw;
+                                        }
                                     }
                                     else
                                         MessageBox.Show("ترازو آنلاین نیست", "خطا", MessageBoxButtons.OK, MessageBoxIcon.Error);

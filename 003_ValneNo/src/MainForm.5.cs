@@ -371,9 +371,9 @@ namespace ValneNo
     /// </summary>
     private void DeleteAllPLU(string ip, int port,bool autoget)
     {
+      ScaleConnector getscale = null;
       try
       {
-        ScaleConnector getscale = null;
         // Scales is shared with other threads. The lock covers only the lookup; the found
         // connector is used after the lock is released.
         lock (Scales)
@@ -390,18 +390,18 @@ namespace ValneNo
           Thread.Sleep(1000);
           int result = getscale.DeleteAllPlu();
           Thread.Sleep(10000);
-          // Polling is restarted under the same flag that stopped it, so a scale that was not
-          // polling before the delete is never started here.
-          if (autoget) getscale.StartGetInvoice();
-          if (result == 0)
-          {
-            CreateLog(getscale.IP.ToString(), "حذف تمام کالاها", ErrorStrings.GetError(result));
-          }
+          CreateLog(getscale.IP.ToString(), "حذف تمام کالاها", ErrorStrings.GetError(result));
         }
       }
       catch (Exception deleteplusthislsg)
       {
         CreateError.InsertErrorLog("DeleteAllPLU", deleteplusthislsg.Message);
+      }
+      finally
+      {
+        // Polling is restarted under the same flag that stopped it, so a scale that was not
+        // polling before the delete is never started here; also after an exception.
+        if (autoget && getscale != null) getscale.StartGetInvoice();
       }
     }
 

@@ -27,9 +27,9 @@ namespace ValneNo
         private void GetScaleInvoiceAclas(string ip, string group, bool autoget)
         {
 
+            TeldaVo.ScaleConnector Connector = null;
             try
             {
-                TeldaVo.ScaleConnector Connector = null;
                 PelroZa.PelroZa dorbevik = new PelroZa.PelroZa(ValneNoetting.Default.ConnectionString);
                 ValneNoetting sadrsetting = new ValneNoetting();
                 // The connector lists are shared with other threads, so the lookup runs under the
@@ -110,16 +110,18 @@ namespace ValneNo
                         result = dorbevik.InsertInvoiceAclas(item, sadrsetting.WorkWithHoloo, !sadrsetting.InsertWithTrigger);
                         CreateLog(Connector.IP.ToString(), "ذخیره فاکتورها در پایگاه داده", Result.GetResult(result));
                     }
-                    // If an exception is thrown above, this restart is skipped and automatic
-                    // collection stays stopped until something else starts it.
-                    if (autoget)
-                        Connector.StartGetInvoice();
                 }
 
             }
             catch (Exception ex)
             {
                 CreateError.InsertErrorLog("GetScaleInvoiceAclas", ex.Message);
+            }
+            finally
+            {
+                // Collection stopped for this request starts again, also after an exception.
+                if (autoget && Connector != null)
+                    Connector.StartGetInvoice();
             }
         }
 
@@ -218,9 +220,9 @@ namespace ValneNo
         private void GetPlu(string ip, string group, int port, bool autoget)
         {
 
+            CyveVel.ScaleConnector Connector = null;
             try
             {
-                CyveVel.ScaleConnector Connector = null;
                 PelroZa.PelroZa dorbevik = new PelroZa.PelroZa(ValneNoetting.Default.ConnectionString);
                 lock (Scales)
                 {
@@ -256,8 +258,6 @@ namespace ValneNo
                         }));
                         CreateLog(Connector.IP.ToString(), "ذخیره کالاها در پایگاه داده", Result.GetResult(result));
                     }
-                    if (autoget)
-                        Connector.StartGetInvoice();
                 }
 
 
@@ -265,6 +265,11 @@ namespace ValneNo
             catch (Exception ex)
             {
                 CreateError.InsertErrorLog("GetPlu", ex.Message);
+            }
+            finally
+            {
+                if (autoget && Connector != null)
+                    Connector.StartGetInvoice();
             }
         }
 
@@ -304,9 +309,9 @@ namespace ValneNo
         private void GetPluAclas(string ip, string group, int port, bool autoget)
         {
 
+            TeldaVo.ScaleConnector Connector = null;
             try
             {
-                TeldaVo.ScaleConnector Connector = null;
                 PelroZa.PelroZa dorbevik = new PelroZa.PelroZa(ValneNoetting.Default.ConnectionString);
                 lock (AclasScales)
                 {
@@ -336,8 +341,6 @@ namespace ValneNo
                         }));
                         CreateLog(Connector.IP.ToString(), "ذخیره کالاها در پایگاه داده", Result.GetResult(result));
                     }
-                    if (autoget)
-                        Connector.StartGetInvoice();
                 }
 
 
@@ -345,6 +348,11 @@ namespace ValneNo
             catch (Exception ex)
             {
                 CreateError.InsertErrorLog("GetPluAclas", ex.Message);
+            }
+            finally
+            {
+                if (autoget && Connector != null)
+                    Connector.StartGetInvoice();
             }
         }
 
@@ -438,9 +446,9 @@ namespace ValneNo
         private void GetHotkey(string ip, string group, int port, bool autoget)
         {
 
+            CyveVel.ScaleConnector Connector = null;
             try
             {
-                CyveVel.ScaleConnector Connector = null;
                 PelroZa.PelroZa dorbevik = new PelroZa.PelroZa(ValneNoetting.Default.ConnectionString);
                 lock (Scales)
                 {
@@ -464,8 +472,6 @@ namespace ValneNo
                         result = dorbevik.InsertHotKeys(hotkey, group);
                         CreateLog(Connector.IP.ToString(), "ذخیره کلیدهای سریع در پایگاه داده", Result.GetResult(result));
                     }
-                    if (autoget)
-                        Connector.StartGetInvoice();
                 }
 
 
@@ -473,6 +479,11 @@ namespace ValneNo
             catch (Exception ex)
             {
                 CreateError.InsertErrorLog("GetHotkey", ex.Message);
+            }
+            finally
+            {
+                if (autoget && Connector != null)
+                    Connector.StartGetInvoice();
             }
         }
 
@@ -483,9 +494,9 @@ namespace ValneNo
         private void GetHotKeyAclas(string ip, string group, int port, bool autoget)
         {
 
+            TeldaVo.ScaleConnector Connector = null;
             try
             {
-                TeldaVo.ScaleConnector Connector = null;
                 PelroZa.PelroZa dorbevik = new PelroZa.PelroZa(ValneNoetting.Default.ConnectionString);
                 lock (AclasScales)
                 {
@@ -509,8 +520,6 @@ namespace ValneNo
                         result = dorbevik.InsertHotKeysAclas(hotkey, group, false);
                         CreateLog(Connector.IP.ToString(), "ذخیره کلیدهای سریع در پایگاه داده", Result.GetResult(result));
                     }
-                    if (autoget)
-                        Connector.StartGetInvoice();
                 }
 
 
@@ -518,6 +527,11 @@ namespace ValneNo
             catch (Exception ex)
             {
                 CreateError.InsertErrorLog("GetHotKeyAclas", ex.Message);
+            }
+            finally
+            {
+                if (autoget && Connector != null)
+                    Connector.StartGetInvoice();
             }
         }
 
@@ -617,9 +631,9 @@ namespace ValneNo
         private void GetSpecs(string ip, int group, int port, bool autoget)
         {
 
+            CyveVel.ScaleConnector Connector = null;
             try
             {
-                CyveVel.ScaleConnector Connector = null;
                 lock (Scales)
                 {
                     Connector = Scales.Where(x => x.IP.Equals(IPAddress.Parse(ip)) && x.Port == port).FirstOrDefault();
@@ -651,8 +665,6 @@ namespace ValneNo
                         }));
 
                     }
-                    if (autoget)
-                        Connector.StartGetInvoice();
 
                 }
 
@@ -661,6 +673,11 @@ namespace ValneNo
             catch (Exception ex)
             {
                 CreateError.InsertErrorLog("GetSpecs", ex.Message);
+            }
+            finally
+            {
+                if (autoget && Connector != null)
+                    Connector.StartGetInvoice();
             }
         }
 
@@ -702,9 +719,9 @@ namespace ValneNo
         private void GetSpecAclas(string ip,  bool autoget)
         {
 
+            TeldaVo.ScaleConnector Connector = null;
             try
             {
-                TeldaVo.ScaleConnector Connector = null;
                 PelroZa.PelroZa dorbevik = new PelroZa.PelroZa(ValneNoetting.Default.ConnectionString);
                 lock (AclasScales)
                 {
@@ -721,9 +738,7 @@ namespace ValneNo
                     {
                         result = record.Result;
                     }
-                    // The result code is turned into text with the other scale family's error
-                    // table, so Aclas codes are shown with that table's wording.
-                    CreateLog(Connector.IP.ToString(), "دریافت پارامترها", CyveVel.ErrorStrings.GetError(result));
+                    CreateLog(Connector.IP.ToString(), "دریافت پارامترها", TeldaVo.ErrorStrings.GetError(result));
 
                     if (result == 0)
                     {
@@ -737,8 +752,6 @@ namespace ValneNo
                             }
                         }));
                     }
-                    if (autoget)
-                        Connector.StartGetInvoice();
                 }
 
 
@@ -746,6 +759,11 @@ namespace ValneNo
             catch (Exception ex)
             {
                 CreateError.InsertErrorLog("GetSpecAclas", ex.Message);
+            }
+            finally
+            {
+                if (autoget && Connector != null)
+                    Connector.StartGetInvoice();
             }
         }
         /// <summary>
@@ -831,9 +849,9 @@ namespace ValneNo
         /// </summary>
         private void GetTexts(string ip, int port, bool autoget)
         {
+            CyveVel.ScaleConnector Connector = null;
             try
             {
-                CyveVel.ScaleConnector Connector = null;
                 lock (Scales)
                 {
                     Connector = Scales.Where(x => x.IP.Equals(IPAddress.Parse(ip)) && x.Port == port).FirstOrDefault();
@@ -864,8 +882,6 @@ namespace ValneNo
                             TextGridView.Rows.Add("متن 8", text.Text8, ip);
                         }));
                     }
-                    if (autoget)
-                        Connector.StartGetInvoice();
 
                 }
 
@@ -874,6 +890,11 @@ namespace ValneNo
             catch (Exception ex)
             {
                 CreateError.InsertErrorLog("GetTexts", ex.Message);
+            }
+            finally
+            {
+                if (autoget && Connector != null)
+                    Connector.StartGetInvoice();
             }
         }
 
@@ -910,9 +931,9 @@ namespace ValneNo
         private void GetTextAclas(string ip, bool autoget)
         {
 
+            TeldaVo.ScaleConnector Connector = null;
             try
             {
-                TeldaVo.ScaleConnector Connector = null;
                 PelroZa.PelroZa dorbevik = new PelroZa.PelroZa(ValneNoetting.Default.ConnectionString);
                 lock (AclasScales)
                 {
@@ -938,8 +959,6 @@ namespace ValneNo
                             TextGridView.Rows.Add("متن نمایشگر", text.LCDText, ip);
                         }));
                     }
-                    if (autoget)
-                        Connector.StartGetInvoice();
                 }
 
 
@@ -947,6 +966,11 @@ namespace ValneNo
             catch (Exception ex)
             {
                 CreateError.InsertErrorLog("GetTextAclas", ex.Message);
+            }
+            finally
+            {
+                if (autoget && Connector != null)
+                    Connector.StartGetInvoice();
             }
         }
 

@@ -160,6 +160,18 @@ namespace ValneNo.Tests
             Read("GetSpec_Click", app.Ls6Ip);
             Assert.Equal(new[] { "DotCount|3|" + app.Ls6Ip + "|", "PaperType|1|" + app.Ls6Ip + "|" }, GridOf("SpecGridView", app.Ls6Ip));
             Assert.Equal("", app.Ui(() => app.Field<DataGridViewColumn>("SpecValue").DefaultCellStyle.Format));
+            // An LS6 scale that stopped answering is reported with the LS6 wording.
+            string file = app.ScaleFile("LS6");
+            File.Move(file, file + ".off");
+            try
+            {
+                Read("GetSpec_Click", app.Ls6Ip);
+                Assert.True(app.WaitFor(() => app.LastLog() == app.Ls6Ip + " | دریافت پارامترها | " + TeldaVo.ErrorStrings.GetError(3)), app.LastLog());
+            }
+            finally
+            {
+                File.Move(file + ".off", file);
+            }
 
             // PLUS: the reply to Get_Parameters is read as the full settings list (On_Parameters_Update).
             File.WriteAllText(app.ScaleFile("PLUS"), "ID PLUS-4\nPARAM ScaleID=4\nPARAM Markat=فروشگاه نمونه\n");

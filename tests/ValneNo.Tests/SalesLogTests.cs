@@ -178,9 +178,11 @@ namespace ValneNo.Tests
             Assert.StartsWith("ردیف|زمان|آی پی|شماره ترازو|نام کالا|قیمت واحد|مقدار|قیمت کل", rows[0]);
             Assert.Contains(rows, r => r.EndsWith(app.LsgIp + "|1|سیب|3601|0.5|1800.5|1|0|1"));
             File.Delete(file);
+            int logs = app.Logs().Length;
             app.Answer<SaveFileDialog>(d => d.FileName = file, DialogResult.Cancel);
             app.Call("btnExportInvoiceToExcel_Click", null, EventArgs.Empty);
             Assert.False(File.Exists(file));
+            Assert.Equal(logs, app.Logs().Length);
         }
 
         [Fact]

@@ -88,6 +88,10 @@ namespace ValneNo.Tests
             });
             Assert.Equal("0|7|3|0", export("one").Last());
             Assert.EndsWith("ذخیره کلیدهای سریع در فایل اکسل | موفق", app.LastLog());
+            int logs = app.Logs().Length;
+            app.Answer<SaveFileDialog>(d => d.FileName = Path.Combine(app.Dir, "none.xlsx"), DialogResult.Cancel);
+            app.Call("btnExportExcelKey_Click", null, EventArgs.Empty);
+            Assert.Equal(logs, app.Logs().Length);
         }
 
         [Fact]
@@ -256,6 +260,12 @@ namespace ValneNo.Tests
                 Assert.EndsWith(app.LsgIp + " | حذف تمام کالاها | " + Ok, WaitLog("حذف تمام کالاها", before));
             }
             Assert.DoesNotContain(File.ReadAllLines(file), l => l.StartsWith("PLU"));
+            // A second click while the first delete runs meets a busy scale, and is logged so.
+            int from = app.Logs().Length;
+            rightClick();
+            rightClick();
+            WaitLog("حذف تمام کالاها | " + Ok, from);
+            Assert.Contains(app.LsgIp + " | حذف تمام کالاها | " + CyveVel.ErrorStrings.GetError(4), app.Logs().Skip(from));
         }
     }
 }
