@@ -761,8 +761,9 @@ namespace ValneNo
         private void btnSaveGroup_Click(object sender, EventArgs e)
         {
             // Unlike the product and quick-key saves, no busy flag is checked here. Each click
-            // starts another SaveGroup thread.
-            Thread th = new Thread(SaveGroup);
+            // starts another thread, which hands the save to the UI thread, which owns the grid
+            // and the message boxes.
+            Thread th = new Thread(() => Invoke(new Action(SaveGroup)));
             th.Start();
         }
         #endregion

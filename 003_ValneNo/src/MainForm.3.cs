@@ -699,6 +699,9 @@ namespace ValneNo
             {
                 PelroZa.PelroZa MyConnection = new PelroZa.PelroZa(ValneNoetting.Default.ConnectionString);
                 ValneNoetting MySetting = new ValneNoetting();
+                // The event comes on a device thread; the rows are read on the UI thread.
+                Invoke(new Action(() =>
+                {
                 foreach (DataGridViewRow Lv in ScaleGridView.Rows)
                 {
                     string _ID = Lv.Cells["PlusID"].Value.ToString();
@@ -719,6 +722,7 @@ namespace ValneNo
                         PlusBusyScales.Remove(device);
                     }
                 }
+                }));
 
                 CreateLog(GetIP(device.ClientIP), "بروزرسانی کالاها", CyveVel.ErrorStrings.GetError(0));
             }

@@ -848,9 +848,9 @@ namespace ValneNo
         /// </summary>
         private void SendFile(string ip, int port, string Data, bool autoget)
         {
+            CyveVel.ScaleConnector scale = null;
             try
             {
-                CyveVel.ScaleConnector scale = null;
                 lock (Scales)
                 {
                     scale = Scales.Where(x => x.IP.Equals(IPAddress.Parse(ip)) && x.Port == port).FirstOrDefault();
@@ -864,8 +864,6 @@ namespace ValneNo
                     Thread.Sleep(1000);
                     int res = scale.SendData(Data);
                     CreateLog(scale.IP.ToString(), "ارسال فایل", CyveVel.ErrorStrings.GetError(res));
-                    if (autoget)
-                        scale.StartGetInvoice();
                 }
                 else
                 {
@@ -877,6 +875,12 @@ namespace ValneNo
                 CreateError.InsertErrorLog("SendFile", ex.Message);
                 return;
             }
+            finally
+            {
+                // Polling stopped for the send starts again, also after an exception.
+                if (autoget && scale != null)
+                    scale.StartGetInvoice();
+            }
         }
 
         /// <summary>
@@ -885,9 +889,9 @@ namespace ValneNo
         /// </summary>
         private void SendFileAclas(string ip, string path, int number, bool autoget)
         {
+            TeldaVo.ScaleConnector scale = null;
             try
             {
-                TeldaVo.ScaleConnector scale = null;
                 lock (AclasScales)
                 {
                     scale = AclasScales.Where(x => x.IP.Equals(IPAddress.Parse(ip))).FirstOrDefault();
@@ -900,8 +904,6 @@ namespace ValneNo
                     Thread.Sleep(2000);
                     int res = scale.SendLabelFormat(path, number);
                     CreateLog(scale.IP.ToString(), "ارسال فایل", TeldaVo.ErrorStrings.GetError(res));
-                    if (autoget)
-                        scale.StartGetInvoice();
                 }
                 else
                 {
@@ -912,6 +914,12 @@ namespace ValneNo
             {
                 CreateError.InsertErrorLog("SendFileAclas", ex.Message);
                 return;
+            }
+            finally
+            {
+                // Polling stopped for the send starts again, also after an exception.
+                if (autoget && scale != null)
+                    scale.StartGetInvoice();
             }
         }
 

@@ -376,9 +376,10 @@ namespace ValneNo
         /// <summary>Writes the changed prices to an .xlsx in the PriceLog folder beside the program.</summary>
         private void AutoExportPriceChangeLog(List<PelroZa.PriceLogDetail> details)
         {
+            Excel._Application excel = null;
             try
             {
-                Excel._Application excel = new Excel.Application();
+                excel = new Excel.Application();
                 Excel._Workbook wb = excel.Workbooks.Add(Type.Missing);
                 Excel._Worksheet ws = (Excel.Worksheet)wb.ActiveSheet;
                 ws.Name = "سوابق تغییر قیمت";
@@ -397,12 +398,16 @@ namespace ValneNo
                 string file = Path.Combine(folder, "تغییر قیمت " + DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss-fff", CultureInfo.InvariantCulture) + ".xlsx");
                 object m = System.Reflection.Missing.Value;
                 wb.SaveAs(file, m, m, m, m, m, Excel.XlSaveAsAccessMode.xlExclusive, m, m, m, m, m);
-                excel.Quit();
                 CreateLog("نرم افزار", "ذخیره خودکار سوابق تغییر قیمت در فایل اکسل", "موفق");
             }
             catch (Exception ex)
             {
                 CreateError.InsertErrorLog("AutoExportPriceChangeLog", ex.Message);
+            }
+            finally
+            {
+                if (excel != null)
+                    excel.Quit();
             }
         }
 

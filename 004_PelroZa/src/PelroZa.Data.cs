@@ -429,8 +429,7 @@ namespace PelroZa
                 bool duplicate = false;
                 foreach (var row in rows)
                 {
-                    // Counted first: an INSERT ... WHERE NOT EXISTS that adds no row still fires the
-                    // Total trigger, which then fails on a NULL TotalID.
+                    // Counted first, so a line already stored is skipped and reported as a duplicate.
                     if (Convert.ToInt32(Scalar(con, tr, "SELECT COUNT(*) FROM DORBEVIK_Logs WHERE DeviceNo = @DeviceNo AND FID = @FID AND SubID = @SubID", row)) > 0)
                     {
                         duplicate = true;
