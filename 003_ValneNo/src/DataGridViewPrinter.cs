@@ -399,8 +399,7 @@ namespace ValneNo
             // The loop stops when the height overflows or the rows run out.
             while (_RowIndex < TheDataGridView.RowCount)
             {
-                // A row prints as tall as its tallest cell (see DrawRows)
-                _SumHeight += TheDataGridView.Columns.Cast<DataGridViewColumn>().Where(c => c.Visible).Max(c => genderRowHeight(g, c.Index, _RowIndex));
+                _SumHeight += PrintedRowHeight(g, _RowIndex);
 
                 if (CurrentY + _SumHeight > (ThePrintDocument.DefaultPageSettings.Bounds.Height - ThePrintDocument.DefaultPageSettings.Margins.Top - ThePrintDocument.DefaultPageSettings.Margins.Bottom))
                 {
@@ -472,8 +471,7 @@ namespace ValneNo
                     if (_RowIndex != GridRow.Index)
                         continue;
 
-                    // The row is as tall as its tallest cell, as its borders are
-                    RowHeight = TheDataGridView.Columns.Cast<DataGridViewColumn>().Where(c => c.Visible).Max(c => genderRowHeight(g, c.Index, GridRow.Index));
+                    RowHeight = PrintedRowHeight(g, GridRow.Index);
                     #region Printing
                     // Print each value in the current row
                     int _OtherRight = 0;
@@ -559,6 +557,14 @@ namespace ValneNo
                 ColumnWidth[columnIndex] - (2*ColumnWidth[columnIndex] / 10) ).Height + 10;
 
             return Math.Max(rawHeight, TheDataGridView.Rows[rowIndex].Height);
+        }
+
+        /// <summary>
+        /// A printed row is as tall as its tallest visible cell, for its borders and the step down the page.
+        /// </summary>
+        private int PrintedRowHeight(Graphics g, int rowIndex)
+        {
+            return TheDataGridView.Columns.Cast<DataGridViewColumn>().Where(c => c.Visible).Max(c => genderRowHeight(g, c.Index, rowIndex));
         }
 
         #endregion Private Methods

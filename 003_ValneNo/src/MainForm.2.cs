@@ -52,8 +52,8 @@ namespace ValneNo
         /// </summary>
         private bool SavePluDone=true;
         /// <summary>
-        /// Same rule as SavePluDone, but for the quick-key save. SaveHotKey clears it on entry and
-        /// sets it again in finally.
+        /// Same rule as SavePluDone, but for the quick-key save. btnSaveKeyAssign_Click clears it
+        /// and SaveHotKey sets it again in finally.
         /// </summary>
         private bool SaveHotkeyDone=true;
 
@@ -274,9 +274,8 @@ namespace ValneNo
         {
             try
             {
-            // The flag is cleared in the click handler and again here. The finally block below
-            // restores it on every exit path, including the early return.
-            SavePluDone = false;
+            // The click handler cleared the flag. The finally block below restores it on every
+            // exit path, including the early return.
             ValneNoetting st = new ValneNoetting();
             PelroZa.PelroZa sadrconnection = new PelroZa.PelroZa(ValneNoetting.Default.ConnectionString);
             List<CyveVel.PluItems> Dorbevik = new List<CyveVel.PluItems>();
@@ -479,7 +478,6 @@ namespace ValneNo
         {
             try
             {
-            SavePluDone = false;
             ValneNoetting st = new ValneNoetting();
             PelroZa.PelroZa sadrconnection = new PelroZa.PelroZa(ValneNoetting.Default.ConnectionString);
             List<CyveVel.PluItems> Dorbevik = new List<CyveVel.PluItems>();
@@ -671,7 +669,6 @@ namespace ValneNo
         {
             try
             {
-                SaveHotkeyDone = false;
                 //###########
                 PelroZa.PelroZa sadrconnection = new PelroZa.PelroZa(ValneNoetting.Default.ConnectionString);
                 ValneNoetting st = new ValneNoetting();
@@ -760,11 +757,9 @@ namespace ValneNo
         #region btnSaveGroup_Click : save groups
         private void btnSaveGroup_Click(object sender, EventArgs e)
         {
-            // Unlike the product and quick-key saves, no busy flag is checked here. Each click
-            // starts another thread, which hands the save to the UI thread, which owns the grid
-            // and the message boxes.
-            Thread th = new Thread(() => Invoke(new Action(SaveGroup)));
-            th.Start();
+            // Unlike the product and quick-key saves, no busy flag is checked here. The save runs
+            // on the UI thread, which owns the grid and the message boxes, after this click.
+            BeginInvoke(new Action(SaveGroup));
         }
         #endregion
         //#############################################

@@ -83,10 +83,9 @@ namespace ValneNo
         //ذخیره کردن شعبات
         private void btnSaveStore_Click(object sender, EventArgs e)
         {
-            // The worker thread hands the save to the UI thread, which owns the grid and the
-            // message boxes.
-            Thread _Thread = new Thread(new ThreadStart(() => Invoke(new Action(SaveStore))));
-            _Thread.Start();
+            // The save runs on the UI thread, which owns the grid and the message boxes, after
+            // this click.
+            BeginInvoke(new Action(SaveStore));
         }
 
         private void SaveStore()
