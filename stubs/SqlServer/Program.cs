@@ -6,9 +6,8 @@
 // batches without semicolons, [brackets], dbo., SET options, ON [PRIMARY], CLUSTERED, WITH (...),
 // IDENTITY(1,1), timestamp (rowversion), ALTER TABLE ADD CONSTRAINT FOREIGN KEY / DEFAULT ... FOR,
 // IF cond statement, sys.triggers with OBJECT_ID, CREATE DATABASE, GETDATE, ISNULL, SCOPE_IDENTITY,
-// TOP n, and AFTER INSERT triggers made of DECLARE / SET @x = / SELECT @x = col FROM inserted /
-// [IF cond] INSERT ... VALUES / INSERT ... SELECT ... FROM inserted, run as SQL Server runs them: once per
-// INSERT statement, with the rows it added as inserted (so SELECT @x = col reads one of them).
+// TOP n, and AFTER INSERT triggers made of DECLARE / SET @x = / INSERT ... SELECT ... FROM inserted,
+// run as SQL Server runs them: once per INSERT statement, with the rows it added as inserted.
 // DateTime values are stored as sortable text (yyyy-MM-dd HH:mm:ss.fff).
 using System;
 using System.Collections.Generic;
@@ -716,9 +715,9 @@ static class TSql
         }
     }
 
-    /// <summary>An AFTER INSERT trigger whose body declares variables, sets them from inserted or from expressions,
-    /// and inserts rows (optionally under IF): each variable becomes its expression over inserted (its first row),
-    /// converted to its type. The SQLite trigger of that name never fires; it keeps the body for Insert.</summary>
+    /// <summary>An AFTER INSERT trigger whose body declares variables, sets them from expressions and inserts rows
+    /// selected from inserted: each variable becomes its expression, converted to its type. The SQLite trigger of
+    /// that name never fires; it keeps the body for Insert.</summary>
     static Result CreateTrigger(SqliteConnection db, List<string> st)
     {
         int at = st.FindIndex(x => x.ToUpperInvariant() == "AS");
@@ -728,7 +727,6 @@ static class TSql
         var types = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var vars = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var actions = new List<string>();
-        string when = null;
         foreach (List<string> b in Split(st.Skip(at + 1).ToList()))
         {
             string first = b[0].ToUpperInvariant(), text = Sql(b);
@@ -741,19 +739,10 @@ static class TSql
                 }
             else if ((m = Regex.Match(text, @"^SET (@\w+) = (.*)$", I | RegexOptions.Singleline)).Success)
                 vars[m.Groups[1].Value] = Cast(types, m.Groups[1].Value, Substitute(m.Groups[2].Value, vars));
-            else if ((m = Regex.Match(text, @"^SELECT (@\w+) = " + Name + " FROM inserted$", I)).Success)
-                vars[m.Groups[1].Value] = Cast(types, m.Groups[1].Value, "SELECT " + m.Groups[2].Value + " FROM inserted");
-            else if (first == "IF")
-                when = Substitute(Sql(b.Skip(1)), vars);
             else if (first == "INSERT")
-            {
-                string insert = Regex.Replace(Substitute(text, vars), @"\bVALUES \((.*)\)$", "SELECT $1", I | RegexOptions.Singleline);
-                actions.Add(insert + (when != null ? " WHERE " + when : ""));
-            }
+                actions.Add(Substitute(text, vars));
             else if (first != "SET")
                 throw new SqlError(50000, "Not supported in a trigger: " + text);
-            if (first != "IF")
-                when = null;
         }
         Exec(db, "CREATE TRIGGER " + head.Groups[1].Value + " AFTER INSERT ON " + head.Groups[2].Value + " WHEN 0 BEGIN SELECT '"
             + string.Join("; ", actions).Replace("'", "''") + "'; END");
