@@ -33,7 +33,7 @@ namespace CyveVel
         /// </summary>
         internal int NormalTimeOut = 30000;
         internal int CheckStatusTimeOut = 5000;
-        internal Thread Connected = null;
+        internal Thread ConnectionMonitor = null;
         internal Thread Logs = null;
         internal List<InvoiceHeader> ReceiveHeader = null;
         internal TcpClient TcpClient = null;
@@ -87,7 +87,7 @@ namespace CyveVel
                 }
                 byte[] Wbuffer = Encoding.UTF8.GetBytes(Command);
                 string responseData = string.Empty;
-                string responseData2 = string.Empty;
+                string responseBody = string.Empty;
                 // The buffer is reused for every exchange, so it must be emptied before the
                 // request is written, or the old reply would match EndData at once.
                 MemoryStream.SetLength(0);
@@ -106,12 +106,12 @@ namespace CyveVel
                         // ExtractString gives null when the markers are not found in order. In
                         // that case the raw buffered text is returned and no END acknowledgement
                         // is sent.
-                        responseData2 = ExtractString(responseData, BeginData, EndData);
-                        if (responseData2 != null)
+                        responseBody = ExtractString(responseData, BeginData, EndData);
+                        if (responseBody != null)
                         {
                             // The reply is rebuilt as just BeginData + body + EndData, dropping
                             // anything before the first BeginData or after the first EndData.
-                            responseData = BeginData + responseData2 + EndData;
+                            responseData = BeginData + responseBody + EndData;
                             // Every complete upload is closed by sending "UPL\tEND" back to the
                             // scale after the reply has been read.
                             Wbuffer = Encoding.UTF8.GetBytes(Command = "UPL\tEND\t\r\n");
@@ -209,10 +209,10 @@ namespace CyveVel
 
         /// <summary>
         /// Returns 0 after writing, 4 if another exchange is running, and 5 if the socket is closed
-        /// or the write fails. Nothing is read back. The Timeout argument is a fixed pause after
+        /// or the write fails. Nothing is read back. The Pause argument is a fixed pause after
         /// the write, in milliseconds, not a socket timeout.
         /// </summary>
-        internal int TCPConnectionSendData(string Command, int Timeout)
+        internal int TCPConnectionSendData(string Command, int Pause)
         {
 
             if (Interlocked.CompareExchange(ref TcpConnectDone, 0, 1) == 0)
@@ -229,7 +229,7 @@ namespace CyveVel
                 Stream.Write(Wbuffer, 0, Wbuffer.Length);
                 // The pause keeps TcpConnectDone taken, so no other exchange starts while the
                 // scale processes the command just sent.
-                Thread.Sleep(Timeout);
+                Thread.Sleep(Pause);
                 ScaleDisconnectCount = 0;
                 return 0;
             }
@@ -341,7 +341,7 @@ namespace CyveVel
         internal void CheckScaleConnection()
         {
 
-            while (CheckAutoStatus && Connected == Thread.CurrentThread)
+            while (CheckAutoStatus && ConnectionMonitor == Thread.CurrentThread)
             {
                 Thread.Sleep(10000);
                 try
@@ -377,8 +377,7 @@ namespace CyveVel
                     // sets NormalTimeOut again before its own exchange.
                     TcpClient.SendTimeout = CheckStatusTimeOut;
                     TcpClient.ReceiveTimeout = CheckStatusTimeOut;
-                    int intTest = TCPConnectionCheckStatus("UPL\tTIM\t\r\n");
-                    if (intTest == 0)
+                    if (TCPConnectionCheckStatus("UPL\tTIM\t\r\n") == 0)
                         return true;
                     else
                         return false;
@@ -420,7 +419,7 @@ namespace CyveVel
             string tempScaleInfo = "";
             string tempScaleID = "";
             string tempMACAddress = "";
-            string tempSN = "";
+            string tempVersion = "";
             string tempName = "";
             string tempStoreName = "";
             try
@@ -469,11 +468,11 @@ namespace CyveVel
                     tempScaleInfo = tempScaleInfo.Substring(tempScaleInfo.IndexOf("\t") + 1, tempScaleInfo.Length - tempScaleInfo.IndexOf("\t") - 1);
                     if (tempScaleInfo.IndexOf("V") > 0)
                     {
-                        tempSN = tempScaleInfo.Substring(tempScaleInfo.IndexOf("V"), tempScaleInfo.IndexOf("\t") - tempScaleInfo.IndexOf("V"));
+                        tempVersion = tempScaleInfo.Substring(tempScaleInfo.IndexOf("V"), tempScaleInfo.IndexOf("\t") - tempScaleInfo.IndexOf("V"));
                     }
                     if (tempScaleInfo.IndexOf("v") > 0)
                     {
-                        tempSN = tempScaleInfo.Substring(tempScaleInfo.IndexOf("v"), tempScaleInfo.IndexOf("\t") - tempScaleInfo.IndexOf("v"));
+                        tempVersion = tempScaleInfo.Substring(tempScaleInfo.IndexOf("v"), tempScaleInfo.IndexOf("\t") - tempScaleInfo.IndexOf("v"));
                     }
 
                     detail.Name = tempName;
@@ -482,7 +481,7 @@ namespace CyveVel
                     // Int32.Parse throws if the ID field is not numeric. The catch then reports 5.
                     detail.ID = Int32.Parse(tempScaleID);
                     detail.StoreName = tempStoreName;
-                    detail.Version = tempSN;
+                    detail.Version = tempVersion;
                     detail.Result = 0;
                     ID = Int32.Parse(tempScaleID);
                     return detail;
@@ -561,7 +560,7 @@ namespace CyveVel
             string tempScaleInfo = "";
             string tempScaleID = "";
             string tempMACAddress = "";
-            string tempSN = "";
+            string tempVersion = "";
             string tempName = "";
             string tempStoreName = "";
             
@@ -591,8 +590,8 @@ namespace CyveVel
                     // code 1 without it.
                     ScaleConnected = true;
                     CheckAutoStatus = true;
-                    Connected = new Thread(CheckScaleConnection);
-                    Connected.Start();
+                    ConnectionMonitor = new Thread(CheckScaleConnection);
+                    ConnectionMonitor.Start();
 
                     tempScaleInfo = tempScaleInfo.Substring(tempScaleInfo.IndexOf("INF") + 1, tempScaleInfo.Length - tempScaleInfo.IndexOf("INF") - 1);
                     string MACAddress = tempScaleInfo.Substring(tempScaleInfo.IndexOf("INM") + 1, tempScaleInfo.Length - tempScaleInfo.IndexOf("INM") - 1);
@@ -623,18 +622,18 @@ namespace CyveVel
                     tempScaleInfo = tempScaleInfo.Substring(tempScaleInfo.IndexOf("\t") + 1, tempScaleInfo.Length - tempScaleInfo.IndexOf("\t") - 1);
                     if (tempScaleInfo.IndexOf("V") > 0)
                     {
-                        tempSN = tempScaleInfo.Substring(tempScaleInfo.IndexOf("V"), tempScaleInfo.IndexOf("\t") - tempScaleInfo.IndexOf("V"));
+                        tempVersion = tempScaleInfo.Substring(tempScaleInfo.IndexOf("V"), tempScaleInfo.IndexOf("\t") - tempScaleInfo.IndexOf("V"));
                     }
                     if (tempScaleInfo.IndexOf("v") > 0)
                     {
-                        tempSN = tempScaleInfo.Substring(tempScaleInfo.IndexOf("v"), tempScaleInfo.IndexOf("\t") - tempScaleInfo.IndexOf("v"));
+                        tempVersion = tempScaleInfo.Substring(tempScaleInfo.IndexOf("v"), tempScaleInfo.IndexOf("\t") - tempScaleInfo.IndexOf("v"));
                     }
                     // Version text containing "2." selects OldLSG and "3." selects LSG. Any other
                     // version leaves ScaleModel at its previous value. GetPLU refuses OldLSG
                     // scales.
-                    if (tempSN.Contains("2."))
+                    if (tempVersion.Contains("2."))
                         ScaleModel = Model.OldLSG;
-                    else if (tempSN.Contains("3."))
+                    else if (tempVersion.Contains("3."))
                         ScaleModel = Model.LSG;
 
                     detail.Name = tempName ;
@@ -642,7 +641,7 @@ namespace CyveVel
                     detail.Mac = tempMACAddress;
                     detail.ID = Int32.Parse(tempScaleID);
                     detail.StoreName = tempStoreName;
-                    detail.Version = tempSN;
+                    detail.Version = tempVersion;
                     detail.Result = 0;
                     ID = Int32.Parse(tempScaleID);
                     // GetSpec refuses to run while TransactionDone is false, so the flag is
@@ -816,7 +815,7 @@ namespace CyveVel
                     decimal Totalprice;
                     decimal amount;
                     decimal tax;
-                    decimal dblUnitPrice;
+                    decimal unitPrice;
                     decimal cost;
                     string temp = "";
                     double val;
@@ -924,7 +923,7 @@ namespace CyveVel
                             val = Convert.ToInt32(ScaleLog.Substring(0, ScaleLog.IndexOf(",")));
                             ScaleLog = ScaleLog.Substring(ScaleLog.IndexOf(",") + 1, ScaleLog.Length - ScaleLog.IndexOf(",") - 1);
                             exp = Convert.ToInt32(ScaleLog.Substring(0, ScaleLog.IndexOf("\t")));
-                            dblUnitPrice = Convert.ToDecimal(val / (Math.Pow(10, exp)));
+                            unitPrice = Convert.ToDecimal(val / (Math.Pow(10, exp)));
                             ScaleLog = ScaleLog.Substring(ScaleLog.IndexOf("\t") + 1, ScaleLog.Length - ScaleLog.IndexOf("\t") - 1);
                             int_cofid = Convert.ToInt32(ScaleLog.Substring(0, ScaleLog.IndexOf("\t")));
                             ScaleLog = ScaleLog.Substring(ScaleLog.IndexOf("\t") + 1, ScaleLog.Length - ScaleLog.IndexOf("\t") - 1);
@@ -958,7 +957,7 @@ namespace CyveVel
                                 Text4 = text4,
                                 TotalPrice = Totalprice,
                                 Unit = (InvoicUnitType)int_Unit,
-                                UnitPrice = dblUnitPrice
+                                UnitPrice = unitPrice
                             };
                            
                                 // Item lines with PLU 9999995 are parsed so the cursor moves past
@@ -1077,7 +1076,7 @@ namespace CyveVel
                     decimal Totalprice;
                     decimal amount;
                     decimal tax;
-                    decimal dblUnitPrice;
+                    decimal unitPrice;
                     decimal cost;
                     string temp = "";
                     double val;
@@ -1167,7 +1166,7 @@ namespace CyveVel
                             val = Convert.ToInt32(ScaleLog.Substring(0, ScaleLog.IndexOf(",")));
                             ScaleLog = ScaleLog.Substring(ScaleLog.IndexOf(",") + 1, ScaleLog.Length - ScaleLog.IndexOf(",") - 1);
                             exp = Convert.ToInt32(ScaleLog.Substring(0, ScaleLog.IndexOf("\t")));
-                            dblUnitPrice = Convert.ToDecimal(val / (Math.Pow(10, exp)));
+                            unitPrice = Convert.ToDecimal(val / (Math.Pow(10, exp)));
                             ScaleLog = ScaleLog.Substring(ScaleLog.IndexOf("\t") + 1, ScaleLog.Length - ScaleLog.IndexOf("\t") - 1);
                             int_cofid = Convert.ToInt32(ScaleLog.Substring(0, ScaleLog.IndexOf("\t")));
                             ScaleLog = ScaleLog.Substring(ScaleLog.IndexOf("\t") + 1, ScaleLog.Length - ScaleLog.IndexOf("\t") - 1);
@@ -1202,7 +1201,7 @@ namespace CyveVel
                                 Text4 = text4,
                                 TotalPrice = Totalprice,
                                 Unit = (InvoicUnitType)int_Unit,
-                                UnitPrice = dblUnitPrice
+                                UnitPrice = unitPrice
                             };
                             if (int_PLU != 9999995)
                                 header.Details.Add(detil);
@@ -1256,8 +1255,7 @@ namespace CyveVel
                 TcpClient.ReceiveTimeout = NormalTimeOut;
                 TcpClient.SendTimeout = NormalTimeOut;
                 string Command = "CLR\tREP\t" + FID.ToString() + "\t\n" + "CLR\tEND\t\n";
-                int result = TCPConnectionSendData(Command, 100);
-                return result;
+                return TCPConnectionSendData(Command, 100);
             }
             catch (Exception ex)
             {
@@ -1279,76 +1277,72 @@ namespace CyveVel
             TransactionDone = false;
             string str = "";
             string strClear = "";
-            string str3 = "";
-            string str4 = "";
-            string str5 = "";
-            string str7 = "";
+            string strDownload = "";
+            string strSendType = "";
+            string strTare = "";
             int intTar = 0;
             int int_added = 0;
             int int_clear = 0;
             string nontax = "0";
-            double tx;
+            double taxPercent;
             try
             {
-                List<PluItems> pl = new List<PluItems>();
-                pl = Plus;
-                foreach (PluItems strsend in pl)
+                foreach (PluItems plu in Plus)
                 {
-                    str4 = strsend.SendType.ToString();
-                    if (strsend.Tare != 0)
+                    strSendType = plu.SendType.ToString();
+                    if (plu.Tare != 0)
                     {
                         // Tare is sent as "mantissa,decimals" by removing the decimal point from
                         // its text. For example 0.25 gives "25,2", 1.5 gives "15,1" and 5 gives
                         // "5,0". This assumes a one-digit integer part and "." as the decimal
                         // separator in the current culture.
-                        if (strsend.Tare.ToString().Length > 1)
+                        if (plu.Tare.ToString().Length > 1)
                         {
-                            intTar = strsend.Tare.ToString().Length - 2;
-                            if (strsend.Tare.ToString().Substring(0, 1) != "0")
-                                str7 = strsend.Tare.ToString().Substring(0, 1) + strsend.Tare.ToString().Substring(2, intTar) + "," + intTar.ToString();
+                            intTar = plu.Tare.ToString().Length - 2;
+                            if (plu.Tare.ToString().Substring(0, 1) != "0")
+                                strTare = plu.Tare.ToString().Substring(0, 1) + plu.Tare.ToString().Substring(2, intTar) + "," + intTar.ToString();
                             else
-                                str7 = strsend.Tare.ToString().Substring(2, intTar) + "," + intTar.ToString();
+                                strTare = plu.Tare.ToString().Substring(2, intTar) + "," + intTar.ToString();
                         }
                         else
-                            str7 = strsend.Tare.ToString() + ",0";
+                            strTare = plu.Tare.ToString() + ",0";
 
                     }
                     else
-                        str7 = strsend.Tare.ToString();
+                        strTare = plu.Tare.ToString();
                     nontax = "0";
-                    if (strsend.TaxRate != 0)
+                    if (plu.TaxRate != 0)
                     {
                         nontax = "1";
                     }
                     // The tax rate goes out as a percentage, so 0.09 is sent as 9.
-                    tx = strsend.TaxRate * 100;
+                    taxPercent = plu.TaxRate * 100;
                     // Items whose SendType is "CLR" become delete commands. All other items are
                     // added to one DWL PLU block, with fixed protocol fields filled in as zeros.
-                    if (str4 == "CLR")
+                    if (strSendType == "CLR")
                     {
 
-                        strClear = strClear + "CLR\tPLU\t" + strsend.PluNo + "\t\n" + "CLR\tEND\t\n";
+                        strClear = strClear + "CLR\tPLU\t" + plu.PluNo + "\t\n" + "CLR\tEND\t\n";
                         int_clear++;
                     }
                     else
                     {
                         int_added++;
-                        str = str + "PLU\t" + strsend.PluNo + "\t" + strsend.ItemCode + "\t" + strsend.IndexBarcode + "\t"
-                                + strsend.PluUnit.GetHashCode() + "\t" + strsend.UnitPrice
-                                + ",0\t" + strsend.PluCost + ",0\t" + str7 + "\t" + strsend.PrintFormat + "\t" + strsend.BarFormat
-                                + "\t" + strsend.BarFlags + "\t0\t0\t0\t9\t" + strsend.PluName + "\t" + strsend.Text1 + "\t"
-                                + strsend.Text2 + "\t" + strsend.Text3 + "\t" + strsend.Text4 + "\t" + strsend.Text5 + "\t"
-                                + strsend.Text6 + "\t" + strsend.Text7 + "\t" + strsend.SaleDatePrint.GetHashCode() + "\t"
-                                + strsend.SaleTimePrint.GetHashCode() + "\t0\t0\t" + strsend.ShelfDatePrint.GetHashCode()
-                                + "\t0\t0\t0\t0\t" + strsend.ShelfDate + "\t0\t0\t0,0\t0,0\t0\t0\t0,0\t0,0\t0,0\t0\t0\t0,0\t0,0\t0,0\t0\t0\t0,0\t0,0\t0,0"
-                                + "\t0\t0\t0,0\t0,0\t0,0\t" + nontax + "\t" + tx + "\t0\t0\t0\t0\t" 
-                                + strsend.PluMode.GetHashCode() + "\t0\t0\t0\t\n";
+                        str = str + "PLU\t" + plu.PluNo + "\t" + plu.ItemCode + "\t" + plu.IndexBarcode + "\t"
+                                + plu.PluUnit.GetHashCode() + "\t" + plu.UnitPrice
+                                + ",0\t" + plu.PluCost + ",0\t" + strTare + "\t" + plu.PrintFormat + "\t" + plu.BarFormat
+                                + "\t" + plu.BarFlags + "\t0\t0\t0\t9\t" + plu.PluName + "\t" + plu.Text1 + "\t"
+                                + plu.Text2 + "\t" + plu.Text3 + "\t" + plu.Text4 + "\t" + plu.Text5 + "\t"
+                                + plu.Text6 + "\t" + plu.Text7 + "\t" + plu.SaleDatePrint.GetHashCode() + "\t"
+                                + plu.SaleTimePrint.GetHashCode() + "\t0\t0\t" + plu.ShelfDatePrint.GetHashCode()
+                                + "\t0\t0\t0\t0\t" + plu.ShelfDate + "\t0\t0\t0,0\t0,0\t0\t0\t0,0\t0,0\t0,0\t0\t0\t0,0\t0,0\t0,0\t0\t0\t0,0\t0,0\t0,0"
+                                + "\t0\t0\t0,0\t0,0\t0,0\t" + nontax + "\t" + taxPercent + "\t0\t0\t0\t0\t" 
+                                + plu.PluMode.GetHashCode() + "\t0\t0\t0\t\n";
                     }
                 }
                 // All downloads go in one DWL PLU block. The deletes are a separate run of CLR
                 // pairs, sent after it.
-                str3 = "DWL\tPLU\t\n" + str + "END\tPLU\t\n";
-                str5 = strClear;
+                strDownload = "DWL\tPLU\t\n" + str + "END\tPLU\t\n";
             }
             catch (Exception ex)
             {
@@ -1362,17 +1356,15 @@ namespace CyveVel
                 TcpClient.SendTimeout = NormalTimeOut;
                 // The notice stays on screen until the sends below are done (50 ms per item plus
                 // 200 ms), rounded up to whole seconds, so its clear never takes the socket first.
-                int temprate = (int_added * 50 + 200 + int_clear * 50) / 1000 + 1;
-                
-                SendNotify("بروزرسانی کالا", temprate);
+                SendNotify("بروزرسانی کالا", (int_added * 50 + 200 + int_clear * 50) / 1000 + 1);
 
                 // The pause after each block is 50 ms per item, so 40 items hold the connection
                 // for 2 s. This gives the scale time to store the items before the next command.
                 if (int_added != 0)
-                    TCPConnectionSendData(str3, int_added * 50);
+                    TCPConnectionSendData(strDownload, int_added * 50);
                 Thread.Sleep(200);
                 if (int_clear != 0)
-                    TCPConnectionSendData(str5, int_clear * 50);
+                    TCPConnectionSendData(strClear, int_clear * 50);
                 return 0;
             }
             catch (Exception ex)
@@ -1436,87 +1428,85 @@ namespace CyveVel
             List<HotKeyItem> listkeys = new List<HotKeyItem>();
             string str = "";
             string strClear = "";
-            string str3 = "";
-            string str4 = "";
-            string str5 = "";
-            string str7 = "";
+            string strDownload = "";
+            string strSendType = "";
+            string strTare = "";
             int intTar = 0;
             int int_added = 0;
             int int_clear = 0;
             string nontax = "0";
-            double tx;
+            double taxPercent;
             try
             {
-                foreach (KeyItem strsend in keys)
+                foreach (KeyItem key in keys)
                 {
                     HotKeyItem item = new HotKeyItem();
-                    str5 = strsend.SendType.ToString();
-                    str5 = strsend.SendType.ToString();
-                    if (strsend.Tare != 0)
+                    strSendType = key.SendType.ToString();
+                    if (key.Tare != 0)
                     {
-                        if (strsend.Tare.ToString().Length > 1)
+                        if (key.Tare.ToString().Length > 1)
                         {
-                            intTar = strsend.Tare.ToString().Length - 2;
-                            if (strsend.Tare.ToString().Substring(0, 1) != "0")
-                                str7 = strsend.Tare.ToString().Substring(0, 1) + strsend.Tare.ToString().Substring(2, intTar) + "," + intTar.ToString();
+                            intTar = key.Tare.ToString().Length - 2;
+                            if (key.Tare.ToString().Substring(0, 1) != "0")
+                                strTare = key.Tare.ToString().Substring(0, 1) + key.Tare.ToString().Substring(2, intTar) + "," + intTar.ToString();
                             else
-                                str7 = strsend.Tare.ToString().Substring(2, intTar) + "," + intTar.ToString();
+                                strTare = key.Tare.ToString().Substring(2, intTar) + "," + intTar.ToString();
                         }
                         else
-                            str7 = strsend.Tare.ToString() + ",0";
+                            strTare = key.Tare.ToString() + ",0";
 
                     }
                     else
-                        str7 = strsend.Tare.ToString();
+                        strTare = key.Tare.ToString();
                     nontax = "0";
-                    if (strsend.TaxRate != 0)
+                    if (key.TaxRate != 0)
                     {
                         nontax = "1";
                     }
-                    tx = strsend.TaxRate * 100;
-                    if (str5 == "CLR")
+                    taxPercent = key.TaxRate * 100;
+                    if (strSendType == "CLR")
                     {
 
-                        strClear = strClear + "CLR\tPLU\t" + strsend.PluNo + "\t\n" + "CLR\tEND\t\n";
+                        strClear = strClear + "CLR\tPLU\t" + key.PluNo + "\t\n" + "CLR\tEND\t\n";
                         int_clear++;
                     }
                     else
                     {
                         int_added++;
-                        str = str + "PLU\t" + strsend.PluNo + "\t" + strsend.ItemCode + "\t" + strsend.IndexBarcode + "\t"
-                                       + strsend.PluUnit.GetHashCode() + "\t" + strsend.UnitPrice
-                                       + ",0\t" + strsend.PluCost + ",0\t" + str7 + "\t" + strsend.PrintFormat + "\t" + strsend.BarFormat
-                                       + "\t" + strsend.BarFlags + "\t0\t0\t0\t9\t" + strsend.PluName + "\t" + strsend.Text1 + "\t"
-                                       + strsend.Text2 + "\t" + strsend.Text3 + "\t" + strsend.Text4 + "\t" + strsend.Text5 + "\t"
-                                       + strsend.Text6 + "\t" + strsend.Text7 + "\t" + strsend.SaleDatePrint.GetHashCode() + "\t"
-                                       + strsend.SaleTimePrint.GetHashCode() + "\t0\t0\t" + strsend.ShelfDatePrint.GetHashCode()
-                                       + "\t0\t0\t0\t0\t" + strsend.ShelfDate + "\t0\t0\t0,0\t0,0\t0\t0\t0,0\t0,0\t0,0\t0\t0\t0,0\t0,0\t0,0\t0\t0\t0,0\t0,0\t0,0"
-                                       + "\t0\t0\t0,0\t0,0\t0,0\t" + nontax + "\t" + tx + "\t0\t0\t0\t0\t" 
-                                       + strsend.PluMode.GetHashCode() + "\t0\t0\t0\t\n";
+                        str = str + "PLU\t" + key.PluNo + "\t" + key.ItemCode + "\t" + key.IndexBarcode + "\t"
+                                       + key.PluUnit.GetHashCode() + "\t" + key.UnitPrice
+                                       + ",0\t" + key.PluCost + ",0\t" + strTare + "\t" + key.PrintFormat + "\t" + key.BarFormat
+                                       + "\t" + key.BarFlags + "\t0\t0\t0\t9\t" + key.PluName + "\t" + key.Text1 + "\t"
+                                       + key.Text2 + "\t" + key.Text3 + "\t" + key.Text4 + "\t" + key.Text5 + "\t"
+                                       + key.Text6 + "\t" + key.Text7 + "\t" + key.SaleDatePrint.GetHashCode() + "\t"
+                                       + key.SaleTimePrint.GetHashCode() + "\t0\t0\t" + key.ShelfDatePrint.GetHashCode()
+                                       + "\t0\t0\t0\t0\t" + key.ShelfDate + "\t0\t0\t0,0\t0,0\t0\t0\t0,0\t0,0\t0,0\t0\t0\t0,0\t0,0\t0,0\t0\t0\t0,0\t0,0\t0,0"
+                                       + "\t0\t0\t0,0\t0,0\t0,0\t" + nontax + "\t" + taxPercent + "\t0\t0\t0\t0\t" 
+                                       + key.PluMode.GetHashCode() + "\t0\t0\t0\t\n";
                     }
                     if (type == HotKeyType.WithPole)
                     {
                         // With a pole, each page holds 63 keys. For example HotKey 70 becomes page
                         // 1, key 7, and 130 becomes page 2, key 4.
-                        if (strsend.HotKey > 0 && strsend.HotKey < 64)
+                        if (key.HotKey > 0 && key.HotKey < 64)
                         {
                             item.PageNo = 0;
-                            item.KeyNo = strsend.HotKey;
-                            item.PluNo = strsend.PluNo;
+                            item.KeyNo = key.HotKey;
+                            item.PluNo = key.PluNo;
                             listkeys.Add(item);
                         }
-                        if (strsend.HotKey > 63 && strsend.HotKey < 127)
+                        if (key.HotKey > 63 && key.HotKey < 127)
                         {
                             item.PageNo = 1;
-                            item.KeyNo = strsend.HotKey - 63;
-                            item.PluNo = strsend.PluNo;
+                            item.KeyNo = key.HotKey - 63;
+                            item.PluNo = key.PluNo;
                             listkeys.Add(item);
                         }
-                        if (strsend.HotKey > 126 && strsend.HotKey < 190)
+                        if (key.HotKey > 126 && key.HotKey < 190)
                         {
                             item.PageNo = 2;
-                            item.KeyNo = strsend.HotKey - 126;
-                            item.PluNo = strsend.PluNo;
+                            item.KeyNo = key.HotKey - 126;
+                            item.PluNo = key.PluNo;
                             listkeys.Add(item);
                         }
                     }
@@ -1524,32 +1514,31 @@ namespace CyveVel
                     {
                         // Without a pole, each page holds 40 keys. For example HotKey 50 becomes
                         // page 1, key 10, and 85 becomes page 2, key 5.
-                        if (strsend.HotKey > 0 && strsend.HotKey < 41)
+                        if (key.HotKey > 0 && key.HotKey < 41)
                         {
 
                             item.PageNo = 0;
-                            item.KeyNo = strsend.HotKey;
-                            item.PluNo = strsend.PluNo;
+                            item.KeyNo = key.HotKey;
+                            item.PluNo = key.PluNo;
                             listkeys.Add(item);
                         }
-                        if (strsend.HotKey > 40 && strsend.HotKey < 81)
+                        if (key.HotKey > 40 && key.HotKey < 81)
                         {
                             item.PageNo = 1;
-                            item.KeyNo = strsend.HotKey - 40;
-                            item.PluNo = strsend.PluNo;
+                            item.KeyNo = key.HotKey - 40;
+                            item.PluNo = key.PluNo;
                             listkeys.Add(item);
                         }
-                        if (strsend.HotKey > 80 && strsend.HotKey < 121)
+                        if (key.HotKey > 80 && key.HotKey < 121)
                         {
                             item.PageNo = 2;
-                            item.KeyNo = strsend.HotKey - 80;
-                            item.PluNo = strsend.PluNo;
+                            item.KeyNo = key.HotKey - 80;
+                            item.PluNo = key.PluNo;
                             listkeys.Add(item);
                         }
                     }
                 }
-                str3 = "DWL\tPLU\t\n" + str + "END\tPLU\t\n";
-                str4 = strClear;
+                strDownload = "DWL\tPLU\t\n" + str + "END\tPLU\t\n";
             }
             catch (Exception ex)
             {
@@ -1562,15 +1551,13 @@ namespace CyveVel
             {
                 TcpClient.ReceiveTimeout = NormalTimeOut;
                 TcpClient.SendTimeout = NormalTimeOut;
-                int temprate = (int_added * 50 + 200 + int_clear * 50) / 1000 + 1;
-
-                SendNotify("بروزرسانی کالا", temprate);
+                SendNotify("بروزرسانی کالا", (int_added * 50 + 200 + int_clear * 50) / 1000 + 1);
 
                 if (int_added != 0)
-                    TCPConnectionSendData(str3, int_added * 50);
+                    TCPConnectionSendData(strDownload, int_added * 50);
                 Thread.Sleep(200);
                 if (int_clear != 0)
-                    TCPConnectionSendData(str4, int_clear * 50);
+                    TCPConnectionSendData(strClear, int_clear * 50);
                 // SendHotKey refuses while TransactionDone is false, so the flag is released first.
                 TransactionDone = true;
                 SendHotKey(listkeys);
@@ -1606,14 +1593,12 @@ namespace CyveVel
             TransactionDone = false;
             try
             {
-                List<HotKeyItem> hk = new List<HotKeyItem>();
-                hk = HotKeys;
                 strsend = "DWL\tSCP\t\n";
-                foreach (HotKeyItem strsend1 in hk)
+                foreach (HotKeyItem key in HotKeys)
                 {
                     strsend = strsend + "SCP\t"
-                             + strsend1.PageNo + "\t" + strsend1.KeyNo
-                             + "\t" + strsend1.PluNo + "\t" + "\n";
+                             + key.PageNo + "\t" + key.KeyNo
+                             + "\t" + key.PluNo + "\t" + "\n";
                 }
                 strsend = strsend + "END\tSCP\t\n";
             }
@@ -1699,8 +1684,7 @@ namespace CyveVel
                 TcpClient.ReceiveTimeout = NormalTimeOut;
                 TcpClient.SendTimeout = NormalTimeOut;
                 SendNotify("دانلود تنظیمات", 3);
-                int result = TCPConnectionSendData(strsend, 500);
-                return result;
+                return TCPConnectionSendData(strsend, 500);
             }
             catch (Exception ex)
             {
@@ -1726,10 +1710,9 @@ namespace CyveVel
             string strsend = "";
             try
             {
-                SalesmanItem Sal = new SalesmanItem();
                 // The access value comes from GetRightTabel and is sent as a single number in the
                 // SAL record.
-                int access = Sal.GetRightTabel(Salesman);
+                int access = new SalesmanItem().GetRightTabel(Salesman);
                 // Any SendType other than DWL deletes the salesperson by number instead.
                 if (Salesman.SendType == SendType.DWL)
                 {
@@ -1758,8 +1741,7 @@ namespace CyveVel
                 TcpClient.ReceiveTimeout = NormalTimeOut;
                 TcpClient.SendTimeout = NormalTimeOut;
                 SendNotify("دانلود فروشنده", 3);
-                int result = TCPConnectionSendData(strsend, 200);
-                return result;
+                return TCPConnectionSendData(strsend, 200);
             }
             catch (Exception ex)
             {
@@ -1812,8 +1794,7 @@ namespace CyveVel
                 TcpClient.ReceiveTimeout = NormalTimeOut;
                 TcpClient.SendTimeout = NormalTimeOut;
                 SendNotify("دانلود متن ها", 3);
-                int result = TCPConnectionSendData(strsend, 200);
-                return result;
+                return TCPConnectionSendData(strsend, 200);
             }
             catch (Exception ex)
             {
@@ -2037,8 +2018,7 @@ namespace CyveVel
             {
                 TcpClient.ReceiveTimeout = NormalTimeOut;
                 TcpClient.SendTimeout = NormalTimeOut;
-                int result = TCPConnectionSendData(strsend, 200);
-                return result;
+                return TCPConnectionSendData(strsend, 200);
             }
             catch (Exception ex)
             {
@@ -2098,8 +2078,7 @@ namespace CyveVel
                 TcpClient.ReceiveTimeout = NormalTimeOut;
                 TcpClient.SendTimeout = NormalTimeOut;
                 SendNotify("دانلود زمان", 3);
-                int result = TCPConnectionSendData(strsend, 100);
-                return result;
+                return TCPConnectionSendData(strsend, 100);
             }
             catch (Exception ex)
             {
@@ -2136,8 +2115,7 @@ namespace CyveVel
                 strsend = strsend + "TMT\t1\t" + setting.DeviceName + "\t\r\n" + "END\tTMT\t\r\n";
                 TcpClient.ReceiveTimeout = NormalTimeOut;
                 TcpClient.SendTimeout = NormalTimeOut;
-                int result = TCPConnectionSendData(strsend, 500);
-                return result;
+                return TCPConnectionSendData(strsend, 500);
             }
             catch (Exception ex)
             {
@@ -2196,8 +2174,8 @@ namespace CyveVel
 
                 if (ScaleInfo.IndexOf("PLU\t") > 2)
                 {
-                    double dblFirstVal = 0;
-                    double dblSecondVal = 0;
+                    double mantissa = 0;
+                    double exponent = 0;
                     ScaleInfo = ScaleInfo.Substring(ScaleInfo.IndexOf("\r\n") + 1, ScaleInfo.Length - ScaleInfo.IndexOf("\r\n") - 1);
                     ScaleInfo = ScaleInfo.Substring(ScaleInfo.IndexOf("\r\n") + 1, ScaleInfo.Length - ScaleInfo.IndexOf("\r\n") - 1);
                     while (ScaleInfo.IndexOf("PLU\t") > 0)
@@ -2221,20 +2199,20 @@ namespace CyveVel
                         // Price and cost are decoded as mantissa / 10^exponent and rounded to an
                         // int by Convert.ToInt32. For example "1250,2" gives 12.5, which becomes
                         // 12 under banker's rounding. Tare keeps its fraction.
-                        dblFirstVal = Convert.ToInt32(ScaleInfo.Substring(0, ScaleInfo.IndexOf(",")));
+                        mantissa = Convert.ToInt32(ScaleInfo.Substring(0, ScaleInfo.IndexOf(",")));
                         ScaleInfo = ScaleInfo.Substring(ScaleInfo.IndexOf(",") + 1, ScaleInfo.Length - ScaleInfo.IndexOf(",") - 1);
-                        dblSecondVal = Convert.ToInt32(ScaleInfo.Substring(0, ScaleInfo.IndexOf("\t")));
-                        PlItem.UnitPrice = Convert.ToInt32(dblFirstVal / (Math.Pow(10, dblSecondVal)));
+                        exponent = Convert.ToInt32(ScaleInfo.Substring(0, ScaleInfo.IndexOf("\t")));
+                        PlItem.UnitPrice = Convert.ToInt32(mantissa / (Math.Pow(10, exponent)));
                         ScaleInfo = ScaleInfo.Substring(ScaleInfo.IndexOf("\t") + 1, ScaleInfo.Length - ScaleInfo.IndexOf("\t") - 1);
-                        dblFirstVal = Convert.ToInt32(ScaleInfo.Substring(0, ScaleInfo.IndexOf(",")));
+                        mantissa = Convert.ToInt32(ScaleInfo.Substring(0, ScaleInfo.IndexOf(",")));
                         ScaleInfo = ScaleInfo.Substring(ScaleInfo.IndexOf(",") + 1, ScaleInfo.Length - ScaleInfo.IndexOf(",") - 1);
-                        dblSecondVal = Convert.ToInt32(ScaleInfo.Substring(0, ScaleInfo.IndexOf("\t")));
-                        PlItem.PluCost = Convert.ToInt32(dblFirstVal / (Math.Pow(10, dblSecondVal)));
+                        exponent = Convert.ToInt32(ScaleInfo.Substring(0, ScaleInfo.IndexOf("\t")));
+                        PlItem.PluCost = Convert.ToInt32(mantissa / (Math.Pow(10, exponent)));
                         ScaleInfo = ScaleInfo.Substring(ScaleInfo.IndexOf("\t") + 1, ScaleInfo.Length - ScaleInfo.IndexOf("\t") - 1);
-                        dblFirstVal = Convert.ToInt32(ScaleInfo.Substring(0, ScaleInfo.IndexOf(",")));
+                        mantissa = Convert.ToInt32(ScaleInfo.Substring(0, ScaleInfo.IndexOf(",")));
                         ScaleInfo = ScaleInfo.Substring(ScaleInfo.IndexOf(",") + 1, ScaleInfo.Length - ScaleInfo.IndexOf(",") - 1);
-                        dblSecondVal = Convert.ToInt32(ScaleInfo.Substring(0, ScaleInfo.IndexOf("\t")));
-                        PlItem.Tare = dblFirstVal / (Math.Pow(10, dblSecondVal));
+                        exponent = Convert.ToInt32(ScaleInfo.Substring(0, ScaleInfo.IndexOf("\t")));
+                        PlItem.Tare = mantissa / (Math.Pow(10, exponent));
                         ScaleInfo = ScaleInfo.Substring(ScaleInfo.IndexOf("\t") + 1, ScaleInfo.Length - ScaleInfo.IndexOf("\t") - 1);
                         PlItem.PrintFormat = Convert.ToInt32(ScaleInfo.Substring(0, ScaleInfo.IndexOf("\t")));
                         ScaleInfo = ScaleInfo.Substring(ScaleInfo.IndexOf("\t") + 1, ScaleInfo.Length - ScaleInfo.IndexOf("\t") - 1);
@@ -2347,16 +2325,16 @@ namespace CyveVel
             List<HotKeyItem> keyList = new List<HotKeyItem>();
             if (!TransactionDone)
             {
-                HotKeyItem step = new HotKeyItem();
-                step.Result = 4;
-                keyList.Add(step);
+                HotKeyItem key = new HotKeyItem();
+                key.Result = 4;
+                keyList.Add(key);
                 return keyList;
             }
             if (!ScaleConnected)
             {
-                HotKeyItem step = new HotKeyItem();
-                step.Result = 1;
-                keyList.Add(step);
+                HotKeyItem key = new HotKeyItem();
+                key.Result = 1;
+                keyList.Add(key);
                 return keyList;
             }
             TransactionDone = false;
@@ -2369,9 +2347,9 @@ namespace CyveVel
                 ScaleInfo = TCPConnectionGetScaleData("UPL\tSCP\t\r\n", "END\tSCP\t\r\n");
                 if (ScaleInfo == "")
                 {
-                    HotKeyItem step = new HotKeyItem();
-                    step.Result = 5;
-                    keyList.Add(step);
+                    HotKeyItem key = new HotKeyItem();
+                    key.Result = 5;
+                    keyList.Add(key);
                     return keyList;
                 }
 
@@ -2381,7 +2359,7 @@ namespace CyveVel
                     ScaleInfo = ScaleInfo.Substring(ScaleInfo.IndexOf("\r\n") + 1, ScaleInfo.Length - ScaleInfo.IndexOf("\r\n") - 1);
                     while (ScaleInfo.IndexOf("SCP\t") > 0)
                     {
-                        HotKeyItem step = new HotKeyItem();
+                        HotKeyItem key = new HotKeyItem();
                         ScaleInfo = ScaleInfo.Substring(ScaleInfo.IndexOf("\t") + 1, ScaleInfo.Length - ScaleInfo.IndexOf("\t") - 1);
                         // The END SCP line's second field is "SCP", which ends the list. Keys with
                         // PLU 0 or below are dropped as unassigned.
@@ -2389,36 +2367,36 @@ namespace CyveVel
                         {
                             break;
                         }
-                        step.PageNo = Convert.ToInt32(ScaleInfo.Substring(0, ScaleInfo.IndexOf("\t")));
+                        key.PageNo = Convert.ToInt32(ScaleInfo.Substring(0, ScaleInfo.IndexOf("\t")));
                         ScaleInfo = ScaleInfo.Substring(ScaleInfo.IndexOf("\t") + 1, ScaleInfo.Length - ScaleInfo.IndexOf("\t") - 1);
-                        step.KeyNo = Convert.ToInt32(ScaleInfo.Substring(0, ScaleInfo.IndexOf("\t")));
+                        key.KeyNo = Convert.ToInt32(ScaleInfo.Substring(0, ScaleInfo.IndexOf("\t")));
                         ScaleInfo = ScaleInfo.Substring(ScaleInfo.IndexOf("\t") + 1, ScaleInfo.Length - ScaleInfo.IndexOf("\t") - 1);
-                        step.PluNo = Convert.ToInt32(ScaleInfo.Substring(0, ScaleInfo.IndexOf("\t")));
+                        key.PluNo = Convert.ToInt32(ScaleInfo.Substring(0, ScaleInfo.IndexOf("\t")));
                         ScaleInfo = ScaleInfo.Substring(ScaleInfo.IndexOf("\t") + 1, ScaleInfo.Length - ScaleInfo.IndexOf("\t") - 1);
-                        if (step.PluNo > 0)
+                        if (key.PluNo > 0)
                         {
-                            step.Result = 0;
-                            keyList.Add(step);
+                            key.Result = 0;
+                            keyList.Add(key);
                         }
                     }
                     return keyList;
                 }
                 else
                 {
-                    HotKeyItem step = new HotKeyItem();
+                    HotKeyItem key = new HotKeyItem();
                     // Unlike GetPLU, a reply without the section header gives Result 8 here, not
                     // 2.
-                    step.Result = 8;
-                    keyList.Add(step);
+                    key.Result = 8;
+                    keyList.Add(key);
                     return keyList;
                 }
             }
             catch (Exception ex)
             {
                 CreateErrorLog.InsertErrorLog("GetHotKey", IP.ToString(), ex.Message);
-                HotKeyItem step = new HotKeyItem();
-                step.Result = 3;
-                keyList.Add(step);
+                HotKeyItem key = new HotKeyItem();
+                key.Result = 3;
+                keyList.Add(key);
                 return keyList;
             }
             finally
@@ -2983,8 +2961,7 @@ namespace CyveVel
                 TcpClient.ReceiveTimeout = NormalTimeOut;
                 TcpClient.SendTimeout = NormalTimeOut;
                 SendNotify("ارسال فایل", 3);
-                int result = TCPConnectionSendData(data, 500);
-                return result;
+                return TCPConnectionSendData(data, 500);
             }
             catch (Exception ex)
             {
