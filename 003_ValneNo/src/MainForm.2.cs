@@ -255,13 +255,11 @@ namespace ValneNo
                 ValneNoetting st = new ValneNoetting();
                 if (st.LannoBexMode == false)
                 {
-                    Thread dd = new Thread(SavePlus);
-                    dd.Start();
+                    new Thread(SavePlus).Start();
                 }
                 else
                 {
-                    Thread dd = new Thread(SavePlusHyper);
-                    dd.Start();
+                    new Thread(SavePlusHyper).Start();
                 }
             }
         }
@@ -417,7 +415,7 @@ namespace ValneNo
                     // "2021-03-03 14:05:09", whatever the local calendar or digit settings are.
                     string ChangePriceTime = "yyyy-MM-dd HH:mm:ss";
                     DateTime tNow = DateTime.Now;
-                    List<PriceLogDetail> ls = new List<PriceLogDetail>();
+                    List<PriceLogDetail> priceLogs = new List<PriceLogDetail>();
                     foreach(var read in Dorbevik)
                     {
                         // The stored price is looked up by PluNo, once for the comparison and
@@ -425,28 +423,28 @@ namespace ValneNo
                         // a log entry.
                         if(read.UnitPrice != sadrconnection.CheckPriceChangePLU(read.PluNo))
                         {
-                            PriceLogDetail lsadd = new PriceLogDetail();
-                            lsadd.LastPrice = sadrconnection.CheckPriceChangePLU(read.PluNo);
-                            lsadd.IndexBarcode = read.IndexBarcode;
-                            lsadd.NewPrice = read.UnitPrice;
-                            lsadd.PluName = read.PluName;
-                            lsadd.PluNo = read.PluNo;
+                            PriceLogDetail priceLog = new PriceLogDetail();
+                            priceLog.LastPrice = sadrconnection.CheckPriceChangePLU(read.PluNo);
+                            priceLog.IndexBarcode = read.IndexBarcode;
+                            priceLog.NewPrice = read.UnitPrice;
+                            priceLog.PluName = read.PluName;
+                            priceLog.PluNo = read.PluNo;
                             // The user recorded on every price change is the fixed name "Admin".
-                            lsadd.User = "Admin";
-                            lsadd.DateTime = tNow.ToString(ChangePriceTime, System.Globalization.CultureInfo.InvariantCulture);
-                            ls.Add(lsadd);
+                            priceLog.User = "Admin";
+                            priceLog.DateTime = tNow.ToString(ChangePriceTime, System.Globalization.CultureInfo.InvariantCulture);
+                            priceLogs.Add(priceLog);
                         }
                     }
-                    if (ls.Count!=0)
+                    if (priceLogs.Count!=0)
                     {
                         // The price log is written before the items themselves. So the old prices
                         // are still in the database when they are read above.
-                        int PriceLogResult = sadrconnection.InsertPriceLog(ls);
+                        int PriceLogResult = sadrconnection.InsertPriceLog(priceLogs);
                         CreateLog("نرم افزار", "ذخیره سوابق تغییر قیمت", Result.GetResult(PriceLogResult));
-                        // The automatic export receives only the changed items collected in ls,
+                        // The automatic export receives only the changed items collected in priceLogs,
                         // never the full item list.
                         if (st.AutoExportPriceLog)
-                            AutoExportPriceChangeLog(ls);
+                            AutoExportPriceChangeLog(priceLogs);
                     }
                 }
                 
@@ -482,12 +480,12 @@ namespace ValneNo
             PelroZa.PelroZa sadrconnection = new PelroZa.PelroZa(ValneNoetting.Default.ConnectionString);
             List<CyveVel.PluItems> Dorbevik = new List<CyveVel.PluItems>();
             string DorbevikLastResult = "";
-            int cc = 0;
+            int DorbevikCounter = 0;
             foreach (DataGridViewRow OneRow in ItemGridView.Rows)
             {
-                if (cc < ItemGridView.RowCount)
+                if (DorbevikCounter < ItemGridView.RowCount)
                 {
-                    cc += 1;
+                    DorbevikCounter += 1;
                     //###########
                     #region Scale.ItemUpdate
                     CyveVel.PluItems PluItemUpdate = new CyveVel.PluItems();
@@ -595,30 +593,30 @@ namespace ValneNo
                 {
                     string ChangePriceTime = "yyyy-MM-dd HH:mm:ss";
                     DateTime tNow = DateTime.Now;
-                    List<PriceLogDetail> ls = new List<PriceLogDetail>();
+                    List<PriceLogDetail> priceLogs = new List<PriceLogDetail>();
                     foreach (var read in Dorbevik)
                     {
                         // The old price is matched by IndexBarcode, not PluNo. An empty barcode is
                         // passed as "" because of the default set above.
                         if (read.UnitPrice != sadrconnection.CheckPriceChange(read.IndexBarcode))
                         {
-                            PriceLogDetail lsadd = new PriceLogDetail();
-                            lsadd.LastPrice = sadrconnection.CheckPriceChange(read.IndexBarcode);
-                            lsadd.IndexBarcode = read.IndexBarcode;
-                            lsadd.NewPrice = read.UnitPrice;
-                            lsadd.PluName = read.PluName;
-                            lsadd.PluNo = read.PluNo;
-                            lsadd.User = "Admin";
-                            lsadd.DateTime = tNow.ToString(ChangePriceTime, System.Globalization.CultureInfo.InvariantCulture);
-                            ls.Add(lsadd);
+                            PriceLogDetail priceLog = new PriceLogDetail();
+                            priceLog.LastPrice = sadrconnection.CheckPriceChange(read.IndexBarcode);
+                            priceLog.IndexBarcode = read.IndexBarcode;
+                            priceLog.NewPrice = read.UnitPrice;
+                            priceLog.PluName = read.PluName;
+                            priceLog.PluNo = read.PluNo;
+                            priceLog.User = "Admin";
+                            priceLog.DateTime = tNow.ToString(ChangePriceTime, System.Globalization.CultureInfo.InvariantCulture);
+                            priceLogs.Add(priceLog);
                         }
                     }
-                    if (ls.Count != 0)
+                    if (priceLogs.Count != 0)
                     {
-                        int PriceLogResult = sadrconnection.InsertPriceLog(ls);
+                        int PriceLogResult = sadrconnection.InsertPriceLog(priceLogs);
                         CreateLog("نرم افزار", "ذخیره سوابق تغییر قیمت", Result.GetResult(PriceLogResult));
                         if (st.AutoExportPriceLog)
-                            AutoExportPriceChangeLog(ls);
+                            AutoExportPriceChangeLog(priceLogs);
                     }
                 }
                 
@@ -656,8 +654,7 @@ namespace ValneNo
             else
             {
                 SaveHotkeyDone = false;
-                Thread thr = new Thread(SaveHotKey);
-                thr.Start();
+                new Thread(SaveHotKey).Start();
             }
         }
 

@@ -30,7 +30,7 @@ namespace ValneNo
                 string Error = "";
                 int index = 0;
                 bool CheckStatus = false;
-                foreach (DataGridViewRow Lv in ItemClassGridView.Rows)
+                foreach (DataGridViewRow row in ItemClassGridView.Rows)
                 {
                     if (index < ItemClassGridView.RowCount - 1)
                     {
@@ -39,20 +39,20 @@ namespace ValneNo
 
                         // An empty group code stops the loop; the error shows once and nothing is
                         // saved.
-                        if (String.IsNullOrEmpty(Lv.Cells["ClassCode"].Value?.ToString()))
+                        if (String.IsNullOrEmpty(row.Cells["ClassCode"].Value?.ToString()))
                             Error += "شماره گروه ";
                         else
-                            _GroupDetail.ItemClassCode = Lv.Cells["ClassCode"].Value.ToString();
+                            _GroupDetail.ItemClassCode = row.Cells["ClassCode"].Value.ToString();
 
-                        if (String.IsNullOrEmpty(Lv.Cells["ClassName"].Value?.ToString()))
+                        if (String.IsNullOrEmpty(row.Cells["ClassName"].Value?.ToString()))
                             _GroupDetail.ItemClassName = "";
                         else
-                            _GroupDetail.ItemClassName = Lv.Cells["ClassName"].Value.ToString();
+                            _GroupDetail.ItemClassName = row.Cells["ClassName"].Value.ToString();
 
-                        if (String.IsNullOrEmpty(Lv.Cells["Descriptions"].Value?.ToString()))
+                        if (String.IsNullOrEmpty(row.Cells["Descriptions"].Value?.ToString()))
                             _GroupDetail.Descriptions = "";
                         else
-                            _GroupDetail.Descriptions = Lv.Cells["Descriptions"].Value.ToString();
+                            _GroupDetail.Descriptions = row.Cells["Descriptions"].Value.ToString();
 
                         if (Error == "")
                             GroupDetail.Add(_GroupDetail);
@@ -96,7 +96,7 @@ namespace ValneNo
                 List<PelroZa.StoreDetail> StoreDetail = new List<PelroZa.StoreDetail>();
                 string Error = "";
                 int index = 0;
-                foreach (DataGridViewRow Lv in StoreGridView.Rows)
+                foreach (DataGridViewRow row in StoreGridView.Rows)
                 {
                     // Skips the grid's last row, the placeholder for new entries.
                     if (index < StoreGridView.RowCount - 1)
@@ -104,18 +104,18 @@ namespace ValneNo
                         index++;
                         PelroZa.StoreDetail _StoreDetail = new PelroZa.StoreDetail();
 
-                        if (String.IsNullOrEmpty(Lv.Cells["StoreCode"].Value?.ToString()))
+                        if (String.IsNullOrEmpty(row.Cells["StoreCode"].Value?.ToString()))
                             Error += "شماره شعبه, ";
                         else
-                            _StoreDetail.StoreCode = Lv.Cells["StoreCode"].Value.ToString();
-                        if (String.IsNullOrEmpty(Lv.Cells["StoreName"].Value?.ToString()))
+                            _StoreDetail.StoreCode = row.Cells["StoreCode"].Value.ToString();
+                        if (String.IsNullOrEmpty(row.Cells["StoreName"].Value?.ToString()))
                             _StoreDetail.StoreName = "";
                         else
-                            _StoreDetail.StoreName = Lv.Cells["StoreName"].Value.ToString();
-                        if (String.IsNullOrEmpty(Lv.Cells["StoreDes"].Value?.ToString()))
+                            _StoreDetail.StoreName = row.Cells["StoreName"].Value.ToString();
+                        if (String.IsNullOrEmpty(row.Cells["StoreDes"].Value?.ToString()))
                             _StoreDetail.Descriptions = "";
                         else
-                            _StoreDetail.Descriptions = Lv.Cells["StoreDes"].Value.ToString();
+                            _StoreDetail.Descriptions = row.Cells["StoreDes"].Value.ToString();
 
                         if (Error == "")
                             StoreDetail.Add(_StoreDetail);
@@ -169,7 +169,7 @@ namespace ValneNo
                     int ID = (int)row.Cells["DeviceNo"].Value;
                     string DeviceName = row.Cells["DeviceName"].Value.ToString();
                     string StoreName = row.Cells["StorName"].Value.ToString();
-                    bool AutoITST = Convert.ToBoolean(row.Cells["AutoSendItems"].Value);
+                    bool AutoSendItems = Convert.ToBoolean(row.Cells["AutoSendItems"].Value);
                     bool AutoGetInvoice = Convert.ToBoolean(row.Cells["AutoGetInvoice"].Value);
 
                     ChangeScale Change = new ChangeScale();
@@ -182,7 +182,7 @@ namespace ValneNo
                     Change.txtDeviceName.Text = DeviceName;
                     Change.txtStoreName.Text = StoreName;
                     Change.AutoGetInvoice.Checked = AutoGetInvoice;
-                    Change.AutoSendItems.Checked = AutoITST;
+                    Change.AutoSendItems.Checked = AutoSendItems;
 
                     if (Change.ShowDialog() == DialogResult.OK)
                     {
@@ -216,9 +216,9 @@ namespace ValneNo
 
                         if (MyResult == 0)
                         {
-                            foreach (DataGridViewRow Lv in ScaleGridView.Rows)
+                            foreach (DataGridViewRow scaleRow in ScaleGridView.Rows)
                             {
-                                string _IP = Lv.Cells["IP"].Value.ToString();
+                                string _IP = scaleRow.Cells["IP"].Value.ToString();
 
                                 if (_IP == IP)
                                 {
@@ -230,7 +230,7 @@ namespace ValneNo
                                         {
                                             // Matches on the port the row held before this dialog;
                                             // the row takes the new port below.
-                                            _Scale = Scales.Where(x => x.IP.Equals(IPAddress.Parse(IP)) && x.Port == (int)Lv.Cells["Port"].Value).FirstOrDefault();
+                                            _Scale = Scales.Where(x => x.IP.Equals(IPAddress.Parse(IP)) && x.Port == (int)scaleRow.Cells["Port"].Value).FirstOrDefault();
                                         }
                                         if (_Scale != null)
                                         {
@@ -299,18 +299,18 @@ namespace ValneNo
                                         }
                                     }
 
-                                    Lv.Cells["DeviceNo"].Value = TempID;
-                                    Lv.Cells["DeviceName"].Value = Change.txtDeviceName.Text;
-                                    Lv.Cells["StorName"].Value = Change.txtStoreName.Text;
-                                    Lv.Cells["Port"].Value = Port;
-                                    Lv.Cells["Group"].Value = Group;
-                                    Lv.Cells["AutoSendItems"].Value = Change.AutoSendItems.Checked;
-                                    Lv.Cells["AutoGetInvoice"].Value = Change.AutoGetInvoice.Checked;
-                                    Lv.Cells["Model"].Value = Change.ScaleModelsList.Text;
+                                    scaleRow.Cells["DeviceNo"].Value = TempID;
+                                    scaleRow.Cells["DeviceName"].Value = Change.txtDeviceName.Text;
+                                    scaleRow.Cells["StorName"].Value = Change.txtStoreName.Text;
+                                    scaleRow.Cells["Port"].Value = Port;
+                                    scaleRow.Cells["Group"].Value = Group;
+                                    scaleRow.Cells["AutoSendItems"].Value = Change.AutoSendItems.Checked;
+                                    scaleRow.Cells["AutoGetInvoice"].Value = Change.AutoGetInvoice.Checked;
+                                    scaleRow.Cells["Model"].Value = Change.ScaleModelsList.Text;
                                     // Keeps the MAC cell in step with the value stored by
                                     // InsertScaleWithMac.
                                     if (Change.ScaleModelsList.Text != "LSG" && Change.ScaleModelsList.Text != "TSG")
-                                        Lv.Cells["Mac"].Value = Change.ScaleModelsList.Text + "-" + TempID.ToString();
+                                        scaleRow.Cells["Mac"].Value = Change.ScaleModelsList.Text + "-" + TempID.ToString();
                                     CreateLog(IP, "بروزرسانی مشخصات ترازو", CyveVel.ErrorStrings.GetError(MyResult));
                                 }
                             }
@@ -422,7 +422,7 @@ namespace ValneNo
                     // the last.
                     string _BeginDate = Filter.BeginDate + " 00:00:00";
                     string _EndDate = Filter.EndDate + " 23:59:59";
-                    string _DeviceNo = Filter.ListIP.Text;
+                    string _IP = Filter.ListIP.Text;
                     string _PLUName = Filter.ListPLU.Text;
 
                     // Index 0 of each list stands for "all"; the filter drops that condition in
@@ -431,9 +431,9 @@ namespace ValneNo
                     {
                         // A quote in the product name is doubled to stay inside the filter's
                         // string literal.
-                        dorbeVik_LogsBindingSource1.Filter = string.Format("Identify LIKE '{0}' AND PLUName LIKE '{1}' AND DateTime >= '{2}' AND DateTime <= '{3}'", _DeviceNo, _PLUName.Replace("'", "''"), _BeginDate, _EndDate);
+                        dorbeVik_LogsBindingSource1.Filter = string.Format("Identify LIKE '{0}' AND PLUName LIKE '{1}' AND DateTime >= '{2}' AND DateTime <= '{3}'", _IP, _PLUName.Replace("'", "''"), _BeginDate, _EndDate);
                         // The same filter text is kept in LogFilterValue for later use.
-                        LogFilterValue = string.Format("Identify LIKE '{0}' AND PLUName LIKE '{1}' AND DateTime >= '{2}' AND DateTime <= '{3}'", _DeviceNo, _PLUName.Replace("'", "''"), _BeginDate, _EndDate);
+                        LogFilterValue = string.Format("Identify LIKE '{0}' AND PLUName LIKE '{1}' AND DateTime >= '{2}' AND DateTime <= '{3}'", _IP, _PLUName.Replace("'", "''"), _BeginDate, _EndDate);
                     }
                     else if (Filter.ListIP.SelectedIndex == 0 && Filter.ListPLU.SelectedIndex != 0)
                     {
@@ -443,8 +443,8 @@ namespace ValneNo
 
                     else if (Filter.ListIP.SelectedIndex != 0 && Filter.ListPLU.SelectedIndex == 0)
                     {
-                        dorbeVik_LogsBindingSource1.Filter = string.Format("Identify LIKE '{0}' AND DateTime >= '{1}' AND DateTime <= '{2}'", _DeviceNo, _BeginDate, _EndDate);
-                        LogFilterValue = string.Format("Identify LIKE '{0}' AND DateTime >= '{1}' AND DateTime <= '{2}'", _DeviceNo, _BeginDate, _EndDate);
+                        dorbeVik_LogsBindingSource1.Filter = string.Format("Identify LIKE '{0}' AND DateTime >= '{1}' AND DateTime <= '{2}'", _IP, _BeginDate, _EndDate);
+                        LogFilterValue = string.Format("Identify LIKE '{0}' AND DateTime >= '{1}' AND DateTime <= '{2}'", _IP, _BeginDate, _EndDate);
                     }
                     else if (Filter.ListIP.SelectedIndex == 0 && Filter.ListPLU.SelectedIndex == 0)
                     {
@@ -452,7 +452,7 @@ namespace ValneNo
                         LogFilterValue = string.Format("DateTime >= '{0}' AND DateTime <= '{1}'", _BeginDate, _EndDate);
                     }
 
-                    ShowTotalsRecords(string.Format("فیلتر کالا: {0}, تاریخ از: {1} تا {2}, ترازو: {3}", _PLUName, _BeginDate, _EndDate, _DeviceNo));
+                    ShowTotalsRecords(string.Format("فیلتر کالا: {0}, تاریخ از: {1} تا {2}, ترازو: {3}", _PLUName, _BeginDate, _EndDate, _IP));
 
                 }
             }
@@ -497,22 +497,22 @@ namespace ValneNo
                 // columns, the grid fits the page.
                 MyLogGridView.Width = MyLogGridView.Columns.Cast<DataGridViewColumn>().Sum(c => c.Width);
 
-                foreach (DataGridViewRow Lv in LogsGridView.Rows)
+                foreach (DataGridViewRow row in LogsGridView.Rows)
                 {
                     index++;
                     // A new-row placeholder, if the grid had one, is not copied.
-                    if (!Lv.IsNewRow) //زیرا یک سطر جدید دارد که باید در نظر نگرفته شود
+                    if (!row.IsNewRow) //زیرا یک سطر جدید دارد که باید در نظر نگرفته شود
                         MyLogGridView.Rows.Add(
-                            Lv.Cells["LogID"].Value,
-                            Lv.Cells["LogDateTime"].Value,
-                            Lv.Cells["LogIdentify"].Value,
-                            Lv.Cells["LogDeviceNo"].Value,
-                            Lv.Cells["LogPLUName"].Value,
-                            Lv.Cells["LogUnitPrice"].Value,
-                            Lv.Cells["LogAmount"].Value,
-                            Lv.Cells["LogTotalPrice"].Value,
-                            Lv.Cells["LogSID"].Value,
-                            Lv.Cells["LogTax"].Value
+                            row.Cells["LogID"].Value,
+                            row.Cells["LogDateTime"].Value,
+                            row.Cells["LogIdentify"].Value,
+                            row.Cells["LogDeviceNo"].Value,
+                            row.Cells["LogPLUName"].Value,
+                            row.Cells["LogUnitPrice"].Value,
+                            row.Cells["LogAmount"].Value,
+                            row.Cells["LogTotalPrice"].Value,
+                            row.Cells["LogSID"].Value,
+                            row.Cells["LogTax"].Value
                             );
                 }
 
@@ -662,16 +662,16 @@ namespace ValneNo
                     // The event comes on a device thread; the rows are written on the UI thread.
                     Invoke(new Action(() =>
                     {
-                    foreach (DataGridViewRow Lv in ScaleGridView.Rows)
+                    foreach (DataGridViewRow row in ScaleGridView.Rows)
                     {
-                        string _ID = Lv.Cells["PlusID"].Value.ToString();
+                        string _ID = row.Cells["PlusID"].Value.ToString();
 
                         if (_ID == device.ID)
                         {
-                            Lv.Cells["Status"].Value = "آفلاین";
-                            Lv.Cells["Status"].Style.ForeColor = Color.Red;
-                            IP = Lv.Cells["IP"].Value.ToString();
-                            Port = int.Parse(Lv.Cells["Port"].Value.ToString());
+                            row.Cells["Status"].Value = "آفلاین";
+                            row.Cells["Status"].Style.ForeColor = Color.Red;
+                            IP = row.Cells["IP"].Value.ToString();
+                            Port = int.Parse(row.Cells["Port"].Value.ToString());
                             MyConnection.InsertScaleOffline(IP);
                             displayOnlineConnections();
                             CreateLog(IP, "آفلاین", "");
@@ -701,11 +701,11 @@ namespace ValneNo
                 // The event comes on a device thread; the rows are read on the UI thread.
                 Invoke(new Action(() =>
                 {
-                foreach (DataGridViewRow Lv in ScaleGridView.Rows)
+                foreach (DataGridViewRow row in ScaleGridView.Rows)
                 {
-                    string _ID = Lv.Cells["PlusID"].Value.ToString();
-                    string IP = Lv.Cells["IP"].Value.ToString();
-                    string Group = Lv.Cells["Group"].Value.ToString();
+                    string _ID = row.Cells["PlusID"].Value.ToString();
+                    string IP = row.Cells["IP"].Value.ToString();
+                    string Group = row.Cells["Group"].Value.ToString();
 
                     if (_ID == device.ID)
                     {
@@ -750,8 +750,7 @@ namespace ValneNo
             try
             {
                 int colon = ip.LastIndexOf(":");
-                string result = ip.Substring(0, colon);
-                return result;
+                return ip.Substring(0, colon);
             }
             catch
             {

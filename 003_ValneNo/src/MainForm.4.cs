@@ -24,7 +24,7 @@ namespace ValneNo
         /// request went out, decides how the reply is shown: as text settings, as the full settings
         /// list, or as scale info.
         /// </summary>
-        private void welteNix_Server_On_Parameters_Update(WelteNix_Device device, string p)
+        private void sibeDorbevik_Server_On_Parameters_Update(WelteNix_Device device, string p)
         {
             try
             {
@@ -148,7 +148,7 @@ namespace ValneNo
             {
                 // This only catches errors raised while queueing the callbacks. Exceptions thrown
                 // inside the BeginInvoke blocks surface on the UI thread and are not logged here.
-                CreateError.InsertErrorLog("welteNix_Server_On_Parameters_Update", ex.Message);
+                CreateError.InsertErrorLog("sibeDorbevik_Server_On_Parameters_Update", ex.Message);
                 return;
             }
         }
@@ -157,7 +157,7 @@ namespace ValneNo
         /// Each batch of sales records is stored on its own new thread, so the scale's event thread
         /// does not wait for the database.
         /// </summary>
-        private void welteNix_Server_On_Purchace(WelteNix_Device device, List<SaleRecord> records)
+        private void sibeDorbevik_Server_On_Purchace(WelteNix_Device device, List<SaleRecord> records)
         {
             Thread t = new Thread(delegate()
             {
@@ -217,12 +217,12 @@ namespace ValneNo
             }
         }
 
-        private void welteNix_Server_On_CommandError(WelteNix_Device device, Exception ex)
+        private void sibeDorbevik_Server_On_CommandError(WelteNix_Device device, Exception ex)
         {
             CreateLog(GetIP(device.ClientIP), "خطا", ex.Message);
         }
 
-        private void welteNix_Server_On_Firmware_Upgrade_Confirmed(WelteNix_Device device)
+        private void sibeDorbevik_Server_On_Firmware_Upgrade_Confirmed(WelteNix_Device device)
         {
             try
             {
@@ -237,12 +237,12 @@ namespace ValneNo
             }
             catch (Exception ex)
             {
-                CreateError.InsertErrorLog("welteNix_Server_On_Firmware_Upgrade_Confirmed", ex.Message);
+                CreateError.InsertErrorLog("sibeDorbevik_Server_On_Firmware_Upgrade_Confirmed", ex.Message);
                 return;
             }
         }
 
-        private void welteNix_Server_On_PLU_Update(WelteNix_Device device, string p)
+        private void sibeDorbevik_Server_On_PLU_Update(WelteNix_Device device, string p)
         {
             PelroZa.PelroZa sql = new PelroZa.PelroZa(ValneNoetting.Default.ConnectionString);
             ValneNoetting setting = new ValneNoetting();
@@ -278,12 +278,12 @@ namespace ValneNo
             }
             catch (Exception ex)
             {
-                CreateError.InsertErrorLog("welteNix_Server_On_PLU_Update", ex.Message);
+                CreateError.InsertErrorLog("sibeDorbevik_Server_On_PLU_Update", ex.Message);
                 return;
             }
         }
 
-        private void welteNix_Server_On_UserRecieved(WelteNix_Device device, DeviceUser user)
+        private void sibeDorbevik_Server_On_UserRecieved(WelteNix_Device device, DeviceUser user)
         {
             try
             {
@@ -304,12 +304,12 @@ namespace ValneNo
             }
             catch (Exception ex)
             {
-                CreateError.InsertErrorLog("welteNix_Server_On_UserRecieved", ex.Message);
+                CreateError.InsertErrorLog("sibeDorbevik_Server_On_UserRecieved", ex.Message);
                 return;
             }
         }
 
-        private void welteNix_Server_On_SetUserConfirmed(WelteNix_Device device)
+        private void sibeDorbevik_Server_On_SetUserConfirmed(WelteNix_Device device)
         {
             CreateLog(GetIP(device.ClientIP), "بروزرسانی تنظیمات کاربر ترازو", CyveVel.ErrorStrings.GetError(0));
         }
@@ -704,14 +704,14 @@ namespace ValneNo
             {
                 if (ScaleGridView.SelectedRows.Count > 0)
                 {
-                    DataGridViewRow model = ScaleGridView.SelectedRows[0];
-                    string ip = model.Cells["IP"].Value.ToString();
+                    DataGridViewRow row = ScaleGridView.SelectedRows[0];
+                    string ip = row.Cells["IP"].Value.ToString();
                     // This cast needs the Port cell to hold a boxed int. Any other type throws,
                     // and the outer catch logs it.
-                    int port = (int)model.Cells["Port"].Value;
-                    string Model = model.Cells["Model"].Value.ToString();
-                    bool autosend = Convert.ToBoolean(model.Cells["AutoSendItems"].Value);
-                    bool autoget = Convert.ToBoolean(model.Cells["AutoGetInvoice"].Value);
+                    int port = (int)row.Cells["Port"].Value;
+                    string Model = row.Cells["Model"].Value.ToString();
+                    bool autosend = Convert.ToBoolean(row.Cells["AutoSendItems"].Value);
+                    bool autoget = Convert.ToBoolean(row.Cells["AutoGetInvoice"].Value);
 
                     if (Model == "LSG" | Model == "TSG")
                     {
@@ -723,8 +723,7 @@ namespace ValneNo
                         openFileDialog1.Multiselect = false;
                         if (openFileDialog1.ShowDialog() == DialogResult.OK)
                         {
-                            string filename = openFileDialog1.FileName;
-                            string[] lines = File.ReadAllLines(filename);
+                            string[] lines = File.ReadAllLines(openFileDialog1.FileName);
                             int len = lines.Length;
                             for (int i = 0; i < len; i++)
                             {
@@ -750,12 +749,12 @@ namespace ValneNo
                         openFileDialog1.Multiselect = false;
                         if (openFileDialog1.ShowDialog() == DialogResult.OK)
                         {
-                            SelectLabelNo ff = new SelectLabelNo();
-                            if (ff.ShowDialog() == DialogResult.OK)
+                            SelectLabelNo selectLabelNo = new SelectLabelNo();
+                            if (selectLabelNo.ShowDialog() == DialogResult.OK)
                             {
                                 // The label slot number chosen in the dialog is passed on as the
                                 // target for the format.
-                                int lblno = int.Parse(ff.LabelNo.Value.ToString());
+                                int lblno = int.Parse(selectLabelNo.LabelNo.Value.ToString());
                                 Thread t = new Thread(delegate()
                                 {
                                     SendFileAclas(ip, openFileDialog1.FileName, lblno, autoget);
@@ -790,20 +789,20 @@ namespace ValneNo
                                     }
 
                                     // Only one firmware update may run at a time. The flag is
-                                    // cleared in welteNix_Server_On_Firmware_Upgrade_Confirmed.
+                                    // cleared in sibeDorbevik_Server_On_Firmware_Upgrade_Confirmed.
                                     if (PlusScaleUpdate)
                                     {
                                         MessageBox.Show("آپدیت دیگری در حال اجراست، لطفاً صبر کنید", "خطا", MessageBoxButtons.OK, MessageBoxIcon.Error);
                                         return;
                                     }
 
-                                    WelteNix_Device ccon = null;
+                                    WelteNix_Device device = null;
                                     // The lookup takes the lock on the list object itself.
                                     lock (PlusScales)
                                     {
-                                        ccon = PlusScales.Where(x => GetIP(x.ClientIP) == ip).FirstOrDefault();
+                                        device = PlusScales.Where(x => GetIP(x.ClientIP) == ip).FirstOrDefault();
                                     }
-                                    if (ccon != null)
+                                    if (device != null)
                                     {
                                         TaskProgressBar.Visible = true;
                                         TaskProgressBar.Value = 0;
@@ -812,7 +811,7 @@ namespace ValneNo
                                         PlusScaleUpdate = true;
                                         try
                                         {
-                                            ccon.UpdateFirmeware(Fdata);
+                                            device.UpdateFirmeware(Fdata);
                                         }
                                         catch
                                         {

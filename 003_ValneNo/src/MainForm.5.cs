@@ -229,9 +229,9 @@ namespace ValneNo
 
         }
       }
-      catch (Exception exection)
+      catch (Exception ex)
       {
-        MessageBox.Show(exection.Message, "Error");
+        MessageBox.Show(ex.Message, "Error");
       }
     }
 
@@ -251,18 +251,17 @@ namespace ValneNo
       {
         ValneNoetting sadrscale = new ValneNoetting();
         PelroZa dorbevik = new PelroZa(ValneNoetting.Default.ConnectionString);
-        int Connection= dorbevik.CheckConnection();
         // Any non-zero result stops the timer before restarting, so later ticks do not queue
         // further restarts.
-        if (Connection != 0)
+        if (dorbevik.CheckConnection() != 0)
          {
           BeginInvoke(new Action(() => CheckSQLConnection.Enabled = false));
           AppRestart();
         }
       }
-      catch (Exception sqlconnectionexception)
+      catch (Exception ex)
       {
-        CreateError.InsertErrorLog("CheckSqlConnection", sqlconnectionexception.Message);
+        CreateError.InsertErrorLog("CheckSqlConnection", ex.Message);
       }
     }
 
@@ -288,9 +287,9 @@ namespace ValneNo
         if (Directory.Exists(address))
           Directory.Delete(address, true);
       }
-      catch (Exception delete)
+      catch (Exception ex)
       {
-        CreateError.InsertErrorLog("DeleteDirectorySelect", delete.Message);
+        CreateError.InsertErrorLog("DeleteDirectorySelect", ex.Message);
       }
     }
 
@@ -304,9 +303,9 @@ namespace ValneNo
           if (e.RowIndex >= 0)
           {
             DataGridViewRow row = this.ScaleGridView.Rows[e.RowIndex];
-            string getip = row.Cells["IP"].Value.ToString();
-            string getmodel = row.Cells["Model"].Value.ToString();
-            string getstatus = row.Cells["Status"].Value.ToString();
+            string ip = row.Cells["IP"].Value.ToString();
+            string model = row.Cells["Model"].Value.ToString();
+            string status = row.Cells["Status"].Value.ToString();
             // This cast needs the cell to hold a boxed Int32. Any other type throws, and the catch
             // below logs it.
             int port = (Int32)(row.Cells["Port"].Value);
@@ -314,16 +313,16 @@ namespace ValneNo
 
             // Only the LSG and TSG models offer the delete-all action. Any other model does
             // nothing on right-click.
-            switch (getmodel)
+            switch (model)
             {
               case "LSG":
                 if (MessageBox.Show("آیا از حذف تمام کالاهای ترازو اطمینان دارید", "اخطار", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1, MessageBoxOptions.RtlReading) == System.Windows.Forms.DialogResult.OK)
                 {
                   // Status is compared against the exact online text. Anything else is logged as
                   // offline, and no delete thread is started.
-                  if (getstatus != "آنلاین")
+                  if (status != "آنلاین")
                   {
-                    CreateLog(getip, "ترازو آفلاین است", "ناموفق");
+                    CreateLog(ip, "ترازو آفلاین است", "ناموفق");
 
                     return ;
                   }
@@ -331,7 +330,7 @@ namespace ValneNo
                   // seconds.
                   Thread deleteallplu = new Thread(() =>
                   {
-                    DeleteAllPLU(getip, port, autoget);
+                    DeleteAllPLU(ip, port, autoget);
                   });
                   deleteallplu.Start();
                 }
@@ -339,16 +338,16 @@ namespace ValneNo
               case "TSG":
                 if (MessageBox.Show("آیا از حذف تمام کالاهای ترازو اطمینان دارید", "اخطار", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1, MessageBoxOptions.RtlReading) == System.Windows.Forms.DialogResult.OK)
                 {
-                  if (getstatus != "آنلاین")
+                  if (status != "آنلاین")
                   {
-                    CreateLog(getip, "ترازو آفلاین است", "ناموفق");
+                    CreateLog(ip, "ترازو آفلاین است", "ناموفق");
 
                     return ;
                   }
                 
                   Thread deleteallplu = new Thread(() =>
                   {
-                    DeleteAllPLU(getip,port,autoget);
+                    DeleteAllPLU(ip,port,autoget);
                   });
                   deleteallplu.Start();
                 }
@@ -358,9 +357,9 @@ namespace ValneNo
 
           }
         }
-        catch (Exception deleteallplu)
+        catch (Exception ex)
         {
-          CreateError.InsertErrorLog("ScaleGridView_CellMouseClick", deleteallplu.Message);
+          CreateError.InsertErrorLog("ScaleGridView_CellMouseClick", ex.Message);
         }
       }
     }
@@ -371,7 +370,7 @@ namespace ValneNo
     /// </summary>
     private void DeleteAllPLU(string ip, int port,bool autoget)
     {
-      ScaleConnector getscale = null;
+      ScaleConnector scale = null;
       try
       {
         // Scales is shared with other threads. The lock covers only the lookup; the found
@@ -380,28 +379,28 @@ namespace ValneNo
         {
           // A scale matches only when both address and port agree. IPAddress.Parse throws on a
           // malformed address string, and the catch below logs that.
-          getscale = Scales.Where(x => x.IP.Equals(IPAddress.Parse(ip)) && x.Port == port).FirstOrDefault();
+          scale = Scales.Where(x => x.IP.Equals(IPAddress.Parse(ip)) && x.Port == port).FirstOrDefault();
         }
-        if (getscale != null)
+        if (scale != null)
         {
-          if (autoget) getscale.StopGetInvoice();
+          if (autoget) scale.StopGetInvoice();
           // The one-second pause runs even when polling was never stopped, so with the 10 s inside
           // DeleteAllPlu every call holds this thread for about 21 seconds in total.
           Thread.Sleep(1000);
-          int result = getscale.DeleteAllPlu();
+          int result = scale.DeleteAllPlu();
           Thread.Sleep(10000);
-          CreateLog(getscale.IP.ToString(), "حذف تمام کالاها", ErrorStrings.GetError(result));
+          CreateLog(scale.IP.ToString(), "حذف تمام کالاها", ErrorStrings.GetError(result));
         }
       }
-      catch (Exception deleteplusthislsg)
+      catch (Exception ex)
       {
-        CreateError.InsertErrorLog("DeleteAllPLU", deleteplusthislsg.Message);
+        CreateError.InsertErrorLog("DeleteAllPLU", ex.Message);
       }
       finally
       {
         // Polling is restarted under the same flag that stopped it, so a scale that was not
         // polling before the delete is never started here; also after an exception.
-        if (autoget && getscale != null) getscale.StartGetInvoice();
+        if (autoget && scale != null) scale.StartGetInvoice();
       }
     }
 

@@ -57,13 +57,13 @@ namespace ValneNo
             sibeDorbevik_Server.On_SET_PLU_Confirmed += sibeDorbevik_Server_On_SET_PLU_Confirmed;
             sibeDorbevik_Server.LogRecived += sibeDorbevik_Server_LogRecived;
             sibeDorbevik_Server.On_Progress += sibeDorbevik_Server_On_Progress;
-            sibeDorbevik_Server.On_Parameters_Update += welteNix_Server_On_Parameters_Update;
-            sibeDorbevik_Server.On_Purchace += welteNix_Server_On_Purchace;
-            sibeDorbevik_Server.On_CommandError += welteNix_Server_On_CommandError;
-            sibeDorbevik_Server.On_Firmware_Upgrade_Confirmed += welteNix_Server_On_Firmware_Upgrade_Confirmed;
-            sibeDorbevik_Server.On_PLU_Update += welteNix_Server_On_PLU_Update;
-            sibeDorbevik_Server.On_UserRecieved += welteNix_Server_On_UserRecieved;
-            sibeDorbevik_Server.On_SetUserConfirmed += welteNix_Server_On_SetUserConfirmed;
+            sibeDorbevik_Server.On_Parameters_Update += sibeDorbevik_Server_On_Parameters_Update;
+            sibeDorbevik_Server.On_Purchace += sibeDorbevik_Server_On_Purchace;
+            sibeDorbevik_Server.On_CommandError += sibeDorbevik_Server_On_CommandError;
+            sibeDorbevik_Server.On_Firmware_Upgrade_Confirmed += sibeDorbevik_Server_On_Firmware_Upgrade_Confirmed;
+            sibeDorbevik_Server.On_PLU_Update += sibeDorbevik_Server_On_PLU_Update;
+            sibeDorbevik_Server.On_UserRecieved += sibeDorbevik_Server_On_UserRecieved;
+            sibeDorbevik_Server.On_SetUserConfirmed += sibeDorbevik_Server_On_SetUserConfirmed;
             MyPrintDocument.PrintPage += MyPrintDocument_PrintPage;
             // Connecting waits on every scale, so it runs on a worker once the window is up.
             Load += delegate { new Thread(ConnectScales) { IsBackground = true }.Start(); };

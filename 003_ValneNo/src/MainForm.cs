@@ -54,7 +54,7 @@ namespace ValneNo
                     System.Threading.Thread.Sleep(2000);
                     var invoice = Connector.GetSaleRecord();
 
-                    List<TeldaVo.SaleRecordDetails> item = new List<TeldaVo.SaleRecordDetails>();
+                    List<TeldaVo.SaleRecordDetails> items = new List<TeldaVo.SaleRecordDetails>();
                     int result = 0;
 
 
@@ -96,7 +96,7 @@ namespace ValneNo
                         saleRecord.UnitPrice = record.UnitPrice;
                         saleRecord.ScaleID = scaleid;
                         saleRecord.SubID = record.SubID;
-                        item.Add(saleRecord);
+                        items.Add(saleRecord);
                         addingIndex++;
                     }
                     // This log entry is written whether the download worked or not. The database
@@ -107,7 +107,7 @@ namespace ValneNo
                     {
                         // The second flag is inverted: rows are inserted directly only when the
                         // database trigger is not doing the insert.
-                        result = dorbevik.InsertInvoiceAclas(item, sadrsetting.WorkWithHoloo, !sadrsetting.InsertWithTrigger);
+                        result = dorbevik.InsertInvoiceAclas(items, sadrsetting.WorkWithHoloo, !sadrsetting.InsertWithTrigger);
                         CreateLog(Connector.IP.ToString(), "ذخیره فاکتورها در پایگاه داده", Result.GetResult(result));
                     }
                 }
