@@ -67,9 +67,9 @@ namespace ValneNo
 
 
             // To Get The Full Size Of The Page That Will Be Printed
-            int WidthOfPage = (int)ThePrintDocument.DefaultPageSettings.PaperSize.Width - ThePrintDocument.DefaultPageSettings.Margins.Left - ThePrintDocument.DefaultPageSettings.Margins.Right - 2;
+            int WidthOfPage = ThePrintDocument.DefaultPageSettings.PaperSize.Width - ThePrintDocument.DefaultPageSettings.Margins.Left - ThePrintDocument.DefaultPageSettings.Margins.Right - 2;
 
-            int HeightOfPage = (int)ThePrintDocument.DefaultPageSettings.PaperSize.Height - ThePrintDocument.DefaultPageSettings.Margins.Top - ThePrintDocument.DefaultPageSettings.Margins.Bottom - 20;
+            int HeightOfPage = ThePrintDocument.DefaultPageSettings.PaperSize.Height - ThePrintDocument.DefaultPageSettings.Margins.Top - ThePrintDocument.DefaultPageSettings.Margins.Bottom - 20;
 
             //To Get The Format Of The Alignment
             int _ColumnIndex = 0;
@@ -157,9 +157,9 @@ namespace ValneNo
 
 
             // To Get The Full Size Of The Page That Will Be Printed
-            int WidthOfPage = (int)ThePrintDocument.DefaultPageSettings.PaperSize.Width - ThePrintDocument.DefaultPageSettings.Margins.Left - ThePrintDocument.DefaultPageSettings.Margins.Right - 2;
+            int WidthOfPage = ThePrintDocument.DefaultPageSettings.PaperSize.Width - ThePrintDocument.DefaultPageSettings.Margins.Left - ThePrintDocument.DefaultPageSettings.Margins.Right - 2;
 
-            int HeightOfPage = (int)ThePrintDocument.DefaultPageSettings.PaperSize.Height - ThePrintDocument.DefaultPageSettings.Margins.Top - ThePrintDocument.DefaultPageSettings.Margins.Bottom - 20;
+            int HeightOfPage = ThePrintDocument.DefaultPageSettings.PaperSize.Height - ThePrintDocument.DefaultPageSettings.Margins.Top - ThePrintDocument.DefaultPageSettings.Margins.Bottom - 20;
 
             //To Get The Format Of The Alignment
             int _ColumnIndex = 0;
@@ -394,7 +394,7 @@ namespace ValneNo
 
             _RowIndex = FirstRow;
 
-            _SumHeight = (int)HeaderHeight(g);
+            _SumHeight = HeaderHeight(g);
 
             // The loop stops when the height overflows or the rows run out.
             while (_RowIndex < TheDataGridView.RowCount)
@@ -550,7 +550,7 @@ namespace ValneNo
         /// Height needed to show a cell's text wrapped to 80 percent of the column width, plus 10,
         /// but never less than the row's own height, e.g. width 100 measures at 80.
         /// </summary>
-        public int genderRowHeight(Graphics g, int columnIndex, int rowIndex)
+        public int PrintedCellHeight(Graphics g, int columnIndex, int rowIndex)
         {
             string strValue = TheDataGridView.Rows[rowIndex].Cells[columnIndex].FormattedValue.ToString();
             int rawHeight =  (int)g.MeasureString(strValue, TheDataGridView.RowsDefaultCellStyle.Font ?? TheDataGridView.DefaultCellStyle.Font,
@@ -564,7 +564,7 @@ namespace ValneNo
         /// </summary>
         private int PrintedRowHeight(Graphics g, int rowIndex)
         {
-            return TheDataGridView.Columns.Cast<DataGridViewColumn>().Where(c => c.Visible).Max(c => genderRowHeight(g, c.Index, rowIndex));
+            return TheDataGridView.Columns.Cast<DataGridViewColumn>().Where(c => c.Visible).Max(c => PrintedCellHeight(g, c.Index, rowIndex));
         }
 
         #endregion Private Methods

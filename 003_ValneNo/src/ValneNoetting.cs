@@ -33,7 +33,7 @@ namespace ValneNo
             set { this["InsertWithTrigger"] = value; }
         }
 
-        /// <summary>Products are matched by IndexBarcode instead of PluNo (formerly HyperStarMode).</summary>
+        /// <summary>Products are matched by IndexBarcode instead of PluNo.</summary>
         [UserScopedSetting]
         [DefaultSettingValue("False")]
         public bool LannoBexMode
