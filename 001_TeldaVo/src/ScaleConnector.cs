@@ -76,7 +76,7 @@ namespace TeldaVo
                 Tare = (double)Num(f[5]),
                 ShelfDate = int.Parse(f[6])
             }, out list);
-            if (result != 0)
+            if (result != (int)Messages.ASSDK_Err_Success)
                 list.Add(new PluItems { Result = result });
             return list;
         }
@@ -85,7 +85,7 @@ namespace TeldaVo
         {
             List<HotKeyItem> list;
             int result = Read("KEY", f => new HotKeyItem { PageNo = int.Parse(f[0]), KeyNo = int.Parse(f[1]), PluNo = int.Parse(f[2]) }, out list);
-            if (result != 0)
+            if (result != (int)Messages.ASSDK_Err_Success)
                 list.Add(new HotKeyItem { Result = result });
             return list;
         }
@@ -94,7 +94,7 @@ namespace TeldaVo
         {
             List<Parameter> list;
             int result = Read("PARAM", f => new Parameter { Type = (ParameterType)int.Parse(f[0]), Value = int.Parse(f[1]) }, out list);
-            if (result != 0)
+            if (result != (int)Messages.ASSDK_Err_Success)
                 list.Add(new Parameter { Result = result });
             return list;
         }
@@ -135,7 +135,7 @@ namespace TeldaVo
                 TypeID = int.Parse(f[9]),
                 SubID = int.Parse(f[10])
             }, out list);
-            if (result != 0)
+            if (result != (int)Messages.ASSDK_Err_Success)
                 list.Add(new SaleRecordDetails { Result = result });
             return list;
         }

@@ -95,7 +95,7 @@ namespace PelroZa
             {
                 foreach (var row in rows)
                     InsertNew(con, tr, "DORBEVIK_PriceLog", row);
-                return 0;
+                return (int)Messages.Done;
             });
         }
 
@@ -152,7 +152,7 @@ namespace PelroZa
                         return Fail(method, "", "group " + group + " is not in DORBEVIK_ItemClass", Messages.DataInTabelisNotCorrect);
                 foreach (CyveVel.PluItems item in items)
                     Save(con, tr, "DORBEVIK_Item", ItemRow(item, item.Group), keys);
-                return 0;
+                return (int)Messages.Done;
             });
         }
 
@@ -165,7 +165,7 @@ namespace PelroZa
                 Execute(con, tr, "DELETE FROM DORBEVIK_Item WHERE ItemClassCode = @ItemClassCode", Values("ItemClassCode", group));
                 foreach (var row in rows)
                     InsertNew(con, tr, "DORBEVIK_Item", row);
-                return 0;
+                return (int)Messages.Done;
             });
         }
 
@@ -177,7 +177,7 @@ namespace PelroZa
             return Run(method, "", (con, tr) =>
             {
                 Execute(con, tr, "UPDATE DORBEVIK_Item SET [" + column + "] = @Value", Values("Value", number));
-                return 0;
+                return (int)Messages.Done;
             });
         }
 
@@ -228,7 +228,7 @@ namespace PelroZa
                 }
                 foreach (var row in rows)
                     Save(con, tr, "DORBEVIK_KeyAssignment", row, "ItemClassCode", "PageNo", "KeyNo");
-                return 0;
+                return (int)Messages.Done;
             });
         }
 
@@ -243,7 +243,7 @@ namespace PelroZa
             {
                 foreach (GroupDetail g in groups)
                     Save(con, tr, "DORBEVIK_ItemClass", Values("ItemClassCode", g.ItemClassCode, "ItemClassName", g.ItemClassName, "Descriptions", g.Descriptions), "ItemClassCode");
-                return 0;
+                return (int)Messages.Done;
             });
         }
 
@@ -254,7 +254,7 @@ namespace PelroZa
             {
                 foreach (StoreDetail s in stores)
                     Save(con, tr, "DORBEVIK_Store", Values("StoreCode", s.StoreCode, "StoreName", s.StoreName, "Descriptions", s.Descriptions), "StoreCode");
-                return 0;
+                return (int)Messages.Done;
             });
         }
 
@@ -285,7 +285,7 @@ namespace PelroZa
             return Run("InsertScaleOffline", ip, (con, tr) =>
             {
                 Execute(con, tr, "UPDATE DORBEVIK_Scale SET Status = 'Offline' WHERE ScaleIP = @ScaleIP", Values("ScaleIP", ip));
-                return 0;
+                return (int)Messages.Done;
             });
         }
 
@@ -301,7 +301,7 @@ namespace PelroZa
                     return Fail("InsertScaleInfoPlus", ip, "scale number " + id + " belongs to another scale", Messages.DataInTabelisNotCorrect);
                 Execute(con, tr, "UPDATE DORBEVIK_Scale SET DeviceName = @DeviceName, StoreName = @StoreName, ScaleID = @ScaleID WHERE ScaleIP = @ScaleIP",
                     Values("DeviceName", deviceName, "StoreName", storeName, "ScaleID", id, "ScaleIP", ip));
-                return 0;
+                return (int)Messages.Done;
             });
         }
 
@@ -311,7 +311,7 @@ namespace PelroZa
             return Run("InsertLastSendItems", ip, (con, tr) =>
             {
                 Execute(con, tr, "UPDATE DORBEVIK_Scale SET LastSendItem = @LastSendItem WHERE ScaleIP = @ScaleIP", Values("LastSendItem", timestamp, "ScaleIP", ip));
-                return 0;
+                return (int)Messages.Done;
             });
         }
 
@@ -330,7 +330,7 @@ namespace PelroZa
                 if (ScaleIdTaken(con, tr, (int)row["ScaleID"], ip))
                     return Fail(method, ip, "scale number " + row["ScaleID"] + " belongs to another scale", Messages.DataInTabelisNotCorrect);
                 Save(con, tr, "DORBEVIK_Scale", row, "ScaleIP");
-                return 0;
+                return (int)Messages.Done;
             });
         }
 
@@ -441,7 +441,7 @@ namespace PelroZa
                     if (insertDirect)
                         InsertTotalAndDetail(con, tr, row);
                 }
-                return duplicate ? Fail(method, ip, "duplicate sale received", Messages.DuplicateLogReceived) : 0;
+                return duplicate ? Fail(method, ip, "duplicate sale received", Messages.DuplicateLogReceived) : (int)Messages.Done;
             });
         }
 

@@ -16,14 +16,14 @@ namespace PelroZa
         /// </summary>
         internal int CreateTables(int Table, bool insertwithtriger)
         {
-            string SQLReader = "";
+            string sql = "";
 
             if (Table == 1)
             {
                 // Seeds item class code 0 because the ItemClassCode columns of DORBEVIK_Item and
                 // DORBEVIK_Scale default to 0 and hold a foreign key to this table. Without the
                 // row, an insert that relies on that default fails the key check.
-                SQLReader = "SET ANSI_NULLS ON " +
+                sql = "SET ANSI_NULLS ON " +
                             " SET QUOTED_IDENTIFIER ON " +
                             " CREATE TABLE[dbo].[DORBEVIK_ItemClass]( " +
                             "    [ItemClassCode][varchar](50) NOT NULL, " +
@@ -43,7 +43,7 @@ namespace PelroZa
                 // would be rejected.
                 if (!insertwithtriger)
                 {
-                    SQLReader = "SET ANSI_NULLS ON " +
+                    sql = "SET ANSI_NULLS ON " +
                                 " SET QUOTED_IDENTIFIER ON " +
                                 " CREATE TABLE[dbo].[DORBEVIK_Total]( " +
                                 "    [TotalID][int] IDENTITY(1, 1) NOT NULL, " +
@@ -72,7 +72,7 @@ namespace PelroZa
                     // the trigger's insert fail. Because an AFTER trigger runs inside the
                     // inserting statement's transaction, that insert into DORBEVIK_Logs is rolled
                     // back as well.
-                    SQLReader = "SET ANSI_NULLS ON " +
+                    sql = "SET ANSI_NULLS ON " +
                                 " SET QUOTED_IDENTIFIER ON " +
                                 " CREATE TABLE[dbo].[DORBEVIK_Total]( " +
                                 "[TotalID] [int] NOT NULL, " +
@@ -100,7 +100,7 @@ namespace PelroZa
             {
                 // Seeds store code 0 for the same reason: DORBEVIK_Scale.StoreCode defaults to 0
                 // and references this table.
-                SQLReader = " SET ANSI_NULLS ON " +
+                sql = " SET ANSI_NULLS ON " +
                             " SET QUOTED_IDENTIFIER ON " +
                             " CREATE TABLE[dbo].[DORBEVIK_Store]( " +
                             "    [StoreCode][varchar](50) NOT NULL, " +
@@ -115,7 +115,7 @@ namespace PelroZa
 
             if (Table == 4)
             {
-                SQLReader = " SET ANSI_NULLS ON " +
+                sql = " SET ANSI_NULLS ON " +
                             " SET QUOTED_IDENTIFIER ON " +
                             " CREATE TABLE[dbo].[DORBEVIK_KeyAssignment]( " +
                             "    [ItemClassCode][varchar](50) NOT NULL, " +
@@ -134,7 +134,7 @@ namespace PelroZa
                 // TotalID here holds the DORBEVIK_Logs ID written by the detail triggers, not
                 // DORBEVIK_Total.TotalID. DetailID stays IDENTITY because the triggers never
                 // supply it.
-                SQLReader = " SET ANSI_NULLS ON " +
+                sql = " SET ANSI_NULLS ON " +
                             " SET QUOTED_IDENTIFIER ON " +
                             " CREATE TABLE[dbo].[DORBEVIK_Detail]( " +
                             "    [DetailID][int] IDENTITY(1, 1) NOT NULL, " +
@@ -160,7 +160,7 @@ namespace PelroZa
 
             if (Table == 6)
             {
-                SQLReader = " SET ANSI_NULLS ON " +
+                sql = " SET ANSI_NULLS ON " +
                             " SET QUOTED_IDENTIFIER ON " +
                             " CREATE TABLE[dbo].[DORBEVIK_Logs]( " +
                             "    [ID][int] IDENTITY(1, 1) NOT NULL, " +
@@ -194,7 +194,7 @@ namespace PelroZa
 
             if (Table == 7)
             {
-                SQLReader = " SET ANSI_NULLS ON " +
+                sql = " SET ANSI_NULLS ON " +
                             " SET QUOTED_IDENTIFIER ON " +
                             " CREATE TABLE[dbo].[JHMA_Logs]( " +
                             "    [ID][int] IDENTITY(1, 1) NOT NULL, " +
@@ -228,7 +228,7 @@ namespace PelroZa
 
             if (Table == 8)
             {
-                SQLReader = " SET ANSI_NULLS ON " +
+                sql = " SET ANSI_NULLS ON " +
                             " SET QUOTED_IDENTIFIER ON " +
                             " CREATE TABLE[dbo].[DORBEVIK_Item]( " +
                             "    [ID][int] NULL, " +
@@ -270,7 +270,7 @@ namespace PelroZa
 
             if (Table == 9)
             {
-                SQLReader = " SET ANSI_NULLS ON " +
+                sql = " SET ANSI_NULLS ON " +
                             " SET QUOTED_IDENTIFIER ON " +
                             " CREATE TABLE[dbo].[DORBEVIK_Scale]( " +
                             " \t[ScaleID] [int] NOT NULL, " +
@@ -309,7 +309,7 @@ namespace PelroZa
                 // Table 11 handles Unit 3 and stores Amount as Weight, so the two triggers
                 // together split lines by unit. The log's Tax float goes into the int column
                 // TaxRtNo, and the log ID goes into Detail.TotalID.
-                SQLReader = " Create trigger [dbo].[InT_Dorbevik_detailU2] on [dbo].[DORBEVIK_Logs] after insert as " +
+                sql = " Create trigger [dbo].[InT_Dorbevik_detailU2] on [dbo].[DORBEVIK_Logs] after insert as " +
                             " declare @TotalBarcode3 bigint; " +
                             " declare @TotalID1 bigint; " +
                             " set @TotalBarcode3=1000000000; " +
@@ -324,7 +324,7 @@ namespace PelroZa
             {
                 // This is the same composition as the Unit 2 trigger, but it fires only for Unit 3
                 // (weighed) lines and fills Weight instead of QTY.
-                SQLReader = " Create trigger [dbo].[InT_Dorbevik_detailU3] on [dbo].[DORBEVIK_Logs] after insert as " +
+                sql = " Create trigger [dbo].[InT_Dorbevik_detailU3] on [dbo].[DORBEVIK_Logs] after insert as " +
                             " declare @TotalBarcode3 bigint; " +
                             " declare @TotalID1 bigint; " +
                             " set @TotalID1=1000000000000; " +
@@ -339,7 +339,7 @@ namespace PelroZa
             {
                 // Writes one receipt header per log row, with no Unit filter. DeviceNo is stored
                 // as the int ScaleID, SID as ReceiptNo, SubID as NTrans and Salesman as ClerkNo.
-                SQLReader = " Create trigger [dbo].[InT_Dorbevik_total] on [dbo].[DORBEVIK_Logs] after insert as " +
+                sql = " Create trigger [dbo].[InT_Dorbevik_total] on [dbo].[DORBEVIK_Logs] after insert as " +
                             " declare @TotalBarcode3 bigint; " +
                             " declare @TotalID1 bigint; " +
                             " set @TotalBarcode3=1000000000; " +
@@ -353,14 +353,14 @@ namespace PelroZa
             {
                 // Drops a trigger by name without an existence check. The batch fails, and 1 is
                 // returned, when that trigger is not present.
-                SQLReader = " DROP TRIGGER[dbo].[InT_Dorbevik_DorbevikLogs] ";
+                sql = " DROP TRIGGER[dbo].[InT_Dorbevik_DorbevikLogs] ";
             }
             if (Table == 14)
             {
                 // Exposes items together with their rowversion. LastUpdate is the rowversion cast
                 // to int, so it changes whenever an item row is updated. Readers compare it
                 // against a stored value to find changed rows.
-                SQLReader = " CREATE VIEW [dbo].[DORBEVIK_ViewPlu]  " +
+                sql = " CREATE VIEW [dbo].[DORBEVIK_ViewPlu]  " +
                             " AS    " +
                             " SELECT [ID]" +
                             "    ,[ItemClassCode]" +
@@ -397,7 +397,7 @@ namespace PelroZa
             if (Table == 15)
             {
                 // This is the same change marker as DORBEVIK_ViewPlu, applied to key layouts.
-                SQLReader = "CREATE VIEW [dbo].[DORBEVIK_ViewKey]  " +
+                sql = "CREATE VIEW [dbo].[DORBEVIK_ViewKey]  " +
                             "AS    " +
                             "SELECT [ItemClassCode]" +
                             "    ,[PageNo]" +
@@ -410,7 +410,7 @@ namespace PelroZa
             }
             if (Table == 16)
             {
-                SQLReader = "SET ANSI_NULLS ON " +
+                sql = "SET ANSI_NULLS ON " +
                             "SET QUOTED_IDENTIFIER ON " +
                             "SET ANSI_PADDING ON " +
                             "CREATE TABLE[dbo].[DORBEVIK_PriceLog]( " +
@@ -425,7 +425,7 @@ namespace PelroZa
                             "    SET ANSI_PADDING OFF ";
                 // Appended to the same batch, so it runs only after the CREATE TABLE above it has
                 // succeeded. User then defaults to 'Admin' when no value is given.
-                SQLReader += "ALTER TABLE [dbo].[DORBEVIK_PriceLog] ADD  CONSTRAINT [DF_DORBEVIK_PriceLog_User]  DEFAULT ('Admin') FOR [User] ";
+                sql += "ALTER TABLE [dbo].[DORBEVIK_PriceLog] ADD  CONSTRAINT [DF_DORBEVIK_PriceLog_User]  DEFAULT ('Admin') FOR [User] ";
             }
 
             // Any failure, including a bad connection string or an object that already exists, is
@@ -435,7 +435,7 @@ namespace PelroZa
 
                 using (SqlConnection dataCon = new SqlConnection(ConnectonString))
                 {
-                    using (SqlCommand com = new SqlCommand(SQLReader, dataCon))
+                    using (SqlCommand com = new SqlCommand(sql, dataCon))
                     {
                         dataCon.Open();
                         // Each call opens its own connection and closes it again. No transaction
@@ -443,14 +443,14 @@ namespace PelroZa
                         // the objects created so far in place.
                         com.ExecuteNonQuery();
                         dataCon.Close();
-                        return 0;
+                        return (int)Messages.Done;
                     }
                 }
             }
             catch (Exception ex)
             {
                 CreateErrorLog.InsertErrorLog("CreateTables", "", ex.Message);
-                return 1;
+                return (int)Messages.CannotAccessSQL;
             }
         }
 
@@ -461,10 +461,10 @@ namespace PelroZa
         /// </summary>
         public int DeleteTriggers()
         {
-            string SQLReader01 = "IF  EXISTS (SELECT * FROM sys.triggers WHERE object_id = OBJECT_ID(N'[dbo].[InT_Dorbevik_detailU2]')) DROP TRIGGER[dbo].[InT_Dorbevik_detailU2] ";
-            string SQLReader02 = "IF  EXISTS (SELECT * FROM sys.triggers WHERE object_id = OBJECT_ID(N'[dbo].[InT_Dorbevik_detailU3]')) DROP TRIGGER[dbo].[InT_Dorbevik_detailU3] ";
-            string SQLReader03 = "IF  EXISTS (SELECT * FROM sys.triggers WHERE object_id = OBJECT_ID(N'[dbo].[InT_Dorbevik_DorbevikLogs]')) DROP TRIGGER[dbo].[InT_Dorbevik_DorbevikLogs] ";
-            string SQLReader04 = "IF  EXISTS (SELECT * FROM sys.triggers WHERE object_id = OBJECT_ID(N'[dbo].[InT_Dorbevik_total]')) DROP TRIGGER[dbo].[InT_Dorbevik_total] ";
+            string sql01 = "IF  EXISTS (SELECT * FROM sys.triggers WHERE object_id = OBJECT_ID(N'[dbo].[InT_Dorbevik_detailU2]')) DROP TRIGGER[dbo].[InT_Dorbevik_detailU2] ";
+            string sql02 = "IF  EXISTS (SELECT * FROM sys.triggers WHERE object_id = OBJECT_ID(N'[dbo].[InT_Dorbevik_detailU3]')) DROP TRIGGER[dbo].[InT_Dorbevik_detailU3] ";
+            string sql03 = "IF  EXISTS (SELECT * FROM sys.triggers WHERE object_id = OBJECT_ID(N'[dbo].[InT_Dorbevik_DorbevikLogs]')) DROP TRIGGER[dbo].[InT_Dorbevik_DorbevikLogs] ";
+            string sql04 = "IF  EXISTS (SELECT * FROM sys.triggers WHERE object_id = OBJECT_ID(N'[dbo].[InT_Dorbevik_total]')) DROP TRIGGER[dbo].[InT_Dorbevik_total] ";
 
             try
             {
@@ -473,37 +473,37 @@ namespace PelroZa
                 {
                     // The connection is reopened and closed around each command. If one drop
                     // throws, the remaining drops are skipped and the method returns 1.
-                    using (SqlCommand com01 = new SqlCommand(SQLReader01, dataCon))
+                    using (SqlCommand com01 = new SqlCommand(sql01, dataCon))
                     {
                         dataCon.Open();
                         com01.ExecuteNonQuery();
                         dataCon.Close();
                     }
-                    using (SqlCommand com02 = new SqlCommand(SQLReader02, dataCon))
+                    using (SqlCommand com02 = new SqlCommand(sql02, dataCon))
                     {
                         dataCon.Open();
                         com02.ExecuteNonQuery();
                         dataCon.Close();
                     }
-                    using (SqlCommand com03 = new SqlCommand(SQLReader03, dataCon))
+                    using (SqlCommand com03 = new SqlCommand(sql03, dataCon))
                     {
                         dataCon.Open();
                         com03.ExecuteNonQuery();
                         dataCon.Close();
                     }
-                    using (SqlCommand com04 = new SqlCommand(SQLReader04, dataCon))
+                    using (SqlCommand com04 = new SqlCommand(sql04, dataCon))
                     {
                         dataCon.Open();
                         com04.ExecuteNonQuery();
                         dataCon.Close();
                     }
                 }
-                return 0;
+                return (int)Messages.Done;
             }
             catch (Exception ex)
             {
                 CreateErrorLog.InsertErrorLog("DeleteTriggers", "", ex.Message);
-                return 1;
+                return (int)Messages.CannotAccessSQL;
             }
         }
 
@@ -518,23 +518,23 @@ namespace PelroZa
                 // The name is wrapped in square brackets, and each closing bracket is doubled so
                 // that it stays part of the name. For example, a]b becomes [a]]b]. A null name
                 // throws in Replace, which the catch turns into 1.
-                string SQLReader = "create database [" + DatabaseName.Replace("]", "]]") + "] ;";
+                string sql = "create database [" + DatabaseName.Replace("]", "]]") + "] ;";
 
                 using (SqlConnection dataCon = new SqlConnection(ConnectonString))
                 {
-                    using (SqlCommand com = new SqlCommand(SQLReader, dataCon))
+                    using (SqlCommand com = new SqlCommand(sql, dataCon))
                     {
                         dataCon.Open();
                         com.ExecuteNonQuery();
                         dataCon.Close();
-                        return 0;
+                        return (int)Messages.Done;
                     }
                 }
             }
             catch (Exception ex)
             {
                 CreateErrorLog.InsertErrorLog("CreateTables", "", ex.Message);
-                return 1;
+                return (int)Messages.CannotAccessSQL;
             }
         }
     }
