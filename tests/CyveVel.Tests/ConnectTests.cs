@@ -14,7 +14,7 @@ namespace CyveVel.Tests
     public class ConnectTests
     {
         [Fact]
-        public void C1_ConnectStatusDetailsDisconnect()
+        public void ConnectStatusDetailsDisconnect()
         {
             using (ScaleFixture fx = new ScaleFixture("127.0.0.21", 5021, false))
             {
@@ -91,7 +91,7 @@ namespace CyveVel.Tests
         }
 
         [Fact]
-        public void C1_FaultyScales()
+        public void FaultyScales()
         {
             string inf = "\r\nDWL\tINF\t\r\nINF\tS\tN\t", tail = "\tV3.01\t\r\nINM\tM\t\r\nEND\tINF\t\r\n";
             ManualResetEvent closed = new ManualResetEvent(false);
@@ -121,7 +121,7 @@ namespace CyveVel.Tests
         }
 
         [Fact]
-        public void C2_SalesPollingDownloadDelete()
+        public void SalesPollingDownloadDelete()
         {
             using (ScaleFixture fx = new ScaleFixture("127.0.0.22", 5022, true))
             {

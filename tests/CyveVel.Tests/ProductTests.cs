@@ -25,19 +25,19 @@ namespace CyveVel.Tests
         }
 
         [Fact]
-        public void C3_SendReadDeleteProducts()
+        public void SendReadDeleteProducts()
         {
             List<PluItems> items = new List<PluItems> { Item(10, 0.25, 0.09), Item(11, 0, 0), new PluItems { PluNo = 3, SendType = SendType.CLR } };
             Assert.Equal(0, fx.Do(s => s.SendPLU(items)));
             List<PluItems> read = fx.Do(s => s.GetPLU());
             Assert.All(read, p => Assert.Equal(0, p.Result));
             Assert.DoesNotContain(read, p => p.PluNo == 3);
-            PluItems milk = read.Single(p => p.PluNo == 10);
+            PluItems product10 = read.Single(p => p.PluNo == 10);
             Assert.Equal(new object[] { "C10", "10", 10000, 9000, 0.25, 1, 2, 21, "کالا 10", "t10", "", PrintorNotType.Print, 5 },
-                new object[] { milk.ItemCode, milk.IndexBarcode, milk.UnitPrice, milk.PluCost, milk.Tare, milk.PrintFormat, milk.BarFormat,
-                    milk.BarFlags, milk.PluName, milk.Text1, milk.Text2, milk.SaleDatePrint, milk.ShelfDate });
+                new object[] { product10.ItemCode, product10.IndexBarcode, product10.UnitPrice, product10.PluCost, product10.Tare, product10.PrintFormat, product10.BarFormat,
+                    product10.BarFlags, product10.PluName, product10.Text1, product10.Text2, product10.SaleDatePrint, product10.ShelfDate });
             // The tax comes back as the percentage sent; the untaxed item after it keeps nontax flag 0 (field 57).
-            Assert.Equal(9, milk.TaxRate);
+            Assert.Equal(9, product10.TaxRate);
             Assert.Equal(0, read.Single(p => p.PluNo == 11).TaxRate);
             Assert.Equal("0", fx.Record("PLU", "11").Split('\t')[57]);
 
@@ -46,7 +46,7 @@ namespace CyveVel.Tests
         }
 
         [Fact]
-        public void C4_SendKeysAndHotKeys()
+        public void SendKeysAndHotKeys()
         {
             List<KeyItem> keys = Enumerable.Range(20, 10).Select(n => Item(n, 0, 0)).ToList();
             keys.ForEach(k => k.HotKey = k.PluNo == 29 ? 70 : k.PluNo - 19);

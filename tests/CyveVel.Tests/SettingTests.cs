@@ -15,7 +15,7 @@ namespace CyveVel.Tests
         }
 
         [Fact]
-        public void C5_SendReadParameters()
+        public void SendReadParameters()
         {
             Assert.Equal(0, fx.Do(s => s.SendSpec(new List<SpecItem> { new SpecItem { SpecNo = 0, SpecValue = 3 }, new SpecItem { SpecNo = 300, SpecValue = 7 } })));
             List<SpecItem> specs = fx.Do(s => s.GetSpec());
@@ -28,7 +28,7 @@ namespace CyveVel.Tests
         }
 
         [Fact]
-        public void C6_Salesman()
+        public void SendAndDeleteSalesman()
         {
             SalesmanItem ali = new SalesmanItem { SendType = SendType.DWL, Number = 3, Name = "علی", Password = "123", PriceChangeHigh = 10, Code = "77" };
             Assert.Equal(0, fx.Do(s => s.SendSalesman(ali)));
@@ -39,7 +39,7 @@ namespace CyveVel.Tests
         }
 
         [Fact]
-        public void C7_SendReadTexts()
+        public void SendReadTexts()
         {
             TextSettingItem text = new TextSettingItem { StorName = "فروشگاه", DeviceName = "ترازو", Text1 = "متن یک", Text8 = "متن هشت" };
             Assert.Equal(0, fx.Do(s => s.SendTextSetting(text)));
@@ -48,7 +48,7 @@ namespace CyveVel.Tests
         }
 
         [Fact]
-        public void C8_LabelAndBarcodeLayouts()
+        public void LabelAndBarcodeLayouts()
         {
             Assert.Equal(0, fx.Do(s => s.SendPrintFormat(Model.LSG, PrintFormat.Label40x30, PrintFormat.Label60x40)));
             Assert.True(new[] { "LAB\t1\t320\t240", "LAB\t2\t480\t320", "TMS\t0\t1", "TMS\t5\t2" }.All(l => fx.Has(l)));
@@ -57,7 +57,7 @@ namespace CyveVel.Tests
         }
 
         [Fact]
-        public void C9_ClockAndDeviceSettings()
+        public void ClockAndDeviceSettings()
         {
             Assert.Equal(0, fx.Do(s => s.SendDateTime(new DateTime(2024, 3, 5, 7, 8, 9))));
             Assert.True(fx.Has("TIM\t24\t3\t5\t7\t8\t9"));
@@ -66,7 +66,7 @@ namespace CyveVel.Tests
         }
 
         [Fact]
-        public void C10_DisplayAndPaper()
+        public void DisplayAndPaper()
         {
             Assert.Equal(0, fx.Do(s => s.LockScale(true)));
             Assert.True(fx.Has("TMS\t281\t1"));
@@ -82,7 +82,7 @@ namespace CyveVel.Tests
         }
 
         [Fact]
-        public void C11_RawData()
+        public void RawData()
         {
             Assert.Equal(0, fx.Do(s => s.SendData("\r\nDWL\tTMT\t\r\nTMT\t9\tخام\t\r\nEND\tTMT\t\r\n")));
             Assert.Equal("خام", fx.Do(s => s.GetText()).Text6);

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace ValneNo.Tests
 {
-    /// <summary>P9-P12, P22, P23, P25, P26: saving and editing products, keys, groups and stores; grid filters.</summary>
+    /// <summary>Saving and editing products, keys, groups and stores; grid filters.</summary>
     public class EditDataTests : IClassFixture<AppFixture>
     {
         readonly AppFixture app;
@@ -71,7 +71,7 @@ namespace ValneNo.Tests
         }
 
         [Fact]
-        public void P9_SaveProducts_LogsChangedPricesOnly_ExportsThem_RefusesEmptyName()
+        public void SaveProducts_LogsChangedPricesOnly_ExportsThem_RefusesEmptyName()
         {
             ValneNoetting.Default.AutoExportPriceLog = true;
             ValneNoetting.Default.Save();
@@ -109,7 +109,7 @@ namespace ValneNo.Tests
         }
 
         [Fact]
-        public void P9_LannoBexMode_MatchesOldPriceByBarcode()
+        public void LannoBexMode_MatchesOldPriceByBarcode()
         {
             int row = Row("ItemGridView", "PluNo", "7");
             Type("ItemGridView", row, "IndexBarcode", "2000007");
@@ -132,7 +132,7 @@ namespace ValneNo.Tests
         }
 
         [Fact]
-        public void P11_P12_SaveGroupsAndStores_EmptyCodeIsRefused()
+        public void SaveGroupsAndStores_EmptyCodeIsRefused()
         {
             Type("ItemClassGridView", -1, "ClassName", "بی شماره");
             Assert.Contains("شماره گروه", ClickMistake("btnSaveGroup_Click"));
@@ -154,7 +154,7 @@ namespace ValneNo.Tests
         }
 
         [Fact]
-        public void P22_ProductHeaders_FilterOrSetFormatsOfAll()
+        public void ProductHeaders_FilterOrSetFormatsOfAll()
         {
             RightClickHeader("ItemGridView", 5, "سیب");
             Assert.Equal("PluName LIKE '%سیب%'", app.Field<BindingSource>("dorbeVik_ViewPluBindingSource").Filter);
@@ -174,7 +174,7 @@ namespace ValneNo.Tests
         }
 
         [Fact]
-        public void P23_KeyPageProductHeaders_Filter()
+        public void KeyPageProductHeaders_Filter()
         {
             RightClickHeader("KeyItemGridView", 1, "7");
             Assert.Equal(new[] { "7" }, app.Column("KeyItemGridView", "KeyItemPluNo"));
@@ -184,7 +184,7 @@ namespace ValneNo.Tests
         }
 
         [Fact]
-        public void P25_KeyPageAndGroup_FilterKeys()
+        public void KeyPageAndGroup_FilterKeys()
         {
             app.Ui(() => app.Field<TabControl>("MainTabControl").SelectedIndex = 2);
             app.Ui(() => app.Field<ComboBox>("GroupList").SelectedItem = "0");
@@ -198,7 +198,7 @@ namespace ValneNo.Tests
         }
 
         [Fact]
-        public void P26_EditAndAddProduct()
+        public void EditAndAddProduct()
         {
             app.Ui(() => app.Field<DataGridView>("ItemGridView").Rows[Row("ItemGridView", "PluNo", "7")].Selected = true);
             int old = (int)app.Scalar("select UnitPrice from DORBEVIK_Item where PluNo = 7");

@@ -39,7 +39,7 @@ namespace ValneNo.Tests
         }
 
         [Fact]
-        public void P10_SaveHotKeys_EditedKeysStored_StopsAtEmptyField()
+        public void SaveHotKeys_EditedKeysStored_StopsAtEmptyField()
         {
             // Keys saved before, shown as the start shows them: filled before the grid offers its new row.
             new PelroZa.PelroZa(app.Cs).InsertSaveHotKeys(new List<CyveVel.HotKeyItem>

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace ValneNo.Tests
 {
-    /// <summary>P2 to P5: products, hot keys, parameters and texts read from the LSG, LS6 and PLUS scales.</summary>
+    /// <summary>Products, hot keys, parameters and texts read from the LSG, LS6 and PLUS scales.</summary>
     public class ReadScaleTests : IClassFixture<AppFixture>
     {
         readonly AppFixture app;

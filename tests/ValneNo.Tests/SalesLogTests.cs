@@ -13,7 +13,7 @@ using Xunit;
 
 namespace ValneNo.Tests
 {
-    /// <summary>The program with AutoGetInvoice on, after a sale was added to each scale's file (P14).</summary>
+    /// <summary>The program with AutoGetInvoice on, after a sale was added to each scale's file.</summary>
     public class SalesFixture : AppFixture
     {
         public SalesFixture() : base(true)
@@ -32,7 +32,7 @@ namespace ValneNo.Tests
         }
     }
 
-    /// <summary>P6, P8, P14 to P17: the sales log page over the sales the scales sent.</summary>
+    /// <summary>The sales log page over the sales the scales sent.</summary>
     public class SalesLogTests : IClassFixture<SalesFixture>
     {
         readonly SalesFixture app;

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace ValneNo.Tests
 {
-    /// <summary>P7, P13, P18-P21, P24, P28: key export, scale settings, PLUS events, files to scales, delete-all.</summary>
+    /// <summary>Key export, scale settings, PLUS events, files to scales, delete-all.</summary>
     public class ScaleJobsTests : IClassFixture<AppFixture>
     {
         const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
@@ -62,7 +62,7 @@ namespace ValneNo.Tests
         }
 
         [Fact]
-        public void P7_ExportKeyPage_EmptyPageAndOneKey()
+        public void ExportKeyPage_EmptyPageAndOneKey()
         {
             Func<string, string[]> export = name =>
             {
@@ -95,7 +95,7 @@ namespace ValneNo.Tests
         }
 
         [Fact]
-        public void P13_ChangeScale_SavesRow_SwitchesSalesDownload_RefusesBadPortAndNumber()
+        public void ChangeScale_SavesRow_SwitchesSalesDownload_RefusesBadPortAndNumber()
         {
             foreach (string ip in new[] { app.LsgIp, app.Ls6Ip })
             {
@@ -126,7 +126,7 @@ namespace ValneNo.Tests
         }
 
         [Fact]
-        public void P18_PlusScale_DropsAndReconnects_GetsItsProducts_ReportsMessages()
+        public void PlusScale_DropsAndReconnects_GetsItsProducts_ReportsMessages()
         {
             string file = app.ScaleFile("PLUS");
             ChangeScale(app.PlusIp, d => d.AutoSendItems.Checked = true);
@@ -150,7 +150,7 @@ namespace ValneNo.Tests
         }
 
         [Fact]
-        public void P19_PlusScaleInfo_OnConnect_UpdatesRowAndDatabase()
+        public void PlusScaleInfo_OnConnect_UpdatesRowAndDatabase()
         {
             // The fixture's row holds "ترازو پلاس", 14 and "فروشگاه"; the scale's file End1, ScaleID 4 and Markat.
             Assert.True(app.WaitFor(() => (string)Cell(app.PlusIp, "DeviceName") == "با تشکر"));
@@ -160,7 +160,7 @@ namespace ValneNo.Tests
         }
 
         [Fact]
-        public void P20_PlusUser_ShownInForm_WrittenBackOnOk()
+        public void PlusUser_ShownInForm_WrittenBackOnOk()
         {
             string file = app.ScaleFile("PLUS");
             File.AppendAllText(file, "USER ali|1234|1|1|0|1|0|1|0|1\n");
@@ -183,7 +183,7 @@ namespace ValneNo.Tests
         }
 
         [Fact]
-        public void P21_PlusFirmware_ProgressAndConfirmation_WrongHeaderRefused()
+        public void PlusFirmware_ProgressAndConfirmation_WrongHeaderRefused()
         {
             string bin = Path.Combine(app.Dir, "firmware.bin");
             byte[] data = new byte[5000];
@@ -209,7 +209,7 @@ namespace ValneNo.Tests
         }
 
         [Fact]
-        public void P24_SendFile_TmsToLsg_LabelFormatToLs6_NoScaleSelected()
+        public void SendFile_TmsToLsg_LabelFormatToLs6_NoScaleSelected()
         {
             string tms = Path.Combine(app.Dir, "spec.TMS"), tbl = Path.Combine(app.Dir, "label.tbl");
             File.WriteAllLines(tms, new[] { "DWL\tTMS", "TMS\t51\t7", "END\tTMS" });
@@ -232,7 +232,7 @@ namespace ValneNo.Tests
         }
 
         [Fact]
-        public void P28_RightClickLsg_DeletesAllProducts_OnlyWhenOnline()
+        public void RightClickLsg_DeletesAllProducts_OnlyWhenOnline()
         {
             string file = app.ScaleFile("LSG");
             File.AppendAllText(file, "PLU\t7\tسیب\n");

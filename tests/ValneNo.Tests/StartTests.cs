@@ -10,7 +10,7 @@ using Xunit;
 namespace ValneNo.Tests
 {
     /// <summary>
-    /// P1: the program's real start against the stand-ins (the SQL Server stand-in, started outside
+    /// The program's real start against the stand-ins (the SQL Server stand-in, started outside
     /// the test on 127.0.0.1:1433, and the three scale families); AppFixture does both starts.
     /// </summary>
     public class StartTests : IClassFixture<AppFixture>
@@ -33,7 +33,7 @@ namespace ValneNo.Tests
         }
     }
 
-    /// <summary>P27: the database watch, in a window of its own, as its restart ends the window.</summary>
+    /// <summary>The database watch, in a window of its own, as its restart ends the window.</summary>
     public class DatabaseWatchTests : IClassFixture<AppFixture>
     {
         const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
@@ -45,7 +45,7 @@ namespace ValneNo.Tests
         }
 
         [Fact]
-        public void P27_DatabaseWatch_RestartsOnlyWhenTheDatabaseIsLost_DisconnectsTheScales()
+        public void DatabaseWatch_RestartsOnlyWhenTheDatabaseIsLost_DisconnectsTheScales()
         {
             string restarted = null;
             bool timerOn = true;
