@@ -93,7 +93,7 @@ namespace ValneNo
             btnUserPlus = NewButton("btnUserPlus", "کاربر ترازو", btnUserPlus_Click);
             ScalesPage = Page("ScalesPage", "ترازوها", ScaleGridView, Bar(btnChangeScale, btnSendFile, btnUserPlus));
 
-            // Products: the columns keep MainForm.2.cs's order, which ItemGridView_ColumnHeaderMouseClick reads by index.
+            // Products: the columns keep MainForm.SaveAndExport.cs's order, which ItemGridView_ColumnHeaderMouseClick reads by index.
             ItemClassCode = Column<DataGridViewTextBoxColumn>("ItemClassCode", "گروه", "ItemClassCode");
             DeleteFlag = FlagColumn("DeleteFlag", "حذف");
             PluNo = Column<DataGridViewTextBoxColumn>("PluNo", "شماره کالا", "PluNo");
