@@ -29,12 +29,12 @@ case "${1:-}" in
   standins) standins; wait; exit ;;
 esac
 command -v mono >/dev/null || install
-[ -f 003_ValneNo/bin/Debug/net48/ValneNo.exe ] || dotnet build ScaleManager.sln -nologo -v q || exit 1
+[ -f ValneNo/bin/Debug/net48/ValneNo.exe ] || dotnet build ScaleManager.sln -nologo -v q || exit 1
 printer
 standins
 if [ -z "${DISPLAY:-}" ]; then
   Xvfb :77 -screen 0 1280x1024x24 -nolisten tcp & PIDS="$PIDS $!"; export DISPLAY=:77; sleep 1
 fi
-mono 003_ValneNo/bin/Debug/net48/ValneNo.exe
+mono ValneNo/bin/Debug/net48/ValneNo.exe
 # The database watch restarts the program as a new process and ends this one: keep the stand-ins while it runs.
-while pgrep -f 003_ValneNo/bin/Debug/net48/ValneNo.exe >/dev/null; do sleep 2; done
+while pgrep -f ValneNo/bin/Debug/net48/ValneNo.exe >/dev/null; do sleep 2; done
